@@ -38,7 +38,7 @@ public class DownloadHelper : IDisposable
 
         // Creates or truncates the target before the transfer starts, so a failed transfer leaves
         // an empty or partial file.
-        await using var file = File.Create(toFile);
+        using var file = File.Create(toFile);
         await DownloadFileAsync(uri, file, cancellationToken);
     }
 
@@ -52,7 +52,7 @@ public class DownloadHelper : IDisposable
         var strUri = uri.ToString();
         if (uri.IsFile)
         {
-            await using var file = File.OpenRead(uri.LocalPath);
+            using var file = File.OpenRead(uri.LocalPath);
             
             if (DownloadProgressChanged is not null)
             {
@@ -84,7 +84,7 @@ public class DownloadHelper : IDisposable
                 // A chunked or length-less response has no Content-Length, so -1 marks the total
                 // as unknown.
                 var length = response.Content.Headers.ContentLength ?? -1;
-                await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 var buffer = new byte[4096];
                 int s;
                 long totalRead = 0;

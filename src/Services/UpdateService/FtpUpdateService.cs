@@ -44,6 +44,13 @@ public class FtpUpdateService : IUpdateService
         return await request.GetResponseAsync() as FtpWebResponse;
     }
 
+    public async Task DownloadLatestVersionAsync(Uri downloadUri, ProgressChangedEventHandler? progressChangedCallback = null, CancellationToken cancellationToken = default)
+    {
+        using var downloadHelper = new Utils.DownloadHelper();
+        downloadHelper.DownloadProgressChanged += (_, e) => progressChangedCallback?.Invoke(this, new ProgressChangedEventArgs(e.ProgressPercentage, null));
+        await downloadHelper.DownloadFileAsync(downloadUri, _localDownloadPath, cancellationToken);
+    }
+
     public async Task DownloadLatestVersionAsync(ProgressChangedEventHandler? progressChangedCallback = null, CancellationToken cancellationToken = default)
     {
         Log.WriteLineWithDate($"[FtpUpdate.DownloadLatestVersion] Start");

@@ -1,0 +1,9 @@
+namespace TelemedicineDicomListener.Utils
+{
+    public enum StorageAccessState
+    {
+        Allowed,
+        Denied,
+        Unknown,
+    }
+}

@@ -1,0 +1,33 @@
+using TelemedicineDicomListener.Models;
+using TelemedicineDicomListener.Services.UpdateService;
+
+namespace TelemedicineDicomListener.Tests;
+
+public class UpdateRulesTests
+{
+    [Theory]
+    [InlineData("9999.0.0", true)]
+    [InlineData("0.0.0", false)]
+    [InlineData("9999.1", false)]
+    [InlineData("-1.0.0", false)]
+    [InlineData(null, false)]
+    public void IsUpdateAvailable_NeedsANewerThreePartVersion(string latest, bool expected)
+        => Assert.Equal(expected, ApplicationUpdateChecker.IsUpdateAvailable(latest));
+}
+
+public class StudyReportPdfFileTests
+{
+    [Fact]
+    public void FromFile_ReadsPatientIdAndDateFromTheName()
+    {
+        var rep = StudyReportPdfFile.FromFile("/scan/Rep_A_B_x.pdf");
+        Assert.Equal("A_B", rep.PatientId);
+        Assert.Null(rep.StudyDate);
+
+        var dated = StudyReportPdfFile.FromFile("/scan/P123_report_20240131120000.pdf");
+        Assert.Equal("P123", dated.PatientId);
+        Assert.Equal(new DateTime(2024, 1, 31), dated.StudyDate);
+
+        Assert.Null(StudyReportPdfFile.FromFile("/scan/notes.pdf"));
+    }
+}
