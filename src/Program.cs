@@ -45,8 +45,8 @@ namespace TelemedicineDicomListener
                 .CreateLogger(), dispose: true);
             ApplicationUpdateService = new FtpUpdateService();
 
-            //ApiService.SetHttpClientBaseAddress(ClientConfiguration.Portal_Url);
-            //ApiService.SetXLoadClientBaseAddress(ClientConfiguration.XLoad_Url);
+            ApiService.SetHttpClientBaseAddress(ClientConfiguration.Portal_Url);
+            ApiService.SetXLoadClientBaseAddress(ClientConfiguration.XLoad_Url);
 
             using var dbContext = new AppDbContext();
             dbContext.Database.EnsureCreated();

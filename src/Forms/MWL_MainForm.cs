@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using TelemedicineDicomListener.Server.DicomWorklistService;
+using static TelemedicineDicomListener.Server.DicomWorklistService;
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Services.LKCloud;
 

@@ -2,7 +2,7 @@ using FellowOakDicom;
 using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using System.Collections.Concurrent;
-using TelemedicineDicomListener.Properties.Settings;
+using static TelemedicineDicomListener.Properties.Settings;
 
 namespace TelemedicineDicomListener.Pacs
 {

@@ -1,5 +1,6 @@
 using FellowOakDicom;
 using FellowOakDicom.Network;
+using FellowOakDicom.Network.Client;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Text;

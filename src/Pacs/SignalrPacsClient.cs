@@ -11,6 +11,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Properties;
@@ -476,7 +477,7 @@ namespace TelemedicineDicomListener.Pacs
             // Returns at most 100 studies. Each match is sent as its own message as soon as it
             // arrives.
             await pacsClient.CFindRequest(
-                callback: async (dicomDataset) =>
+                datasetCallback: async (dicomDataset) =>
                 {
                     DicomFileSearchResponse resultDicomFile = DicomFileSearchResponse.FromDicomFileDataset(dicomDataset, pacsServerId);
                     await Connection.SendAsync("CFindResponse", requestId, resultDicomFile);

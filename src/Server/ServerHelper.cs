@@ -47,5 +47,19 @@ namespace TelemedicineDicomListener.Server
             
             DicomWorklistServer = Create<DicomWorklistService>(port, null, null, logger, callbacks);
         }
+
+        /// <summary>
+        /// A peer that connects and proposes no association within this time is disconnected.
+        /// </summary>
+        private static readonly TimeSpan AssociationTimeout = TimeSpan.FromSeconds(30);
+
+        public static void CloseIfNotAssociated(DicomService service, INetworkStream stream)
+        {
+            _ = Task.Delay(AssociationTimeout).ContinueWith(_ =>
+            {
+                if (service.Association == null)
+                    stream.Dispose();
+            });
+        }
     }
 }
