@@ -54,6 +54,12 @@ namespace System
                 => Regex.Match(exception.Message, @"\b([1-5]\d\d) \(") is { Success: true } match ? (HttpStatusCode)int.Parse(match.Groups[1].Value) : null;
         }
 
+        public static void AddOrUpdate<TKey, TValue>(this ConditionalWeakTable<TKey, TValue> table, TKey key, TValue value) where TKey : class where TValue : class
+        {
+            table.Remove(key);
+            table.Add(key, value);
+        }
+
         public static Threading.Tasks.Task<string> ReadAsStringAsync(this HttpContent content, Threading.CancellationToken cancellationToken)
             => content.ReadAsStringAsync();
 

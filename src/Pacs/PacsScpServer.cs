@@ -3,6 +3,7 @@ using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Text;
 using TelemedicineDicomListener.Services.Models;
 
