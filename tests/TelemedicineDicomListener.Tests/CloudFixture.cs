@@ -66,6 +66,20 @@ public sealed class CloudFixture : IDisposable
 
     public void Put(string route, string json = "") => Http.PutAsync(route, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 
+    /// <summary>Polls the condition for up to the given seconds, pumping the UI message loop.</summary>
+    public static bool WaitFor(Func<bool> condition, int seconds = 10)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until)
+                return false;
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(100);
+        }
+        return true;
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
