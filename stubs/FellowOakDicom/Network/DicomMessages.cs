@@ -88,7 +88,7 @@ namespace FellowOakDicom.Network
         internal static string Name(DicomCommandField f)
         {
             var s = f.ToString();
-            return s.Length > 2 && s[1] != 'C' ? $"{s[0]}-{s.Substring(1).Replace("Request", " request").Replace("Response", " response")}" : s;
+            return s.Length > 2 ? $"{s[0]}-{s.Substring(1).Replace("Request", " request").Replace("Response", " response")}" : s;
         }
 
         public override string ToString()

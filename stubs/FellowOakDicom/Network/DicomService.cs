@@ -194,13 +194,13 @@ namespace FellowOakDicom.Network
                     var a = Pdu.DecodeAssociate(body);
                     a.RemoteHost = _network.RemoteHost; a.RemotePort = _network.RemotePort;
                     Association = a;
-                    Logger.LogDebug("Association request: {0}", a);
+                    Logger.LogDebug("Association request: {0} -> {1} from {2}, {3} presentation contexts", a.CallingAE, a.CalledAE, a.RemoteHost, a.PresentationContexts.Count);
                     if (this is IDicomServiceProvider provider) await provider.OnReceiveAssociationRequestAsync(a);
                     else await SendAssociationRejectAsync(DicomRejectResult.Permanent, DicomRejectSource.ServiceUser, DicomRejectReason.NoReasonGiven);
                     return true;
                 case Pdu.AssociateAC:
                     Pdu.DecodeAssociate(body, Association);
-                    Logger.LogDebug("Association accepted: {0}", Association);
+                    Logger.LogDebug("Association accepted by {0}", Association.CalledAE);
                     Associated.TrySetResult(true);
                     return true;
                 case Pdu.AssociateRJ:
@@ -537,7 +537,7 @@ namespace FellowOakDicom.Network
             foreach (var pc in association.PresentationContexts)
                 if (pc.Result == DicomPresentationContextResult.Proposed) pc.SetResult(DicomPresentationContextResult.RejectNoReason);
             Association = association;
-            Logger.LogDebug("Association accepted: {0}", association);
+            Logger.LogDebug("Association accepted: {0} of {1} presentation contexts", association.PresentationContexts.Count(pc => pc.Result == DicomPresentationContextResult.Accept), association.PresentationContexts.Count);
             return SendPduAsync(Pdu.EncodeAssociate(association, false, Options.MaxPDULength));
         }
 
