@@ -1,0 +1,61 @@
+using System.ComponentModel;
+using TelemedicineDicomListener.Models;
+using TelemedicineDicomListener.Properties;
+using TelemedicineDicomListener.Services;
+using TelemedicineDicomListener.Services.Models;
+
+namespace TelemedicineDicomListener.Tests;
+
+[Collection("cloud")]
+public class UpdateAndReportsTests(CloudFixture cloud)
+{
+    [Fact]
+    public async Task UpdateService_DownloadsTheInstallerAndHandsItToCmd()
+    {
+        var log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var settings = (await ApiService.GetApplicationSettingsAsync()).GetData<ApplicationSettingResponse>();
+        int lastPercent = -1;
+
+        await Program.ApplicationUpdateService.DownloadLatestVersionAsync(new Uri(settings.Version.DownloadUrl), (_, e) => lastPercent = e.ProgressPercentage);
+        await Program.ApplicationUpdateService.StartUpdatingAsync();
+
+        var installer = Path.Combine(Program.UpdatesDirectoryInfo.FullName, "TelemedicineDicomListener.Setup.msi");
+        Assert.Equal(File.ReadAllBytes(Path.Combine(CloudFixture.RepoRoot, "stubs", "CloudStandIn", "seed", "installer", "TelemedicineDicomListener-1.0.0.msi")), File.ReadAllBytes(installer));
+        Assert.Equal(100, lastPercent);
+        Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec")));
+        Assert.Contains(installer, File.ReadAllText(log));
+    }
+
+    [Fact]
+    public async Task PdfReports_UploadKnownPatientsAndReportUnknownOnes()
+    {
+        await cloud.SignInAsync();
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "reports-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(folder, "Rep_PID001_final.pdf"), "%PDF-1.4");
+        File.WriteAllText(Path.Combine(folder, "Rep_NOBODY_final.pdf"), "%PDF-1.4");
+        File.WriteAllText(Path.Combine(folder, "notes.pdf"), "%PDF-1.4");
+        Settings.Default.PdfReports_ScanFolder = folder;
+        var done = new List<StudyReportPdfFile>();
+        CollectionChangeEventHandler handler = (_, e) => { lock (done) done.Add((StudyReportPdfFile)e.Element); };
+        PdfReportsUploaderWorker.Instance.OnUploadingSuccess += handler;
+        PdfReportsUploaderWorker.Instance.OnUploadingError += handler;
+        try
+        {
+            PdfReportsUploaderWorker.Instance.RunWorkerAsync();
+            Assert.True(CloudFixture.WaitFor(() => { lock (done) return done.Count >= 2; }, 20));
+            var finished = done.Single(r => r.PatientId == "PID001");
+            Assert.Equal(StudyReportPdfFile.FileState.Finished, finished.State);
+            Assert.Equal("2.25.180390130404947896868665674720502637356", finished.StudyInstanceUid);
+            Assert.Equal("Study Not Found", done.Single(r => r.PatientId == "NOBODY").StateDescription);
+            Assert.Equal(["Rep_NOBODY_final.pdf", "notes.pdf"], Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        }
+        finally
+        {
+            PdfReportsUploaderWorker.Instance.OnUploadingSuccess -= handler;
+            PdfReportsUploaderWorker.Instance.OnUploadingError -= handler;
+            Settings.Default.PdfReports_ScanFolder = "";
+        }
+    }
+}
