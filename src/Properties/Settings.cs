@@ -141,6 +141,16 @@ namespace TelemedicineDicomListener.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string LKCloud_SiteServiceKey { get => (string)this[nameof(LKCloud_SiteServiceKey)]; set => this[nameof(LKCloud_SiteServiceKey)] = value; }
 
+        /// <summary>
+        /// Mono writes a setting that was never read as empty; reading each one first keeps its default.
+        /// </summary>
+        public override void Save()
+        {
+            foreach (SettingsProperty property in Properties)
+                this[property.Name] = this[property.Name];
+            base.Save();
+        }
+
         private static T FromJson<T>(string json) where T : new() => string.IsNullOrWhiteSpace(json) ? new T() : JsonSerializer.Deserialize<T>(json) ?? new T();
 
         private void Store(string name, Dictionary<Guid, PacsServer> servers, Action<Dictionary<Guid, PacsServer>> change)

@@ -592,7 +592,7 @@ namespace FellowOakDicom.Network
                 _listener.Start();
                 Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
                 IsListening = true;
-                _ = AcceptLoopAsync();
+                _ = Task.Run(AcceptLoopAsync);
             }
             catch (Exception e)
             {
