@@ -14,7 +14,7 @@ public class UpdateAndReportsTests(CloudFixture cloud)
     {
         var log = Path.GetTempFileName();
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var settings = (await ApiService.GetApplicationSettingsAsync()).GetData<ApplicationSettingResponse>();
         int lastPercent = -1;
 
