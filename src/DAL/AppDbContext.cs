@@ -21,6 +21,9 @@ namespace TelemedicineDicomListener.DAL
 
         public DbSet<StudyChunkEntity> StudyChunks { get; set; }
 
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+            => modelBuilder.Entity<DownloadJobEntity>().HasMany(x => x.Chunks).WithOne().HasForeignKey(x => x.DownloadJobId);
+
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
             => optionsBuilder.UseSqlite($"Data Source={DatabasePath}");
     }

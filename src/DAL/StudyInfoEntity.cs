@@ -7,6 +7,8 @@ namespace TelemedicineDicomListener.DAL
         [Key]
         public Guid Id { get; set; }
 
+        public Guid RemoteId { get; set; }
+
         public Guid DownloadJobId { get; set; }
 
         public DownloadJobEntity DownloadJob { get; set; }
@@ -28,6 +30,8 @@ namespace TelemedicineDicomListener.DAL
     {
         [Key]
         public Guid Id { get; set; }
+
+        public Guid RemoteId { get; set; }
 
         public Guid DownloadJobId { get; set; }
 

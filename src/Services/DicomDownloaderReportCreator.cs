@@ -28,7 +28,7 @@ public class DicomDownloaderReportCreator : IDisposable
 
     public async Task CreateReportAsync(Guid jobId, string filePath)
     {
-        var job = await _dbContext!.DownloadJobs.FirstOrDefaultAsync(x => x.Id == jobId);
+        var job = _dbContext!.DownloadJobs.FirstOrDefault(x => x.Id == jobId);
 
         var builder = new StringBuilder();
 
@@ -37,7 +37,7 @@ public class DicomDownloaderReportCreator : IDisposable
         builder.AppendLine($"Job ID: {job!.Id}. {StateToText[job.State]}");
 
         // Include loads StudyInfo with each chunk, because CreateLine reads its PatientName.
-        var chunks = await _dbContext.StudyChunks.Where(x => x.StudyInfo.DownloadJobId == jobId).Include(x => x.StudyInfo).ToListAsync();
+        var chunks = _dbContext.StudyChunks.Where(x => x.StudyInfo.DownloadJobId == jobId).Include(x => x.StudyInfo).ToList();
 
         // A job with no chunks produces only the header line.
         foreach (var chunk in chunks)
