@@ -1100,22 +1100,15 @@ namespace TelemedicineDicomListener.Services
 
             if (!string.IsNullOrEmpty(searchModel.StudyDate))
             {
-                // A DICOM range "yyyyMMdd-yyyyMMdd" becomes fromDate and toDate; a single date
-                // sets only fromDate. Both are rewritten as MM-dd-yyyy. Any part not in yyyyMMdd
-                // form makes ParseExact throw FormatException to the caller.
-                if (searchModel.StudyDate.Contains('-'))
-                {
-                    var parts = searchModel.StudyDate.Split('-');
-                    var start = DateTime.ParseExact(parts[0], "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["fromDate"] = start;
-                    var end = DateTime.ParseExact(parts[1], "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["toDate"] = end;
-                }
-                else
-                {
-                    var dt = DateTime.ParseExact(searchModel.StudyDate.TrimEnd('-'), "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["fromDate"] = dt;
-                }
+                // A DICOM date "yyyyMMdd" or range "yyyyMMdd-yyyyMMdd" (either end may be empty)
+                // becomes fromDate and toDate as MM-dd-yyyy. Any part not in yyyyMMdd form makes
+                // ParseExact throw FormatException to the caller.
+                var parts = searchModel.StudyDate.Split('-');
+                var to = parts.Length > 1 ? parts[1] : parts[0];
+                if (parts[0].Length > 0)
+                    query["fromDate"] = DateTime.ParseExact(parts[0], "yyyyMMdd", null).ToString("MM-dd-yyyy");
+                if (to.Length > 0)
+                    query["toDate"] = DateTime.ParseExact(to, "yyyyMMdd", null).ToString("MM-dd-yyyy");
             }
 
             if (!string.IsNullOrEmpty(searchModel.StudyInstanceUID))
