@@ -29,7 +29,6 @@ namespace TelemedicineDicomListener
             Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Forms.MainForm());
         }
 
         /// <summary>

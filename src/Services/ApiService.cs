@@ -1100,16 +1100,22 @@ namespace TelemedicineDicomListener.Services
 
             if (!string.IsNullOrEmpty(searchModel.StudyDate))
             {
-                // A DICOM range "yyyyMMdd-yyyyMMdd" becomes fromDate and toDate; a single date
-                // sets only fromDate. Both are rewritten as MM-dd-yyyy. Any part not in yyyyMMdd
-                // form makes ParseExact throw FormatException to the caller.
+                // A DICOM range "yyyyMMdd-yyyyMMdd" becomes fromDate and toDate (an open end sets
+                // neither); a single date sets only fromDate. Both are rewritten as MM-dd-yyyy. Any
+                // part not in yyyyMMdd form makes ParseExact throw FormatException to the caller.
                 if (searchModel.StudyDate.Contains('-'))
                 {
                     var parts = searchModel.StudyDate.Split('-');
-                    var start = DateTime.ParseExact(parts[0], "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["fromDate"] = start;
-                    var end = DateTime.ParseExact(parts[1], "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["toDate"] = end;
+                    if (parts[0].Length > 0)
+                    {
+                        var start = DateTime.ParseExact(parts[0], "yyyyMMdd", null).ToString("MM-dd-yyyy");
+                        query["fromDate"] = start;
+                    }
+                    if (parts[1].Length > 0)
+                    {
+                        var end = DateTime.ParseExact(parts[1], "yyyyMMdd", null).ToString("MM-dd-yyyy");
+                        query["toDate"] = end;
+                    }
                 }
                 else
                 {
