@@ -84,12 +84,12 @@ namespace TelemedicineDicomListener.Forms
             // Rows are not tracked by the long-lived _dbContext, so each refresh reads current
             // database values. A patient shared by several appointments resolves to one instance.
             // Appointments exactly at midnight today are excluded.
-            var appointments = await _dbContext.Appointments
+            var appointments = _dbContext.Appointments
                 .AsNoTrackingWithIdentityResolution()
                 .Include(x => x.Patient)
                 .Where(x => x.StartsAt > DateTime.Today)
                 .OrderBy(x => x.StartsAt)
-                .ToListAsync();
+                .ToList();
 
             listWorklist.SuspendLayout();
 
@@ -179,7 +179,7 @@ namespace TelemedicineDicomListener.Forms
                             Source = EntitySource.LKCloud,
                             FirstName = lkCloudPatient.FirstName,
                             LastName = lkCloudPatient.LastName,
-                            DateOfBirth = lkCloudPatient.PatientDateOfBirth!.Value,
+                            DateOfBirth = lkCloudPatient.PatientDateOfBirth ?? default,
                             MRN = lkCloudPatient.ChartNumber,
                             Sex = lkCloudPatient.Sex,
                         };
@@ -261,6 +261,7 @@ namespace TelemedicineDicomListener.Forms
             {
                 await SyncWithLKCloud();
                 _ = UpdateWMLList();
+                UpdateLKCloudSyncMenuItem(tsmiLKCloudUpdate);
             }
             catch 
             {
@@ -270,7 +271,6 @@ namespace TelemedicineDicomListener.Forms
 
             // ui update
             tsmiLKCloudUpdate.Enabled = true;
-            UpdateLKCloudSyncMenuItem(tsmiLKCloudUpdate);
         }
 
         private void listWorklist_DoubleClick(object sender, EventArgs e)
