@@ -74,13 +74,13 @@ namespace TelemedicineDicomListener.Forms
             // label3
             // 
             label3.AutoSize = true;
-            label3.Location = new Point(12, 65);
+            label3.Location = new Point(12, 69);
             label3.Name = "label3";
             label3.Text = "MRN:";
             // 
             // txtMRN
             // 
-            txtMRN.Location = new Point(12, 89);
+            txtMRN.Location = new Point(12, 93);
             txtMRN.MaxLength = 64;
             txtMRN.Name = "txtMRN";
             txtMRN.Size = new Size(255, 29);
@@ -89,14 +89,14 @@ namespace TelemedicineDicomListener.Forms
             // label4
             // 
             label4.AutoSize = true;
-            label4.Location = new Point(273, 65);
+            label4.Location = new Point(273, 69);
             label4.Name = "label4";
             label4.Text = "Sex:";
             // 
             // cmbSex
             // 
             cmbSex.Items.AddRange(new object[] { "M", "F", "O" });
-            cmbSex.Location = new Point(273, 89);
+            cmbSex.Location = new Point(273, 93);
             cmbSex.Name = "cmbSex";
             cmbSex.Size = new Size(80, 29);
             cmbSex.TabIndex = 3;
@@ -104,14 +104,14 @@ namespace TelemedicineDicomListener.Forms
             // label5
             // 
             label5.AutoSize = true;
-            label5.Location = new Point(359, 65);
+            label5.Location = new Point(359, 69);
             label5.Name = "label5";
             label5.Text = "Birth Date:";
             // 
             // dtpBirthDate
             // 
             dtpBirthDate.Format = DateTimePickerFormat.Short;
-            dtpBirthDate.Location = new Point(359, 89);
+            dtpBirthDate.Location = new Point(359, 93);
             dtpBirthDate.Name = "dtpBirthDate";
             dtpBirthDate.ShowCheckBox = true;
             dtpBirthDate.Size = new Size(158, 29);
@@ -120,7 +120,7 @@ namespace TelemedicineDicomListener.Forms
             // label6
             // 
             label6.AutoSize = true;
-            label6.Location = new Point(12, 121);
+            label6.Location = new Point(12, 129);
             label6.Name = "label6";
             label6.Text = "Start:";
             // 
@@ -128,7 +128,7 @@ namespace TelemedicineDicomListener.Forms
             // 
             dtpStart.CustomFormat = "yyyy-MM-dd HH:mm";
             dtpStart.Format = DateTimePickerFormat.Custom;
-            dtpStart.Location = new Point(12, 145);
+            dtpStart.Location = new Point(12, 153);
             dtpStart.Name = "dtpStart";
             dtpStart.Size = new Size(255, 29);
             dtpStart.TabIndex = 5;
@@ -136,13 +136,13 @@ namespace TelemedicineDicomListener.Forms
             // label7
             // 
             label7.AutoSize = true;
-            label7.Location = new Point(273, 121);
+            label7.Location = new Point(273, 129);
             label7.Name = "label7";
             label7.Text = "Duration (min):";
             // 
             // txtDuration
             // 
-            txtDuration.Location = new Point(273, 145);
+            txtDuration.Location = new Point(273, 153);
             txtDuration.Maximum = new decimal(new int[] { 1440, 0, 0, 0 });
             txtDuration.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
             txtDuration.Name = "txtDuration";
@@ -153,13 +153,13 @@ namespace TelemedicineDicomListener.Forms
             // label8
             // 
             label8.AutoSize = true;
-            label8.Location = new Point(399, 121);
+            label8.Location = new Point(399, 129);
             label8.Name = "label8";
             label8.Text = "Modality:";
             // 
             // txtModality
             // 
-            txtModality.Location = new Point(399, 145);
+            txtModality.Location = new Point(399, 153);
             txtModality.MaxLength = 16;
             txtModality.Name = "txtModality";
             txtModality.Size = new Size(118, 29);
@@ -168,13 +168,13 @@ namespace TelemedicineDicomListener.Forms
             // label9
             // 
             label9.AutoSize = true;
-            label9.Location = new Point(12, 177);
+            label9.Location = new Point(12, 189);
             label9.Name = "label9";
             label9.Text = "Study Type:";
             // 
             // txtType
             // 
-            txtType.Location = new Point(12, 201);
+            txtType.Location = new Point(12, 213);
             txtType.MaxLength = 64;
             txtType.Name = "txtType";
             txtType.Size = new Size(341, 29);
@@ -183,14 +183,14 @@ namespace TelemedicineDicomListener.Forms
             // label10
             // 
             label10.AutoSize = true;
-            label10.Location = new Point(359, 177);
+            label10.Location = new Point(359, 189);
             label10.Name = "label10";
             label10.Text = "State:";
             // 
             // cmbState
             // 
             cmbState.DropDownStyle = ComboBoxStyle.DropDownList;
-            cmbState.Location = new Point(359, 201);
+            cmbState.Location = new Point(359, 213);
             cmbState.Name = "cmbState";
             cmbState.Size = new Size(158, 29);
             cmbState.TabIndex = 9;
@@ -199,7 +199,7 @@ namespace TelemedicineDicomListener.Forms
             // 
             btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             btnSave.Font = new Font("Segoe UI", 12F);
-            btnSave.Location = new Point(390, 246);
+            btnSave.Location = new Point(390, 258);
             btnSave.Margin = new Padding(4);
             btnSave.Name = "btnSave";
             btnSave.Size = new Size(127, 38);
@@ -213,7 +213,7 @@ namespace TelemedicineDicomListener.Forms
             AcceptButton = btnSave;
             AutoScaleDimensions = new SizeF(9F, 21F);
             AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(529, 290);
+            ClientSize = new Size(529, 304);
             Controls.Add(label1);
             Controls.Add(txtFirstName);
             Controls.Add(label2);
