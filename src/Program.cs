@@ -29,6 +29,7 @@ namespace TelemedicineDicomListener
             Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Forms.MainForm());
         }
 
         /// <summary>

@@ -572,6 +572,7 @@ namespace TelemedicineDicomListener.Forms
             {
                 RefreshAndApplyDoctorLightClientSettings();
                 UpdateExchangeGroupSelectMenu();
+                _ = SignalrPacsClient.Connect(ApiService.GetHttpClientBaseAddress(), ApiService.UserInfo.Id);
                 SetStripStatusWithCurrentState();
             }
         }

@@ -305,7 +305,7 @@ namespace FellowOakDicom
                 }
                 var (a, b) = (s.Substring(0, dash).Trim(), s.Substring(dash + 1).Trim());
                 return new DicomDateRange(a.Length == 0 ? DateTime.MinValue : ValueCodec.ParseDateTime(a, DicomVR.DT),
-                                          b.Length == 0 ? DateTime.MaxValue : ValueCodec.ParseDateTime(b, DicomVR.DT));
+                                          b.Length == 0 ? DateTime.MaxValue : b.Length == 8 ? ValueCodec.ParseDateTime(b, DicomVR.DT).AddDays(1).AddMilliseconds(-1) : ValueCodec.ParseDateTime(b, DicomVR.DT));
             }
             catch (Exception e) when (e is not DicomDataException)
             {

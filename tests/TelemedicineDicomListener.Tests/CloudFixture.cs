@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -78,6 +79,37 @@ public sealed class CloudFixture : IDisposable
             Thread.Sleep(100);
         }
         return true;
+    }
+
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+    /// <summary>
+    /// Mono posts every WinForms await continuation to the thread that made the first control, so all
+    /// form work runs on one thread that lives as long as the test run.
+    /// </summary>
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable())
+                action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    public static void OnUiThread(Action body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiWork.Add(() =>
+        {
+            try { body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        });
+        done.Task.GetAwaiter().GetResult();
     }
 
     public static int FreePort()

@@ -32,21 +32,15 @@ public class DownloaderTests(CloudFixture cloud)
     {
         cloud.SignInAsync().Wait();
         var folder = NewFolder();
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
+        CloudFixture.OnUiThread(() =>
         {
             using var form = new DownloadingProgressForm(folder);
             form.Show();
-            Pump(() => false, 1);
+            CloudFixture.WaitFor(() => false, 1);
             var start = (Button)form.Controls.Find("startBtn", true)[0];
             start.PerformClick();
-            Pump(() => start.Text == "Save Report", 60);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
+            CloudFixture.WaitFor(() => start.Text == "Save Report", 60);
+        });
 
         var job = Job(folder);
         Assert.Equal(JobState.Finished, job.State);
@@ -59,16 +53,6 @@ public class DownloaderTests(CloudFixture cloud)
             next.ClearOldJobsAsync().Wait();
         using var db = new AppDbContext();
         Assert.False(db.StudyChunks.Any(x => x.DownloadJobId == job.Id));
-    }
-
-    private static void Pump(Func<bool> until, int seconds)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!until() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
     }
 
     [Fact]
