@@ -1,0 +1,140 @@
+using System.Reflection;
+using System.Windows.Forms;
+using TelemedicineDicomListener.Forms;
+using TelemedicineDicomListener.Models;
+using TelemedicineDicomListener.Properties;
+using TelemedicineDicomListener.Server;
+
+namespace TelemedicineDicomListener.Tests;
+
+/// <summary>
+/// The main window as Program.Main opens it, with the account saved by an earlier sign-in.
+/// </summary>
+[Collection("cloud")]
+public class MainFormTests(CloudFixture cloud)
+{
+    private const string Settings_ = "{\"version\":{\"latestVersion\":\"%V\",\"updateType\":%T,\"isMandatory\":false,\"downloadUrl\":\"%U\"}}";
+
+    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+    private static void Invoke(MainForm form, string handler) => typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, [form, EventArgs.Empty]);
+
+    private static MainForm Start()
+    {
+        Settings.Default.ApiUsername = CloudFixture.Email;
+        Settings.Default.SetApiPassword(CloudFixture.Password);
+        Settings.Default.DicomListener_Port = CloudFixture.FreePort();
+        Settings.Default.PACSScpPort = CloudFixture.FreePort();
+        var form = new MainForm();
+        form.Show();
+        return form;
+    }
+
+    private static string Status(MainForm form) => Field<ToolStripStatusLabel>(form, "stripStatusText").Text;
+
+    /// <summary>Answers every message box (Mono's is a form of its own) with the given button while the body runs.</summary>
+    private static void AnsweringMessageBoxes(DialogResult answer, Action<List<string>> body)
+    {
+        var texts = new List<string>();
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+            {
+                var fields = box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(string));
+                texts.Add(box.Text + ": " + string.Join(" ", fields.Select(f => f.GetValue(box))));
+                box.DialogResult = answer;
+            }
+        };
+        timer.Start();
+        try { body(texts); }
+        finally { timer.Dispose(); }
+    }
+
+    [Fact]
+    public void Start_SignsInWithTheSavedAccount_ListsDestinations_AndHidesToTheTray()
+    {
+        CloudFixture.OnUiThread(() =>
+        {
+            var form = Start();
+            Assert.True(CloudFixture.WaitFor(() => Status(form).StartsWith("Logged in as doctor@example.test. Listening: TELEMED@"), 20), Status(form));
+            Assert.EndsWith(":" + Settings.Default.DicomListener_Port, Status(form));
+            Assert.True(CloudFixture.WaitFor(() => !Field<ToolStripMenuItem>(form, "tsmiSignalrConnect").Visible), "hub not connected");
+
+            var destinations = Field<ToolStripMenuItem>(form, "tsmiChangeDestination").DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.CheckOnClick).ToList();
+            Assert.Equal(["User Storage", "Radiology Group", "Clinic Corporate"], destinations.Select(i => i.Text));
+            destinations[2].PerformClick();
+            Assert.Equal(Guid.Parse("8a1e2f30-0000-4000-8000-000000000102"), Settings.Default.ApiUploadExchangeGroupId);
+            Assert.True(Settings.Default.ApiUploadExchangeGroupCorporate);
+
+            form.Close();
+            Assert.False(form.Visible);
+            Invoke(form, "TrayOpen_Click");
+            Assert.True(form.Visible);
+            Invoke(form, "TrayExit_Click");
+            Assert.True(form.IsDisposed || !form.Visible);
+            Settings.Default.ApiUploadExchangeGroupId = Guid.Empty;
+        });
+    }
+
+    [Fact]
+    public void History_ClearsFinishedRowsAndOpensTheLogsFolder()
+    {
+        var log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        CloudFixture.OnUiThread(() =>
+        {
+            var form = Start();
+            var list = Field<ListView>(form, "listView1");
+            ReceivedDicomFile Seed(ReceivedDicomFile.FileStates state)
+            {
+                var file = ReceivedDicomFile.FromFile(ApiServiceTests.SeedFile("s1_1.dcm").FullName);
+                file.State = state;
+                return file;
+            }
+            list.Items.Add(new ListViewItem("done") { Tag = Seed(ReceivedDicomFile.FileStates.Finished) });
+            list.Items.Add(new ListViewItem("queued") { Tag = Seed(ReceivedDicomFile.FileStates.Received) });
+            list.Items.Add(new ListViewItem("report") { Tag = new StudyReportPdfFile { State = StudyReportPdfFile.FileState.Error } });
+            Invoke(form, "OnClearLog_Click");
+            Assert.Equal(["queued"], list.Items.Cast<ListViewItem>().Select(i => i.Text));
+
+            Invoke(form, "OpenLogFolder_Click");
+            Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("explorer " + Program.LogsDirectoryInfo.FullName)));
+            Invoke(form, "TrayExit_Click");
+        });
+    }
+
+    [Fact]
+    public void Update_OffersANewerMinorVersion_RefusesABadLink_AndAMajorOneBlocksTheStart()
+    {
+        var log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        try
+        {
+            CloudFixture.OnUiThread(() => AnsweringMessageBoxes(DialogResult.Yes, boxes =>
+            {
+                cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "99.1.0").Replace("%T", "1").Replace("%U", "ftp://example.test/setup.exe"));
+                var form = Start();
+                Assert.True(CloudFixture.WaitFor(() => boxes.Any(b => b.Contains("New Light Client version available")), 20), string.Join("|", boxes));
+                Assert.Equal("Update 99.1.0 Available", Field<ToolStripMenuItem>(form, "tsmiAppUpdate").Text);
+                Invoke(form, "tsmiAppUpdateStart_Click");
+                Assert.Contains(boxes, b => b.Contains("link is missing or invalid"));
+                Invoke(form, "TrayExit_Click");
+
+                cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", "0").Replace("%U", "/installer/TelemedicineDicomListener-98.0.0.msi"));
+                File.WriteAllText(log, "");
+                form = Start();
+                Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec"), 30), string.Join("|", boxes));
+                Assert.Contains(boxes, b => b.Contains("Required Light Client update"));
+                Assert.True(CloudFixture.WaitFor(() => form.IsDisposed || !form.Visible));
+                Assert.DoesNotContain("Logged in", Status(form));
+            }));
+        }
+        finally
+        {
+            cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "1.0.0").Replace("%T", "2").Replace("%U", "/installer/TelemedicineDicomListener-1.0.0.msi"));
+        }
+    }
+}
