@@ -476,11 +476,12 @@ namespace TelemedicineDicomListener.Pacs
             PacsClient pacsClient = PacsClient.ForPacsServer(pacsServer);
             // Returns at most 100 studies. Each match is sent as its own message as soon as it
             // arrives.
+            var sends = new List<Task>();
             await pacsClient.CFindRequest(
-                datasetCallback: async (dicomDataset) =>
+                datasetCallback: (dicomDataset) =>
                 {
                     DicomFileSearchResponse resultDicomFile = DicomFileSearchResponse.FromDicomFileDataset(dicomDataset, pacsServerId);
-                    await Connection.SendAsync("CFindResponse", requestId, resultDicomFile);
+                    sends.Add(Connection.SendAsync("CFindResponse", requestId, resultDicomFile));
                 },
                 patientId: requestParams.patientId,
                 patientName: requestParams.patientName,
@@ -492,7 +493,8 @@ namespace TelemedicineDicomListener.Pacs
                 studyInstanceUid: requestParams.studyInstanceUid,
                 limit: 100);
 
-            // Indicate end of list.
+            // Indicate end of list, after every match has gone out.
+            await Task.WhenAll(sends);
             await Connection.SendAsync("CFindResponse", requestId, null);
 
             sw.Stop();
