@@ -4,6 +4,7 @@ using TelemedicineDicomListener.Forms;
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Properties;
 using TelemedicineDicomListener.Server;
+using TelemedicineDicomListener.Services;
 
 namespace TelemedicineDicomListener.Tests;
 
@@ -28,6 +29,24 @@ public class MainFormTests(CloudFixture cloud)
         var form = new MainForm();
         form.Show();
         return form;
+    }
+
+    /// <summary>
+    /// Tray Exit, then the closed window's handlers leave the program's singletons (the process would end here).
+    /// </summary>
+    private static void Exit(MainForm form)
+    {
+        Invoke(form, "TrayExit_Click");
+        Application.DoEvents();
+        foreach (var owner in new object[] { UploadWorker.Instance, PdfReportsUploaderWorker.Instance, null })
+            foreach (var field in (owner?.GetType() ?? typeof(ApiService)).GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
+                .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+            {
+                var handlers = (Delegate)field.GetValue(owner);
+                foreach (var handler in handlers?.GetInvocationList().Where(h => h.Target == form) ?? [])
+                    handlers = Delegate.Remove(handlers, handler);
+                field.SetValue(owner, handlers);
+            }
     }
 
     private static string Status(MainForm form) => Field<ToolStripStatusLabel>(form, "stripStatusText").Text;
@@ -71,7 +90,7 @@ public class MainFormTests(CloudFixture cloud)
             Assert.False(form.Visible);
             Invoke(form, "TrayOpen_Click");
             Assert.True(form.Visible);
-            Invoke(form, "TrayExit_Click");
+            Exit(form);
             Assert.True(form.IsDisposed || !form.Visible);
             Settings.Default.ApiUploadExchangeGroupId = Guid.Empty;
         });
@@ -101,7 +120,7 @@ public class MainFormTests(CloudFixture cloud)
 
             Invoke(form, "OpenLogFolder_Click");
             Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("explorer " + Program.LogsDirectoryInfo.FullName)));
-            Invoke(form, "TrayExit_Click");
+            Exit(form);
         });
     }
 
@@ -121,7 +140,7 @@ public class MainFormTests(CloudFixture cloud)
                 Assert.Equal("Update 99.1.0 Available", Field<ToolStripMenuItem>(form, "tsmiAppUpdate").Text);
                 Invoke(form, "tsmiAppUpdateStart_Click");
                 Assert.Contains(boxes, b => b.Contains("link is missing or invalid"));
-                Invoke(form, "TrayExit_Click");
+                Exit(form);
 
                 cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", "0").Replace("%U", "/installer/TelemedicineDicomListener-98.0.0.msi"));
                 File.WriteAllText(log, "");
@@ -135,6 +154,32 @@ public class MainFormTests(CloudFixture cloud)
         finally
         {
             cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "1.0.0").Replace("%T", "2").Replace("%U", "/installer/TelemedicineDicomListener-1.0.0.msi"));
+        }
+    }
+
+    [Fact]
+    public void StorageDownload_IsRefusedWhileOneRunsAndWhenTheProbeIsDenied()
+    {
+        try
+        {
+            CloudFixture.OnUiThread(() => AnsweringMessageBoxes(DialogResult.OK, boxes =>
+            {
+                using var form = new MainForm();
+                LogicHelper.SetDownloaderRunning(true);
+                Invoke(form, "downloadStorageToolStripMenuItem_Click");
+                Assert.True(CloudFixture.WaitFor(() => boxes.Any(b => b.Contains("The downloader is already running."))), string.Join("|", boxes));
+
+                LogicHelper.SetDownloaderRunning(false);
+                cloud.Put("admin/blobaccess?allowed=false");
+                Invoke(form, "downloadStorageToolStripMenuItem_Click");
+                Assert.True(CloudFixture.WaitFor(() => boxes.Any(b => b.Contains("Download Not Available")), 20), string.Join("|", boxes));
+                Assert.False(LogicHelper.IsDownloaderRunning());
+            }));
+        }
+        finally
+        {
+            LogicHelper.SetDownloaderRunning(false);
+            cloud.Put("admin/blobaccess?allowed=true");
         }
     }
 }
