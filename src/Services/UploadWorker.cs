@@ -146,11 +146,9 @@ public class UploadWorker : BackgroundWorker
     {
         while (_failedDicomFiles.TryTake(out var receivedDicomFile))
         {
-            // A file in the received folder comes back as received, so it skips the imported
-            // files' pause window and is deleted after upload; any other comes back as imported.
-            receivedDicomFile.State = receivedDicomFile.FileReference.DirectoryName == Program.ReceivedDirectoryInfo.FullName.TrimEnd(Path.DirectorySeparatorChar)
-                ? FileStates.Received
-                : FileStates.Imported;
+            // Every retried file comes back as imported, even one first received. It is then
+            // subject to the pause window and is not deleted after upload.
+            receivedDicomFile.State = FileStates.Imported;
             receivedDicomFile.StateDescription = null;
 
             Enqueue(receivedDicomFile);

@@ -184,7 +184,9 @@ public class ReceiveUploadTests(CloudFixture cloud)
             Assert.False(UploadWorker.Instance.HasFailedUploadings);
             Assert.True(CloudFixture.WaitFor(() => queued.All(f => f.State == FileStates.Finished), 30));
             Assert.Equal(2, Uploaded("personal").Count);
-            Assert.Empty(Program.ReceivedDirectoryInfo.GetFiles());
+            // A retried file comes back as imported, so it stays in the received folder after the upload.
+            Assert.Equal(2, Program.ReceivedDirectoryInfo.GetFiles().Length);
+            Array.ForEach(Program.ReceivedDirectoryInfo.GetFiles(), f => f.Delete());
 
             (await cloud.Http.PostAsync("admin/tokens/revoke", null)).EnsureSuccessStatusCode();
             var cleared = Import(Directory.GetFiles(CopySeeds("s2_1.dcm"))[0]);
