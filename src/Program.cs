@@ -29,7 +29,12 @@ namespace TelemedicineDicomListener
             Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Forms.MainForm());
+            // Run without a main form: under Mono the quit of Application.Exit reaches the loop even after
+            // the main form was disposed while a dialog was shown (the application update).
+            new Forms.MainForm().Show();
+            Application.Run();
+            // Mono waits at exit for worker threads that may still loop inside a finally block.
+            Environment.Exit(Environment.ExitCode);
         }
 
         /// <summary>

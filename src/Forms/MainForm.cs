@@ -292,8 +292,8 @@ namespace TelemedicineDicomListener.Forms
                     Log.WriteLineWithDate($"Enqueue Update: {rdf}");
                 }
 
-                // Update total count, when we receiving file
-                if (rdf.State == ReceivedDicomFile.FileStates.Imported || rdf.State == ReceivedDicomFile.FileStates.Received)
+                // Update total count, when we receiving file or restoring a failed one (its error event counts it done)
+                if (rdf.State == ReceivedDicomFile.FileStates.Imported || rdf.State == ReceivedDicomFile.FileStates.Received || rdf.State == ReceivedDicomFile.FileStates.Error)
                 {
                     UpdateUploadProgressBar(1, 0);
                 }
@@ -824,9 +824,9 @@ namespace TelemedicineDicomListener.Forms
                         GetUpdateTitle(update),
                         buttons,
                         MessageBoxIcon.Information);
-                    if (popupResult == DialogResult.Yes)
+                    if (popupResult == DialogResult.Yes && StartApplicationUpdate(update, mandatory: false))
                     {
-                        StartApplicationUpdate(update, mandatory: false);
+                        return false;
                     }
                 }
 
@@ -917,7 +917,8 @@ namespace TelemedicineDicomListener.Forms
             try
             {
                 var result = updateForm.ShowDialog(this);
-                var restartApplicationExit = result == DialogResult.OK;
+                // The update service's Application.Exit closes this form too; under Mono it ends only the dialog's loop.
+                var restartApplicationExit = result == DialogResult.OK || IsDisposed;
                 if (restartApplicationExit)
                 {
                     Environment.ExitCode = 0;

@@ -16,11 +16,11 @@ public class MainFormTests(CloudFixture cloud)
 {
     private const string Settings_ = "{\"version\":{\"latestVersion\":\"%V\",\"updateType\":%T,\"isMandatory\":false,\"downloadUrl\":\"%U\"}}";
 
-    private static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+    internal static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-    private static void Invoke(MainForm form, string handler) => typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, [form, EventArgs.Empty]);
+    internal static void Invoke(MainForm form, string handler) => typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, [form, EventArgs.Empty]);
 
-    private static MainForm Start()
+    internal static MainForm Start()
     {
         Settings.Default.ApiUsername = CloudFixture.Email;
         Settings.Default.SetApiPassword(CloudFixture.Password);
@@ -34,7 +34,7 @@ public class MainFormTests(CloudFixture cloud)
     /// <summary>
     /// Tray Exit, then the closed window's handlers leave the program's singletons (the process would end here).
     /// </summary>
-    private static void Exit(MainForm form)
+    internal static void Exit(MainForm form)
     {
         Invoke(form, "TrayExit_Click");
         Application.DoEvents();
@@ -49,7 +49,7 @@ public class MainFormTests(CloudFixture cloud)
             }
     }
 
-    private static string Status(MainForm form) => Field<ToolStripStatusLabel>(form, "stripStatusText").Text;
+    internal static string Status(MainForm form) => Field<ToolStripStatusLabel>(form, "stripStatusText").Text;
 
     /// <summary>Answers every message box (Mono's is a form of its own) with the given button while the body runs.</summary>
     private static void AnsweringMessageBoxes(DialogResult answer, Action<List<string>> body)
@@ -108,7 +108,7 @@ public class MainFormTests(CloudFixture cloud)
             var list = Field<ListView>(form, "listView1");
             ReceivedDicomFile Seed(ReceivedDicomFile.FileStates state)
             {
-                var file = ReceivedDicomFile.FromFile(ApiServiceTests.SeedFile("s1_1.dcm").FullName);
+                var file = ReceivedDicomFile.FromFile(CloudFixture.SeedFile("s1_1.dcm").FullName);
                 file.State = state;
                 return file;
             }
@@ -125,7 +125,7 @@ public class MainFormTests(CloudFixture cloud)
     }
 
     [Fact]
-    public void Update_OffersANewerMinorVersion_RefusesABadLink_AndAMajorOneBlocksTheStart()
+    public void Update_OffersANewerMinorVersion_RefusesABadLink_AndAnUpdateTakenEndsTheProgram()
     {
         var log = Path.GetTempFileName();
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
@@ -142,13 +142,27 @@ public class MainFormTests(CloudFixture cloud)
                 Assert.Contains(boxes, b => b.Contains("link is missing or invalid"));
                 Exit(form);
 
-                cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", "0").Replace("%U", "/installer/TelemedicineDicomListener-98.0.0.msi"));
-                File.WriteAllText(log, "");
-                form = Start();
-                Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec"), 30), string.Join("|", boxes));
+                // A minor update taken from the start-up prompt, then a major one: each ends the program as Program.Main runs it.
+                foreach (var type in new[] { "1", "0" })
+                {
+                    cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", type).Replace("%U", "/installer/TelemedicineDicomListener-1.0.0.msi"));
+                    File.WriteAllText(log, "");
+                    form = Start();
+                    var stillRunning = false;
+                    using var watchdog = new System.Windows.Forms.Timer { Interval = 60000 };
+                    watchdog.Tick += (_, _) => { stillRunning = true; Application.Exit(); };
+                    watchdog.Start();
+                    Application.Run();
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    Assert.False(stillRunning, string.Join("|", boxes));
+                    Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec"), 30), string.Join("|", boxes));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(CloudFixture.RepoRoot, "stubs", "CloudStandIn", "seed", "installer", "TelemedicineDicomListener-1.0.0.msi")),
+                        File.ReadAllBytes(Path.Combine(Program.UpdatesDirectoryInfo.FullName, "TelemedicineDicomListener.Setup.msi")));
+                    Assert.DoesNotContain(boxes, b => b.Contains("cannot continue"));
+                    // MainForm_Load went no further: the query/retrieve server was not started.
+                    Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", Settings.Default.PACSScpPort).Dispose());
+                }
                 Assert.Contains(boxes, b => b.Contains("Required Light Client update"));
-                Assert.True(CloudFixture.WaitFor(() => form.IsDisposed || !form.Visible));
-                Assert.DoesNotContain("Logged in", Status(form));
             }));
         }
         finally

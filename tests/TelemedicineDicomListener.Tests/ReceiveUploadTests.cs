@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using TelemedicineDicomListener.Forms;
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Properties;
 using TelemedicineDicomListener.Server;
@@ -44,7 +47,7 @@ public class ReceiveUploadTests(CloudFixture cloud)
     }
 
     private static string Store(string calledAe, params string[] seeds)
-        => $"-aec {calledAe} 127.0.0.1 {Settings.Default.DicomListener_Port} " + string.Join(" ", seeds.Select(n => $"\"{ApiServiceTests.SeedFile(n).FullName}\""));
+        => $"-aec {calledAe} 127.0.0.1 {Settings.Default.DicomListener_Port} " + string.Join(" ", seeds.Select(n => $"\"{CloudFixture.SeedFile(n).FullName}\""));
 
     /// <summary>Every file the stand-in holds for uploads of the kind: name to sha256.</summary>
     private Dictionary<string, string> Uploaded(string kind)
@@ -55,29 +58,19 @@ public class ReceiveUploadTests(CloudFixture cloud)
 
     private static string[] Journal() => Program.QueueDirectoryInfo.GetFiles("*.json").Select(f => f.FullName).ToArray();
 
-    private static string SopUid(string seed) => ReceivedDicomFile.FromFile(ApiServiceTests.SeedFile(seed)).SOPInstanceUID;
+    private static string SopUid(string seed) => ReceivedDicomFile.FromFile(CloudFixture.SeedFile(seed)).SOPInstanceUID;
 
     private static FileInfo Received(string seed) => new(Path.Combine(Program.ReceivedDirectoryInfo.FullName, SopUid(seed) + ".dcm"));
 
-    /// <summary>MainForm.ImportDicomFile.</summary>
+    /// <summary>MainForm.ImportDicomFile, as Manual Upload > Upload File / Upload Folder call it for each file.</summary>
     private static ReceivedDicomFile Import(string path)
-    {
-        var file = ReceivedDicomFile.FromFile(path);
-        if (file == null)
-            return null;
-        file.State = FileStates.Imported;
-        file.FromAeTitle = Settings.Default.DicomListener_AeTitle;
-        file.Action = Settings.Default.ApiUploadExchangeGroupId != default ? FileActions.StorageGroup : FileActions.Storage;
-        file.ExchangeDestinations = null;
-        UploadWorker.Instance.Enqueue(file);
-        return file;
-    }
+        => (ReceivedDicomFile)typeof(MainForm).GetMethod("ImportDicomFile", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
 
     private static string CopySeeds(params string[] seeds)
     {
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"))).FullName;
         foreach (var seed in seeds)
-            File.Copy(ApiServiceTests.SeedFile(seed).FullName, Path.Combine(dir, seed));
+            File.Copy(CloudFixture.SeedFile(seed).FullName, Path.Combine(dir, seed));
         return dir;
     }
 
@@ -99,7 +92,7 @@ public class ReceiveUploadTests(CloudFixture cloud)
             var file = Received(seed);
             Assert.Equal(0, Dcmtk("dcmdump", $"\"{file.FullName}\"").Code);
             Assert.Equal(SopUid(seed), ReceivedDicomFile.FromFile(file).SOPInstanceUID);
-            hashes[file.Name] = ApiServiceTests.Sha256(file);
+            hashes[file.Name] = CloudFixture.Sha256(file);
         }
 
         Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").Count == 4, 30));
@@ -158,46 +151,59 @@ public class ReceiveUploadTests(CloudFixture cloud)
 
         s.UploadImportedTimeFrom = DateTime.Now.AddHours(-1);
         Assert.True(CloudFixture.WaitFor(() => files.All(f => f.State == FileStates.Finished), 30));
-        Assert.Equal(files.ToDictionary(f => f.FileReference.Name, f => ApiServiceTests.Sha256(f.FileReference)).OrderBy(h => h.Key), Uploaded("personal").OrderBy(h => h.Key));
+        Assert.Equal(files.ToDictionary(f => f.FileReference.Name, f => CloudFixture.Sha256(f.FileReference)).OrderBy(h => h.Key), Uploaded("personal").OrderBy(h => h.Key));
         Assert.True(files.All(f => f.FileReference.Exists));
         Assert.Empty(Journal());
     }
 
     [Fact]
-    public async Task FailedUploads_AreRetriedOnRequestAndCleared()
+    public async Task Restart_WithAFailureInTheJournal_UploadsNewImages_RetriesItOnRequest_AndClearsANewFailure()
     {
-        await StartAsync();
-        var queued = new List<ReceivedDicomFile>();
-        System.ComponentModel.CollectionChangeEventHandler onEnqueue = (_, e) => { lock (queued) queued.Add((ReceivedDicomFile)e.Element); };
-        UploadWorker.Instance.OnEnqueue += onEnqueue;
+        var s = Settings.Default;
+        s.DicomListener_Timeout = 100;
+        s.ApiUploadExchangeGroupId = default;
+        s.ApiSecondaryAeTitles = [];
+        s.UploadImportedTimeRestrictionEnabled = false;
+        (await cloud.Http.DeleteAsync("admin/uploads")).EnsureSuccessStatusCode();
+        // The failure a previous run left in the journal.
+        var failed = ReceivedDicomFile.FromFile(Path.Combine(CopySeeds("s2_1.dcm"), "s2_1.dcm"));
+        failed.State = FileStates.Error;
+        UploadJournal.Save(failed);
+
         try
         {
-            (await cloud.Http.PostAsync("admin/tokens/revoke", null)).EnsureSuccessStatusCode();
-            Assert.Equal(0, Dcmtk("storescu", Store(Settings.Default.DicomListener_AeTitle, "s1_1.dcm", "s1_2.dcm")).Code);
-            Assert.True(CloudFixture.WaitFor(() => queued.Count == 2 && queued.All(f => f.State == FileStates.Error), 30));
-            Assert.True(UploadWorker.Instance.HasFailedUploadings);
-            Assert.Equal("Unauthorized", queued[0].StateDescription);
-            Assert.Equal(2, Journal().Length);
+            CloudFixture.OnUiThread(() =>
+            {
+                var form = MainFormTests.Start();
+                var failedMenu = MainFormTests.Field<ToolStripMenuItem>(form, "tsmiFailedUploadings");
+                Assert.True(CloudFixture.WaitFor(() => failedMenu.Visible, 20), MainFormTests.Status(form));
+                // The upload worker runs: a new image is uploaded.
+                var received = Task.Run(() => Dcmtk("storescu", Store(s.DicomListener_AeTitle, "s1_1.dcm")));
+                Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").ContainsKey(SopUid("s1_1.dcm") + ".dcm"), 30));
+                Assert.Equal(0, received.Result.Code);
 
-            await cloud.SignInAsync();
-            UploadWorker.Instance.RequeueFailed();
-            Assert.False(UploadWorker.Instance.HasFailedUploadings);
-            Assert.True(CloudFixture.WaitFor(() => queued.All(f => f.State == FileStates.Finished), 30));
-            Assert.Equal(2, Uploaded("personal").Count);
-            // A retried file comes back as imported, so it stays in the received folder after the upload.
-            Assert.Equal(2, Program.ReceivedDirectoryInfo.GetFiles().Length);
-            Array.ForEach(Program.ReceivedDirectoryInfo.GetFiles(), f => f.Delete());
+                MainFormTests.Invoke(form, "OnRetryFailedUploadings_Click");
+                Assert.False(failedMenu.Visible);
+                Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").ContainsKey("s2_1.dcm") && Journal().Length == 0, 30));
 
-            (await cloud.Http.PostAsync("admin/tokens/revoke", null)).EnsureSuccessStatusCode();
-            var cleared = Import(Directory.GetFiles(CopySeeds("s2_1.dcm"))[0]);
-            Assert.True(CloudFixture.WaitFor(() => cleared.State == FileStates.Error, 30));
-            UploadWorker.Instance.ClearFailedQueue();
-            Assert.False(UploadWorker.Instance.HasFailedUploadings);
-            Assert.Empty(Journal());
+                // Signed out with a password that no longer works: a new image fails until Clear drops it.
+                s.SetApiPassword("wrong");
+                cloud.Http.PostAsync("admin/tokens/revoke", null).Result.EnsureSuccessStatusCode();
+                var store = Task.Run(() => Dcmtk("storescu", Store(s.DicomListener_AeTitle, "s2_2.dcm")));
+                Assert.True(CloudFixture.WaitFor(() => failedMenu.Visible, 30));
+                Assert.Equal(0, store.Result.Code);
+                Assert.Single(Journal());
+                MainFormTests.Invoke(form, "OnClearFailedUploadings_Click");
+                Assert.False(failedMenu.Visible);
+                Assert.DoesNotContain(MainFormTests.Field<ListView>(form, "listView1").Items.Cast<ListViewItem>(), i => (i.Tag as ReceivedDicomFile)?.State == FileStates.Error);
+                Assert.Empty(Journal());
+                Array.ForEach(Program.ReceivedDirectoryInfo.GetFiles(), f => f.Delete());
+                MainFormTests.Exit(form);
+            });
         }
         finally
         {
-            UploadWorker.Instance.OnEnqueue -= onEnqueue;
+            s.SetApiPassword(CloudFixture.Password);
             await cloud.SignInAsync();
         }
     }
