@@ -61,6 +61,15 @@ public sealed class CloudFixture : IDisposable
         }
     }
 
+    public static FileInfo SeedFile(string name) => new(Path.Combine(RepoRoot, "stubs", "CloudStandIn", "seed", "dicom", name));
+
+    public static string Sha256(FileInfo file)
+    {
+        using var sha = System.Security.Cryptography.SHA256.Create();
+        using var stream = file.OpenRead();
+        return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+    }
+
     public async Task SignInAsync() => Assert.True((await ApiService.UpdateToken(Email, Password)).Success);
 
     public string Get(string route) => Http.GetStringAsync(route).Result;

@@ -64,7 +64,7 @@ public class QueryRetrieveTests(CloudFixture cloud)
     static void AssertStudy1Arrived(string[] files)
     {
         Assert.Equal(2, files.Length);
-        var sent = new[] { "s1_1.dcm", "s1_2.dcm" }.Select(n => Dataset(ApiServiceTests.SeedFile(n).FullName)).OrderBy(d => d);
+        var sent = new[] { "s1_1.dcm", "s1_2.dcm" }.Select(n => Dataset(CloudFixture.SeedFile(n).FullName)).OrderBy(d => d);
         Assert.Equal(sent, files.Select(Dataset).OrderBy(d => d));
     }
 

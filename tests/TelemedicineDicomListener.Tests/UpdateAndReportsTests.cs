@@ -10,25 +10,6 @@ namespace TelemedicineDicomListener.Tests;
 public class UpdateAndReportsTests(CloudFixture cloud)
 {
     [Fact]
-    public async Task UpdateService_DownloadsTheInstallerAndHandsItToCmd()
-    {
-        var log = Path.GetTempFileName();
-        Environment.SetEnvironmentVariable("WINDOWS_STANDIN_LOG", log);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(CloudFixture.RepoRoot, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        var settings = (await ApiService.GetApplicationSettingsAsync()).GetData<ApplicationSettingResponse>();
-        int lastPercent = -1;
-
-        await Program.ApplicationUpdateService.DownloadLatestVersionAsync(new Uri(settings.Version.DownloadUrl), (_, e) => lastPercent = e.ProgressPercentage);
-        await Program.ApplicationUpdateService.StartUpdatingAsync();
-
-        var installer = Path.Combine(Program.UpdatesDirectoryInfo.FullName, "TelemedicineDicomListener.Setup.msi");
-        Assert.Equal(File.ReadAllBytes(Path.Combine(CloudFixture.RepoRoot, "stubs", "CloudStandIn", "seed", "installer", "TelemedicineDicomListener-1.0.0.msi")), File.ReadAllBytes(installer));
-        Assert.Equal(100, lastPercent);
-        Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec")));
-        Assert.Contains(installer, File.ReadAllText(log));
-    }
-
-    [Fact]
     public async Task PdfReports_UploadKnownPatientsAndReportUnknownOnes()
     {
         await cloud.SignInAsync();

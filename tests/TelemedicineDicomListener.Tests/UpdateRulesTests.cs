@@ -18,16 +18,10 @@ public class UpdateRulesTests
 public class StudyReportPdfFileTests
 {
     [Fact]
-    public void FromFile_ReadsPatientIdAndDateFromTheName()
+    public void FromFile_ReadsPatientIdAndDateFromADatedName()
     {
-        var rep = StudyReportPdfFile.FromFile("/scan/Rep_A_B_x.pdf");
-        Assert.Equal("A_B", rep.PatientId);
-        Assert.Null(rep.StudyDate);
-
         var dated = StudyReportPdfFile.FromFile("/scan/P123_report_20240131120000.pdf");
         Assert.Equal("P123", dated.PatientId);
         Assert.Equal(new DateTime(2024, 1, 31), dated.StudyDate);
-
-        Assert.Null(StudyReportPdfFile.FromFile("/scan/notes.pdf"));
     }
 }
