@@ -179,7 +179,7 @@ namespace TelemedicineDicomListener.Forms
                             Source = EntitySource.LKCloud,
                             FirstName = lkCloudPatient.FirstName,
                             LastName = lkCloudPatient.LastName,
-                            DateOfBirth = lkCloudPatient.PatientDateOfBirth ?? default,
+                            DateOfBirth = lkCloudPatient.PatientDateOfBirth!.Value,
                             MRN = lkCloudPatient.ChartNumber,
                             Sex = lkCloudPatient.Sex,
                         };
