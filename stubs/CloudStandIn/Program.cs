@@ -100,16 +100,29 @@ auth.MapPost("api/v1/studies/doctor/viewupload/{salt}", async (string salt, Http
 auth.MapPost("api/v1/studies/doctor/viewload", async (HttpRequest req) =>
 {
     var body = await Api.ReadJson(req);
-    if (body is not JsonArray) return Api.Wrap(400, "A JSON array is expected");
+    if (body is not JsonArray studies) return Api.Wrap(400, "A JSON array is expected");
+    // Every id must be one that P6 (viewupload) handed out.
+    foreach (var s in studies)
+    {
+        var id = s is JsonObject o && o["id"] is JsonValue v && v.TryGetValue<string>(out var text) ? text : null;
+        if (id is null) return Api.Wrap(400, "An uploaded study without an id");
+        if (!st.StudyFiles.TryGetValue(id, out var kind) || kind != "viewupload") return Api.Wrap(404, $"Uploaded study {id} not found");
+    }
     await st.Record(req, "viewload", null, body);
     return Api.Ok(null);
 });
 auth.MapPost("api/v1/studies/doctor/uploadstudyreport", async (HttpRequest req) =>
 {
     var pid = (string?)req.Query["patientStudyId"];
-    var candidates = st.Seed.PacsStudies.Where(s => string.Equals(s.PatientId, pid, StringComparison.OrdinalIgnoreCase)).ToList();
-    if (candidates.Count == 0) return Api.Wrap(404, "Study Not Found");
-    var study = DateTime.TryParse(req.Query["studyDate"], out var d) ? candidates.FirstOrDefault(s => s.StudyDate.Date == d.Date) ?? candidates[0] : candidates[0];
+    var date = (string?)req.Query["studyDate"];
+    DateTime day = default;
+    if (!string.IsNullOrEmpty(date) && !DateTime.TryParseExact(date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out day))
+        return Api.Wrap(400, "studyDate must be yyyy-MM-dd");
+    // The patient's study on that day; with no date (a report named without one), the patient's latest study.
+    var study = st.Seed.PacsStudies.Where(s => string.Equals(s.PatientId, pid, StringComparison.OrdinalIgnoreCase)
+            && (string.IsNullOrEmpty(date) || s.StudyDate.Date == day))
+        .OrderByDescending(s => s.StudyDate).FirstOrDefault();
+    if (study is null) return Api.Wrap(404, "Study Not Found");
     var form = await Api.Form(req);
     if (form is null || form.Files.Count == 0) return Api.Wrap(400, "No file");
     await st.Record(req, "studyreport", form);
@@ -229,8 +242,6 @@ app.MapGet("/installer/{name}", (string name) =>
 {
     var root = st.Resolve(st.Seed.InstallerRoot);
     var file = Path.Combine(root, Path.GetFileName(name));
-    if (!File.Exists(file) && name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase) && Directory.Exists(root))
-        file = Directory.GetFiles(root, "*.msi").OrderBy(f => f).FirstOrDefault() ?? file;
     return File.Exists(file) ? Results.File(file, "application/x-msi", Path.GetFileName(name)) : Results.NotFound();
 });
 var lk = app.MapGroup("/lkcloud/api").AddEndpointFilter(async (ctx, next) =>
@@ -379,7 +390,7 @@ class State
     public string JobOutcome = "Finished";
     public ConcurrentDictionary<string, (Guid User, DateTime Expires)> Tokens = new();
     public ConcurrentDictionary<string, Job> Jobs = new();
-    public ConcurrentDictionary<string, int> StudyFiles = new();
+    public ConcurrentDictionary<string, string> StudyFiles = new();   // study file id -> the kind of upload that stored it
     public ConcurrentDictionary<string, Connection> Connections = new();
     public ConcurrentDictionary<string, List<object>> Replies = new();
     public List<Upload> Uploads = [];
@@ -440,7 +451,7 @@ class State
                 var bytes = await File.ReadAllBytesAsync(path);
                 var isDicom = bytes.Length > 132 && bytes[128] == 'D' && bytes[129] == 'I' && bytes[130] == 'C' && bytes[131] == 'M';
                 var id = Guid.NewGuid().ToString();
-                StudyFiles[id] = n;
+                StudyFiles[id] = kind;
                 files.Add(new(id, name, bytes.Length, Convert.ToHexStringLower(SHA256.HashData(bytes)), isDicom, path));
             }
         }

@@ -142,7 +142,7 @@ public class MainFormTests(CloudFixture cloud)
                 Assert.Contains(boxes, b => b.Contains("link is missing or invalid"));
                 Exit(form);
 
-                cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", "0").Replace("%U", "/installer/TelemedicineDicomListener-98.0.0.msi"));
+                cloud.Put("admin/applicationsettings", Settings_.Replace("%V", "98.0.0").Replace("%T", "0").Replace("%U", "/installer/TelemedicineDicomListener-1.0.0.msi"));
                 File.WriteAllText(log, "");
                 form = Start();
                 Assert.True(CloudFixture.WaitFor(() => File.ReadAllText(log).Contains("msiexec"), 30), string.Join("|", boxes));
