@@ -38,24 +38,6 @@ namespace TelemedicineDicomListener.Pacs
 
         private IDicomClient _dicomClient;
 
-        // The client's SendAsync returns at once while another send runs, so each request gets the client to itself.
-        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
-
-        private async Task SendAloneAsync(DicomRequest request, CancellationToken cancellationToken = default,
-            DicomClientCancellationMode cancellationMode = DicomClientCancellationMode.ImmediatelyReleaseAssociation)
-        {
-            await _sendLock.WaitAsync();
-            try
-            {
-                await _dicomClient.AddRequestAsync(request);
-                await _dicomClient.SendAsync(cancellationToken, cancellationMode);
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-        }
-
         public static PacsClient ForPacsServer(PacsServer pacsServer)
         {
             // Clients are cached by VersionId. A server with an empty VersionId is never cached
@@ -104,9 +86,10 @@ namespace TelemedicineDicomListener.Pacs
                 hasTimedOut = true;
             };
 
+            await _dicomClient.AddRequestAsync(echoRequest);
             try
             {
-                await SendAloneAsync(echoRequest);
+                await _dicomClient.SendAsync();
             }
             catch (Exception ex)
             {
@@ -168,11 +151,12 @@ namespace TelemedicineDicomListener.Pacs
                 };
             }
 
+            await _dicomClient.AddRequestAsync(request);
             try
             {
                 // Cancellation is reported as an exception, which is logged here in the same way
                 // as a real failure.
-                await SendAloneAsync(request, cancelSource.Token, DicomClientCancellationMode.ImmediatelyAbortAssociation);
+                await _dicomClient.SendAsync(cancelSource.Token, DicomClientCancellationMode.ImmediatelyAbortAssociation);
             }
             catch (Exception ex)
             {
@@ -195,7 +179,8 @@ namespace TelemedicineDicomListener.Pacs
 
             var request = new DicomCGetRequest(studyInstanceUid);
 
-            var clientTask = SendAloneAsync(request);
+            await _dicomClient.AddRequestAsync(request);
+            var clientTask = _dicomClient.SendAsync();
 
             // Files are yielded while the send task is still WaitingForActivation and, after it
             // completes, until the queue is drained, so files stored just before the association

@@ -185,13 +185,14 @@ public class PacsTests(CloudFixture cloud, DcmqrscpFixture archive) : IClassFixt
             Guid list = Guid.NewGuid(), echo = Guid.NewGuid(), find = Guid.NewGuid(), foreign = Guid.NewGuid(), unknown = Guid.NewGuid();
             Send("PacsListRequest", [user, list]);
             Send("CEchoRequest", [user, archive.Server.Id, echo]);
+            var echoed = Replies(echo, r => Is(r, "CEchoResponse"));
             Send("CFindRequest", [user, archive.Server.Id, find, new { patientName = "*", studyDateTime = new { minimum = new DateTime(2024, 3, 1), maximum = new DateTime(2024, 3, 31) } }]);
             Send("PacsListRequest", [Guid.NewGuid(), foreign], "?to=all");
             Send("CEchoRequest", [user, Guid.NewGuid(), unknown]);
 
             var archives = Replies(list, r => Is(r, "PacsListResponse")).Single().GetProperty("args")[0];
             Assert.Contains(archives.EnumerateArray(), a => a.GetProperty("id").GetGuid() == archive.Server.Id && a.GetProperty("name").GetString() == "Archive");
-            Assert.True(Replies(echo, r => Is(r, "CEchoResponse")).Single().GetProperty("args")[0].GetBoolean());
+            Assert.True(echoed.Single().GetProperty("args")[0].GetBoolean());
             var studies = Replies(find, r => r.GetProperty("args")[0].ValueKind == JsonValueKind.Null).Select(r => r.GetProperty("args")[0]).ToArray();
             Assert.Equal(2, studies.Length);
             Assert.Equal(DcmqrscpFixture.Study1, studies[0].GetProperty("studyInstanceUID").GetString());

@@ -32,8 +32,25 @@ namespace FellowOakDicom.Network.Client
 
     public sealed class DicomClient : IDicomClient
     {
+        // Requests added since the last SendAsync. Each SendAsync takes them as one batch, sent on one
+        // association; the batches go out one after the other.
         private readonly List<DicomRequest> _requests = new List<DicomRequest>();
-        private int _sending;
+        private readonly Queue<Batch> _batches = new Queue<Batch>();
+        private Batch _latest;
+        private bool _sending;
+
+        private sealed class Batch
+        {
+            public Batch(List<DicomRequest> requests, CancellationToken token, DicomClientCancellationMode mode)
+            {
+                Requests = requests; Token = token; Mode = mode;
+            }
+
+            public List<DicomRequest> Requests { get; }
+            public CancellationToken Token { get; }
+            public DicomClientCancellationMode Mode { get; }
+            public TaskCompletionSource<bool> Done { get; } = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
 
         public DicomClient(string host, int port, bool useTls, string callingAe, string calledAe)
         {
@@ -59,26 +76,48 @@ namespace FellowOakDicom.Network.Client
             return Task.CompletedTask;
         }
 
-        public Task SendAsync(CancellationToken cancellationToken = default,
+        // Completes when the requests added before the call have had their responses. While another
+        // send runs, they are sent on a new association right after it; requests that an earlier
+        // call already took are waited for with that call's batch.
+        public async Task SendAsync(CancellationToken cancellationToken = default,
             DicomClientCancellationMode cancellationMode = DicomClientCancellationMode.ImmediatelyReleaseAssociation)
         {
-            if (Interlocked.CompareExchange(ref _sending, 1, 0) != 0) return Task.CompletedTask;
-            return SendAllAsync(cancellationToken, cancellationMode);
+            Batch batch;
+            var start = false;
+            lock (_requests)
+            {
+                if (_requests.Count > 0)
+                {
+                    batch = _latest = new Batch(_requests.ToList(), cancellationToken, cancellationMode);
+                    _requests.Clear();
+                    _batches.Enqueue(batch);
+                    start = !_sending;
+                    _sending = true;
+                }
+                else batch = _latest;
+            }
+            if (start) _ = Task.Run(SendBatchesAsync);
+            if (batch != null) await batch.Done.Task;
         }
 
-        private async Task SendAllAsync(CancellationToken ct, DicomClientCancellationMode mode)
+        private async Task SendBatchesAsync()
         {
-            try
+            while (true)
             {
-                while (true)
+                Batch batch;
+                lock (_requests)
                 {
-                    List<DicomRequest> batch;
-                    lock (_requests) { batch = _requests.ToList(); _requests.Clear(); }
-                    if (batch.Count == 0) return;
-                    await SendBatchAsync(batch, ct, mode);
+                    if (_batches.Count == 0) { _sending = false; return; }
+                    batch = _batches.Dequeue();
                 }
+                try
+                {
+                    await SendBatchAsync(batch.Requests, batch.Token, batch.Mode);
+                    batch.Done.TrySetResult(true);
+                }
+                catch (Exception e) { batch.Done.TrySetException(e); }
+                lock (_requests) if (_latest == batch) _latest = null;
             }
-            finally { Volatile.Write(ref _sending, 0); }
         }
 
         private async Task SendBatchAsync(List<DicomRequest> batch, CancellationToken ct, DicomClientCancellationMode mode)
