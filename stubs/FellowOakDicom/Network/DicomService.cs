@@ -62,14 +62,15 @@ namespace FellowOakDicom.Network
     internal sealed class TcpNetworkStream : INetworkStream
     {
         private readonly TcpClient _client;
-        private readonly NetworkStream _stream;
+        private readonly Stream _stream;
         private int _disposed;
 
-        public TcpNetworkStream(TcpClient client)
+        // stream: what runs over the connection (TLS), if not the connection's own stream.
+        public TcpNetworkStream(TcpClient client, Stream stream = null)
         {
             _client = client;
             _client.NoDelay = true;
-            _stream = client.GetStream();
+            _stream = stream ?? client.GetStream();
             var remote = (IPEndPoint)client.Client.RemoteEndPoint;
             var local = (IPEndPoint)client.Client.LocalEndPoint;
             RemoteHost = remote.Address.ToString(); RemotePort = remote.Port;
@@ -87,6 +88,7 @@ namespace FellowOakDicom.Network
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
             try { _client.Client.Shutdown(SocketShutdown.Both); } catch { }
+            try { _stream.Dispose(); } catch { }
             _client.Close();
         }
     }

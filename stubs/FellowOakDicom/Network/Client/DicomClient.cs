@@ -1,4 +1,6 @@
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -123,7 +125,6 @@ namespace FellowOakDicom.Network.Client
         private async Task SendBatchAsync(List<DicomRequest> batch, CancellationToken ct, DicomClientCancellationMode mode)
         {
             ct.ThrowIfCancellationRequested();
-            if (UseTls) Logger.LogWarning("TLS is not supported; connecting without it");
             var tcp = new TcpClient();
             var connect = tcp.ConnectAsync(Host, Port);
             if (await Task.WhenAny(connect, Task.Delay(ConnectTimeout, ct)) != connect)
@@ -132,10 +133,15 @@ namespace FellowOakDicom.Network.Client
                 ct.ThrowIfCancellationRequested();
                 throw new DicomNetworkException($"Connection to {Host}:{Port} timed out");
             }
-            try { await connect; }
+            TcpNetworkStream network;
+            try
+            {
+                await connect;
+                network = new TcpNetworkStream(tcp, UseTls ? await AuthenticateAsync(tcp, ct) : null);
+            }
             catch { tcp.Close(); throw; }
 
-            var service = new ClientService(new TcpNetworkStream(tcp), this) { Association = BuildAssociation(batch) };
+            var service = new ClientService(network, this) { Association = BuildAssociation(batch) };
             var run = service.RunAsync();
             var cancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var registration = ct.Register(() => cancelled.TrySetResult(true));
@@ -173,6 +179,28 @@ namespace FellowOakDicom.Network.Client
                 service.Close();
                 await run;
             }
+        }
+
+        // TLS over the open connection; the peer's certificate must be valid for Host and come from a
+        // trusted authority. A peer that does not speak TLS fails the handshake.
+        private async Task<Stream> AuthenticateAsync(TcpClient tcp, CancellationToken ct)
+        {
+            var ssl = new SslStream(tcp.GetStream(), false);
+            var handshake = ssl.AuthenticateAsClientAsync(Host);
+            if (await Task.WhenAny(handshake, Task.Delay(ConnectTimeout, ct)) != handshake)
+            {
+                _ = handshake.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                ssl.Dispose();
+                ct.ThrowIfCancellationRequested();
+                throw new DicomNetworkException($"TLS handshake with {Host}:{Port} timed out");
+            }
+            try { await handshake; }
+            catch (Exception e) when (e is AuthenticationException || e is IOException)
+            {
+                ssl.Dispose();
+                throw new DicomNetworkException($"TLS handshake with {Host}:{Port} failed: {e.Message}");
+            }
+            return ssl;
         }
 
         private static async Task ReleaseAsync(ClientService service)
