@@ -26,13 +26,6 @@ namespace FellowOakDicom
             return ms.ToArray();
         }
 
-        public static DicomDataset Read(Stream stream, DicomTransferSyntax syntax)
-        {
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return Decode(ms.ToArray(), syntax);
-        }
-
         public static DicomDataset Decode(byte[] data, DicomTransferSyntax syntax)
         {
             if (syntax.IsDeflate && data.Length > 0)
@@ -46,9 +39,7 @@ namespace FellowOakDicom
                 }
                 catch (InvalidDataException e) { throw new DicomDataException("Invalid deflated data set", e); }
             }
-            var ds = new Reader(data, syntax.IsExplicitVR, syntax.IsBigEndian).ReadDataset(data.Length, false, true);
-            ds.InternalTransferSyntax = syntax;
-            return ds;
+            return new Reader(data, syntax.IsExplicitVR, syntax.IsBigEndian).ReadDataset(data.Length, false, true);
         }
 
         private static byte[] Swap(byte[] data, int unit)

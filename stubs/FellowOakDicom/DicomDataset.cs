@@ -9,7 +9,6 @@ namespace FellowOakDicom
         protected DicomItem(DicomTag tag, DicomVR vr) { Tag = tag; ValueRepresentation = vr; }
         public DicomTag Tag { get; }
         public DicomVR ValueRepresentation { get; }
-        internal abstract DicomItem Clone();
         public override string ToString() => $"{Tag} {ValueRepresentation} {Tag.Name}";
     }
 
@@ -19,8 +18,6 @@ namespace FellowOakDicom
 
         internal byte[] Buffer { get; }
         internal bool Encapsulated { get; set; }
-
-        internal override DicomItem Clone() => new DicomElement(Tag, ValueRepresentation, (byte[])Buffer.Clone()) { Encapsulated = Encapsulated };
 
         internal object[] GetValues(Encoding encoding)
         {
@@ -76,7 +73,6 @@ namespace FellowOakDicom
         }
 
         public IList<DicomDataset> Items { get; }
-        internal override DicomItem Clone() => new DicomSequence(Tag, Items.Select(i => i.Clone()).ToArray());
         public IEnumerator<DicomDataset> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -87,10 +83,8 @@ namespace FellowOakDicom
         internal DicomDataset Parent;
 
         public DicomDataset() { }
-        public DicomDataset(params DicomItem[] items) : this((IEnumerable<DicomItem>)items) { }
         public DicomDataset(IEnumerable<DicomItem> items) { foreach (var i in items ?? Array.Empty<DicomItem>()) if (i != null) Set(i); }
 
-        public DicomTransferSyntax InternalTransferSyntax { get; set; } = DicomTransferSyntax.ExplicitVRLittleEndian;
         public int Count => _items.Count;
 
         internal Encoding TextEncoding =>
@@ -152,9 +146,7 @@ namespace FellowOakDicom
             return this;
         }
 
-        public DicomDataset Clear() { _items.Clear(); return this; }
-
-        public T GetDicomItem<T>(DicomTag tag) where T : DicomItem => _items.TryGetValue(tag.Value, out var i) ? i as T : null;
+        private T GetDicomItem<T>(DicomTag tag) where T : DicomItem => _items.TryGetValue(tag.Value, out var i) ? i as T : null;
 
         public DicomSequence GetSequence(DicomTag tag) =>
             GetDicomItem<DicomSequence>(tag) ?? throw new DicomDataException($"Tag: {tag} not found in dataset or not a sequence");
@@ -182,23 +174,6 @@ namespace FellowOakDicom
             return raw != null && TryConvertAll(tag, raw, out values);
         }
 
-        public T[] GetValues<T>(DicomTag tag)
-        {
-            var raw = RawValues(tag) ?? throw new DicomDataException($"Tag: {tag} not found in dataset");
-            if (!TryConvertAll<T>(tag, raw, out var values)) throw new DicomDataException($"Tag: {tag} value cannot be converted to {typeof(T).Name}");
-            return values;
-        }
-
-        public T GetValue<T>(DicomTag tag, int index)
-        {
-            var values = GetValues<T>(tag);
-            if (index < 0 || index >= values.Length) throw new DicomDataException($"Tag: {tag} has no value at index {index}");
-            return values[index];
-        }
-
-        public T GetValueOrDefault<T>(DicomTag tag, int index, T defaultValue) =>
-            TryGetValues<T>(tag, out var v) && index >= 0 && index < v.Length ? v[index] : defaultValue;
-
         public T GetSingleValue<T>(DicomTag tag)
         {
             var raw = RawValues(tag) ?? throw new DicomDataException($"Tag: {tag} not found in dataset");
@@ -217,7 +192,7 @@ namespace FellowOakDicom
 
         public T GetSingleValueOrDefault<T>(DicomTag tag, T defaultValue) => TryGetSingleValue(tag, out T v) ? v : defaultValue;
 
-        public bool TryGetString(DicomTag tag, out string value)
+        private bool TryGetString(DicomTag tag, out string value)
         {
             value = null;
             if (!_items.TryGetValue(tag.Value, out var item) || item is not DicomElement e) return false;
@@ -228,13 +203,6 @@ namespace FellowOakDicom
         }
 
         public string GetString(DicomTag tag) => TryGetString(tag, out var s) ? s : throw new DicomDataException($"Tag: {tag} not found in dataset");
-
-        public DicomDataset Clone()
-        {
-            var copy = new DicomDataset { InternalTransferSyntax = InternalTransferSyntax };
-            foreach (var i in _items.Values) copy.Set(i.Clone());
-            return copy;
-        }
 
         public IEnumerator<DicomItem> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -410,7 +378,6 @@ namespace FellowOakDicom
                     if (t == typeof(DateTime)) r = ParseDateTime(s, vr);
                     else if (t == typeof(DicomUID)) r = DicomUID.Parse(s);
                     else if (t == typeof(DicomTransferSyntax)) r = DicomTransferSyntax.Lookup(s);
-                    else if (t == typeof(DicomTag)) r = DicomTag.Parse(s);
                     else if (t.IsEnum) r = Enum.Parse(t, s.Trim(), true);
                     else if (t == typeof(double) || t == typeof(float))
                         r = Convert.ChangeType(double.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture), t, CultureInfo.InvariantCulture);

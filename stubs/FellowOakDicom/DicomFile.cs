@@ -30,7 +30,6 @@ namespace FellowOakDicom
         public DicomUID MediaStorageSOPInstanceUID { get => GetUid(DicomTag.MediaStorageSOPInstanceUID); set => SetValue(DicomTag.MediaStorageSOPInstanceUID, value); }
         public DicomUID ImplementationClassUID { get => GetUid(DicomTag.ImplementationClassUID); set => SetValue(DicomTag.ImplementationClassUID, value); }
         public string ImplementationVersionName { get => GetText(DicomTag.ImplementationVersionName); set => SetValue(DicomTag.ImplementationVersionName, value); }
-        public string SourceApplicationEntityTitle { get => GetText(DicomTag.SourceApplicationEntityTitle); set => SetValue(DicomTag.SourceApplicationEntityTitle, value); }
 
         public DicomTransferSyntax TransferSyntax
         {
@@ -60,7 +59,7 @@ namespace FellowOakDicom
             if (m.Version == null) m.Version = new byte[] { 0, 1 };
             if (m.MediaStorageSOPClassUID == null && Dataset.TryGetSingleValue(DicomTag.SOPClassUID, out DicomUID c)) m.MediaStorageSOPClassUID = c;
             if (m.MediaStorageSOPInstanceUID == null && Dataset.TryGetSingleValue(DicomTag.SOPInstanceUID, out DicomUID i)) m.MediaStorageSOPInstanceUID = i;
-            if (m.TransferSyntax == null) m.TransferSyntax = Dataset.InternalTransferSyntax ?? DicomTransferSyntax.ExplicitVRLittleEndian;
+            if (m.TransferSyntax == null) m.TransferSyntax = DicomTransferSyntax.ExplicitVRLittleEndian;
             if (m.ImplementationClassUID == null) m.ImplementationClassUID = DicomFileMetaInformation.StandInImplementationClassUID;
             if (m.ImplementationVersionName == null) m.ImplementationVersionName = DicomFileMetaInformation.StandInImplementationVersionName;
         }
@@ -75,12 +74,6 @@ namespace FellowOakDicom
             stream.Flush();
         }
 
-        public void Save(string fileName)
-        {
-            using var fs = System.IO.File.Create(fileName);
-            Save(fs);
-        }
-
         public static DicomFile Open(string fileName)
         {
             var file = Parse(System.IO.File.ReadAllBytes(fileName));
@@ -89,13 +82,6 @@ namespace FellowOakDicom
         }
 
         public static Task<DicomFile> OpenAsync(string fileName) => Task.Run(() => Open(fileName));
-
-        public static DicomFile Open(Stream stream)
-        {
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return Parse(ms.ToArray());
-        }
 
         private static bool IsAt(byte[] d, int at, string text) => d.Length >= at + text.Length && Encoding.ASCII.GetString(d, at, text.Length) == text;
         private static ushort U16(byte[] d, int at) => (ushort)(d[at] | (d[at + 1] << 8));
@@ -129,8 +115,9 @@ namespace FellowOakDicom
             var group = U16(data, 0);
             if (group < 0x0002 || group > 0x0008 || (group & 1) == 1) throw new DicomFileException("Not a DICOM file");
             var syntax = IsVR(data, 4) ? DicomTransferSyntax.ExplicitVRLittleEndian : DicomTransferSyntax.ImplicitVRLittleEndian;
-            var dataset = DicomCodec.Decode(data, syntax);
-            return new DicomFile(dataset);
+            var file = new DicomFile(DicomCodec.Decode(data, syntax));
+            file.FileMetaInfo.TransferSyntax = syntax;
+            return file;
         }
 
         private static byte[] Slice(byte[] d, int start, int count)

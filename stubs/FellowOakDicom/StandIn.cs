@@ -20,17 +20,19 @@ namespace FellowOakDicom
         public static DicomDataset NotValidated(this DicomDataset dataset) => dataset;
     }
 
-    public enum DicomStorageCategory { None, Image, PresentationState, StructuredReport, Waveform, Document, Raw, Other, Private, Volume }
+    public enum DicomStorageCategory { None, Image, StructuredReport }
 }
 
 namespace FellowOakDicom.IO.Writer
 {
-    public enum DicomWriteLength { Defined, Undefined }
+    // The program imports this namespace but uses nothing in it; one public type lets the using compile.
+    public enum DicomWriteLength { }
 }
 
 namespace FellowOakDicom.Imaging
 {
-    public enum PhotometricInterpretation { Monochrome1, Monochrome2, PaletteColor, Rgb, YbrFull, YbrFull422 }
+    // The program imports this namespace but uses nothing in it; one public type lets the using compile.
+    public enum PhotometricInterpretation { }
 }
 
 namespace FellowOakDicom.IO
@@ -40,7 +42,6 @@ namespace FellowOakDicom.IO
         string Name { get; }
         bool Exists { get; }
         Stream OpenWrite();
-        Stream OpenRead();
         void Delete();
         void Move(string dstFileName, bool overwrite = false);
     }
@@ -51,7 +52,6 @@ namespace FellowOakDicom.IO
         public string Name { get; private set; }
         public bool Exists => File.Exists(Name);
         public Stream OpenWrite() => File.Create(Name);
-        public Stream OpenRead() => File.OpenRead(Name);
         public void Delete() { if (File.Exists(Name)) File.Delete(Name); }
         public void Move(string dstFileName, bool overwrite = false)
         {

@@ -32,18 +32,13 @@ namespace FellowOakDicom.Network
     public class DicomAssociationRejectedException : DicomNetworkException
     {
         public DicomAssociationRejectedException(DicomRejectResult result, DicomRejectSource source, DicomRejectReason reason)
-            : base($"Association rejected: {result} {source} {reason}") { RejectResult = result; RejectSource = source; RejectReason = reason; }
-        public DicomRejectResult RejectResult { get; }
-        public DicomRejectSource RejectSource { get; }
-        public DicomRejectReason RejectReason { get; }
+            : base($"Association rejected: {result} {source} {reason}") { }
     }
 
     public class DicomAssociationAbortedException : DicomNetworkException
     {
         public DicomAssociationAbortedException(DicomAbortSource source, DicomAbortReason reason)
-            : base($"Association aborted: {source} {reason}") { AbortSource = source; AbortReason = reason; }
-        public DicomAbortSource AbortSource { get; }
-        public DicomAbortReason AbortReason { get; }
+            : base($"Association aborted: {source} {reason}") { }
     }
 
     public sealed class DicomPresentationContext
@@ -126,17 +121,6 @@ namespace FellowOakDicom.Network
         public DicomPresentationContext this[byte id] => _pcs.TryGetValue(id, out var pc) ? pc : null;
         public void Add(DicomPresentationContext pc) => _pcs[pc.ID] = pc;
 
-        public byte Add(DicomUID abstractSyntax, params DicomTransferSyntax[] transferSyntaxes) => Add(abstractSyntax, null, null, transferSyntaxes);
-
-        public byte Add(DicomUID abstractSyntax, bool? userRole, bool? providerRole, params DicomTransferSyntax[] transferSyntaxes)
-        {
-            var id = (byte)(_pcs.Count == 0 ? 1 : _pcs.Keys.Max() + 2);
-            var pc = new DicomPresentationContext(id, abstractSyntax, userRole, providerRole);
-            foreach (var ts in transferSyntaxes) pc.AddTransferSyntax(ts);
-            Add(pc);
-            return id;
-        }
-
         public IEnumerator<DicomPresentationContext> GetEnumerator() => _pcs.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -151,10 +135,6 @@ namespace FellowOakDicom.Network
         public string RemoteHost { get; set; }
         public int RemotePort { get; set; }
         public uint MaximumPDULength { get; set; }
-        public int MaxAsyncOpsInvoked { get; set; } = 1;
-        public int MaxAsyncOpsPerformed { get; set; } = 1;
-        public string RemoteImplementationClassUID { get; set; }
-        public string RemoteImplementationVersion { get; set; }
         public DicomPresentationContextCollection PresentationContexts { get; } = new DicomPresentationContextCollection();
 
         public override string ToString() =>
@@ -282,9 +262,6 @@ namespace FellowOakDicom.Network
                     foreach (var (st, so, sl) in Items(b, o, o + len))
                     {
                         if (st == 0x51 && sl >= 4) a.MaximumPDULength = UInt(b, so);
-                        else if (st == 0x52) a.RemoteImplementationClassUID = Text(b, so, sl);
-                        else if (st == 0x55) a.RemoteImplementationVersion = Text(b, so, sl);
-                        else if (st == 0x53 && sl >= 4) { a.MaxAsyncOpsInvoked = UShort(b, so); a.MaxAsyncOpsPerformed = UShort(b, so + 2); }
                         else if (st == 0x54 && sl >= 4)
                         {
                             var ul = UShort(b, so);

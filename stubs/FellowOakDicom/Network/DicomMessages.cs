@@ -20,17 +20,11 @@ namespace FellowOakDicom.Network
         public static readonly DicomStatus
             Success = K(0x0000, DicomState.Success, "Success"),
             Pending = K(0xFF00, DicomState.Pending, "Pending"),
-            QueryRetrieveOptionalKeysNotSupported = K(0xFF01, DicomState.Pending, "Pending: optional keys not supported"),
-            Cancel = K(0xFE00, DicomState.Cancel, "Cancel"),
             InvalidAttributeValue = K(0x0106, DicomState.Failure, "Invalid attribute value"),
             ProcessingFailure = K(0x0110, DicomState.Failure, "Processing failure"),
-            DuplicateSOPInstance = K(0x0111, DicomState.Failure, "Duplicate SOP instance"),
-            NoSuchObjectInstance = K(0x0112, DicomState.Failure, "No such object instance"),
-            NoSuchSOPClass = K(0x0118, DicomState.Failure, "No such SOP class"),
             SOPClassNotSupported = K(0x0122, DicomState.Failure, "SOP class not supported"),
             UnrecognizedOperation = K(0x0211, DicomState.Failure, "Unrecognized operation"),
             StorageElementsDiscarded = K(0xB006, DicomState.Warning, "Warning: elements discarded"),
-            StorageCannotUnderstand = K(0xC000, DicomState.Failure, "Error: cannot understand"),
             QueryRetrieveUnableToPerformSuboperations = K(0xA702, DicomState.Failure, "Out of resources: unable to perform sub-operations"),
             QueryRetrieveMoveDestinationUnknown = K(0xA801, DicomState.Failure, "Move destination unknown"),
             QueryRetrieveIdentifierDoesNotMatchSOPClass = K(0xA900, DicomState.Failure, "Identifier does not match SOP class");
@@ -64,8 +58,6 @@ namespace FellowOakDicom.Network
     }
 
     public enum DicomPriority : ushort { Medium = 0, High = 1, Low = 2 }
-
-    public enum DicomQueryRetrieveLevel { Patient, Study, Series, Image, Worklist }
 
     public abstract class DicomMessage
     {
@@ -180,12 +172,6 @@ namespace FellowOakDicom.Network
             get => DicomStatus.Lookup(Command.GetSingleValueOrDefault<ushort>(DicomTag.Status, 0x0110));
             set => Set(DicomTag.Status, value.Code);
         }
-
-        public string ErrorComment
-        {
-            get => Command.GetSingleValueOrDefault<string>(DicomTag.ErrorComment, null);
-            set => Set(DicomTag.ErrorComment, value);
-        }
     }
 
     internal sealed class DicomUnknownResponse : DicomResponse
@@ -245,12 +231,10 @@ namespace FellowOakDicom.Network
 
     public sealed class DicomCFindRequest : DicomRequest<DicomCFindRequest, DicomCFindResponse>
     {
-        public DicomCFindRequest(DicomQueryRetrieveLevel level, DicomPriority priority = DicomPriority.Medium)
-            : base(DicomCommandField.CFindRequest, level == DicomQueryRetrieveLevel.Worklist ? DicomUID.ModalityWorklistInformationModelFind
-                : level == DicomQueryRetrieveLevel.Patient ? DicomUID.PatientRootQueryRetrieveInformationModelFind : DicomUID.StudyRootQueryRetrieveInformationModelFind, priority)
+        private DicomCFindRequest() : base(DicomCommandField.CFindRequest, DicomUID.StudyRootQueryRetrieveInformationModelFind, DicomPriority.Medium)
         {
             Dataset = new DicomDataset();
-            if (level != DicomQueryRetrieveLevel.Worklist) Dataset.AddOrUpdate(DicomTag.QueryRetrieveLevel, level.ToString().ToUpperInvariant());
+            Dataset.AddOrUpdate(DicomTag.QueryRetrieveLevel, "STUDY");
         }
 
         internal DicomCFindRequest(DicomDataset command) : base(command) { }
@@ -259,7 +243,7 @@ namespace FellowOakDicom.Network
         public static DicomCFindRequest CreateStudyQuery(string patientId = null, string patientName = null, DicomDateRange studyDateTime = null,
             string accession = null, string studyId = null, string modalitiesInStudy = null, string studyInstanceUid = null)
         {
-            var rq = new DicomCFindRequest(DicomQueryRetrieveLevel.Study);
+            var rq = new DicomCFindRequest();
             var ds = rq.Dataset;
             ds.AddOrUpdate(DicomTag.PatientID, patientId ?? string.Empty);
             ds.AddOrUpdate(DicomTag.PatientName, patientName ?? string.Empty);
@@ -313,15 +297,6 @@ namespace FellowOakDicom.Network
 
     public sealed class DicomCMoveRequest : DicomRequest<DicomCMoveRequest, DicomCMoveResponse>
     {
-        public DicomCMoveRequest(string destinationAe, string studyInstanceUid, DicomPriority priority = DicomPriority.Medium)
-            : base(DicomCommandField.CMoveRequest, DicomUID.StudyRootQueryRetrieveInformationModelMove, priority)
-        {
-            Set(DicomTag.MoveDestination, destinationAe);
-            Dataset = new DicomDataset();
-            Dataset.AddOrUpdate(DicomTag.QueryRetrieveLevel, "STUDY");
-            Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyInstanceUid);
-        }
-
         internal DicomCMoveRequest(DicomDataset command) : base(command) { }
         internal override DicomResponse CreateResponse(DicomDataset command) => new DicomCMoveResponse(command);
 

@@ -43,8 +43,6 @@ namespace FellowOakDicom.Network
     {
         public bool LogDataPDUs { get; set; }
         public bool LogDimseDatasets { get; set; }
-        public uint MaxPDULength { get; set; } = 65536;
-        public int RequestTimeoutSeconds { get; set; } = 30;
     }
 
     public class DicomServiceDependencies { }
@@ -53,8 +51,6 @@ namespace FellowOakDicom.Network
     {
         string RemoteHost { get; }
         int RemotePort { get; }
-        string LocalHost { get; }
-        int LocalPort { get; }
         bool IsConnected { get; }
         Stream AsStream();
     }
@@ -72,15 +68,11 @@ namespace FellowOakDicom.Network
             _client.NoDelay = true;
             _stream = stream ?? client.GetStream();
             var remote = (IPEndPoint)client.Client.RemoteEndPoint;
-            var local = (IPEndPoint)client.Client.LocalEndPoint;
             RemoteHost = remote.Address.ToString(); RemotePort = remote.Port;
-            LocalHost = local.Address.ToString(); LocalPort = local.Port;
         }
 
         public string RemoteHost { get; }
         public int RemotePort { get; }
-        public string LocalHost { get; }
-        public int LocalPort { get; }
         public bool IsConnected => _disposed == 0 && _client.Connected;
         public Stream AsStream() => _stream;
 
@@ -95,6 +87,9 @@ namespace FellowOakDicom.Network
 
     public abstract class DicomService
     {
+        // The maximum PDU length this side announces in A-ASSOCIATE-RQ and -AC.
+        private const uint MaxPduLength = 65536;
+
         private readonly INetworkStream _network;
         private readonly Stream _stream;
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
@@ -122,13 +117,11 @@ namespace FellowOakDicom.Network
         {
             _network = stream;
             _stream = stream.AsStream();
-            FallbackEncoding = fallbackEncoding ?? Encoding.ASCII;
             Logger = log ?? NullLogger.Instance;
         }
 
         public DicomServiceOptions Options { get; } = new DicomServiceOptions();
         public ILogger Logger { get; set; }
-        public Encoding FallbackEncoding { get; }
         public object UserState { get; set; }
         public DicomAssociation Association { get; internal set; }
         public bool IsConnected => !_closing && _network.IsConnected;
@@ -540,7 +533,7 @@ namespace FellowOakDicom.Network
                 if (pc.Result == DicomPresentationContextResult.Proposed) pc.SetResult(DicomPresentationContextResult.RejectNoReason);
             Association = association;
             Logger.LogDebug("Association accepted: {0} of {1} presentation contexts", association.PresentationContexts.Count(pc => pc.Result == DicomPresentationContextResult.Accept), association.PresentationContexts.Count);
-            return SendPduAsync(Pdu.EncodeAssociate(association, false, Options.MaxPDULength));
+            return SendPduAsync(Pdu.EncodeAssociate(association, false, MaxPduLength));
         }
 
         protected async Task SendAssociationRejectAsync(DicomRejectResult result, DicomRejectSource source, DicomRejectReason reason)
@@ -556,7 +549,7 @@ namespace FellowOakDicom.Network
             CloseLater();
         }
 
-        internal Task SendAssociationRequestAsync() => SendPduAsync(Pdu.EncodeAssociate(Association, true, Options.MaxPDULength));
+        internal Task SendAssociationRequestAsync() => SendPduAsync(Pdu.EncodeAssociate(Association, true, MaxPduLength));
 
         internal Task SendAbortAsync() => TrySendAsync(Pdu.Simple(Pdu.Abort, 0, (int)DicomAbortSource.ServiceUser, (int)DicomAbortReason.NotSpecified));
 

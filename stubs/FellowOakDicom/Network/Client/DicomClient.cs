@@ -12,12 +12,6 @@ namespace FellowOakDicom.Network.Client
 
     public interface IDicomClient
     {
-        string Host { get; }
-        int Port { get; }
-        bool UseTls { get; }
-        string CallingAe { get; }
-        string CalledAe { get; }
-        ILogger Logger { get; set; }
         List<DicomPresentationContext> AdditionalPresentationContexts { get; set; }
         DicomClientCStoreRequestHandler OnCStoreRequest { get; set; }
         void NegotiateAsyncOps(int invoked = 0, int performed = 1);
@@ -32,8 +26,11 @@ namespace FellowOakDicom.Network.Client
             new DicomClient(host, port, useTls, callingAe, calledAe);
     }
 
-    public sealed class DicomClient : IDicomClient
+    internal sealed class DicomClient : IDicomClient
     {
+        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
+
         // Requests added since the last SendAsync. Each SendAsync takes them as one batch, sent on one
         // association; the batches go out one after the other.
         private readonly List<DicomRequest> _requests = new List<DicomRequest>();
@@ -65,8 +62,6 @@ namespace FellowOakDicom.Network.Client
         public string CallingAe { get; }
         public string CalledAe { get; }
         public ILogger Logger { get; set; } = NullLogger.Instance;
-        public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(15);
-        public TimeSpan RequestTimeout { get; set; } = TimeSpan.FromSeconds(30);
         public List<DicomPresentationContext> AdditionalPresentationContexts { get; set; } = new List<DicomPresentationContext>();
         public DicomClientCStoreRequestHandler OnCStoreRequest { get; set; }
 
