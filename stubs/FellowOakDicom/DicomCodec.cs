@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom): data set encoding and decoding in the
+// transfer syntaxes of PS3.5, written from the program's callers and the standard.
 using System.IO.Compression;
 using System.Text;
 

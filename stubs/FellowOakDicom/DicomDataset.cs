@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom): data sets, elements, sequences, value
+// conversion and date ranges (PS3.5), written from the program's callers and the standard.
 using System.Collections;
 using System.Globalization;
 using System.Text;

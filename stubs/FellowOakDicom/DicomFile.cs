@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom): DICOM files and their meta information
+// (PS3.10), written from the program's callers and the standard.
 using System.Text;
 using FellowOakDicom.IO;
 

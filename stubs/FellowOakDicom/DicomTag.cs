@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom): value representations and the tags that
+// the program and this stand-in use (PS3.5, PS3.6, PS3.7), written from the callers and the standard.
 using System.Reflection;
 
 namespace FellowOakDicom

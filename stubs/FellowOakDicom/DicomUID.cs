@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom): UIDs, the UID generator and transfer
+// syntaxes (PS3.5, PS3.6), written from the program's callers and the standard.
 using System.Globalization;
 using System.Numerics;
 

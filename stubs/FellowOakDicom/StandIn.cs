@@ -1,4 +1,4 @@
-// Stand-in for the fo-dicom DICOM library (namespace FellowOakDicom, version 5 API shape).
+// Stand-in for the DICOM library the program was written against (namespace FellowOakDicom, version 5 API shape).
 // Written from the program's callers and the DICOM standard (PS3.5 data encoding, PS3.10 files);
 // only the members the program and the network half (Network/) use are present.
 namespace FellowOakDicom

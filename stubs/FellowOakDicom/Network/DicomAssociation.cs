@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom.Network): associations, presentation
+// contexts and the upper layer PDUs (PS3.8), written from the program's callers and the standard.
 using System.Collections;
 using System.Text;
 

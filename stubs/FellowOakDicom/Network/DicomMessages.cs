@@ -1,3 +1,5 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom.Network): DIMSE messages and status codes
+// (PS3.7), written from the program's callers and the standard.
 using System.Globalization;
 using System.Threading;
 

@@ -1,4 +1,4 @@
-// Stand-in for the network half of the fo-dicom library: DICOM upper layer (PS3.8) and DIMSE (PS3.7),
+// Stand-in for the network half of the DICOM library: DICOM upper layer (PS3.8) and DIMSE (PS3.7),
 // written from the program's callers and the standard.
 using System.Collections.Concurrent;
 using System.Net;

@@ -1,3 +1,6 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom.Network.Client): the client that sends
+// requests to a peer, over TLS when asked (PS3.7, PS3.8, PS3.15), written from the program's callers
+// and the standard.
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
