@@ -1,4 +1,4 @@
-// Stand-in for the network half of the fo-dicom library: DICOM upper layer (PS3.8) and DIMSE (PS3.7),
+// Stand-in for the network half of the DICOM library: DICOM upper layer (PS3.8) and DIMSE (PS3.7),
 // written from the program's callers and the standard.
 using System.Collections.Concurrent;
 using System.Net;
@@ -43,8 +43,6 @@ namespace FellowOakDicom.Network
     {
         public bool LogDataPDUs { get; set; }
         public bool LogDimseDatasets { get; set; }
-        public uint MaxPDULength { get; set; } = 65536;
-        public int RequestTimeoutSeconds { get; set; } = 30;
     }
 
     public class DicomServiceDependencies { }
@@ -53,8 +51,6 @@ namespace FellowOakDicom.Network
     {
         string RemoteHost { get; }
         int RemotePort { get; }
-        string LocalHost { get; }
-        int LocalPort { get; }
         bool IsConnected { get; }
         Stream AsStream();
     }
@@ -62,24 +58,21 @@ namespace FellowOakDicom.Network
     internal sealed class TcpNetworkStream : INetworkStream
     {
         private readonly TcpClient _client;
-        private readonly NetworkStream _stream;
+        private readonly Stream _stream;
         private int _disposed;
 
-        public TcpNetworkStream(TcpClient client)
+        // stream: what runs over the connection (TLS), if not the connection's own stream.
+        public TcpNetworkStream(TcpClient client, Stream stream = null)
         {
             _client = client;
             _client.NoDelay = true;
-            _stream = client.GetStream();
+            _stream = stream ?? client.GetStream();
             var remote = (IPEndPoint)client.Client.RemoteEndPoint;
-            var local = (IPEndPoint)client.Client.LocalEndPoint;
             RemoteHost = remote.Address.ToString(); RemotePort = remote.Port;
-            LocalHost = local.Address.ToString(); LocalPort = local.Port;
         }
 
         public string RemoteHost { get; }
         public int RemotePort { get; }
-        public string LocalHost { get; }
-        public int LocalPort { get; }
         public bool IsConnected => _disposed == 0 && _client.Connected;
         public Stream AsStream() => _stream;
 
@@ -87,12 +80,16 @@ namespace FellowOakDicom.Network
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
             try { _client.Client.Shutdown(SocketShutdown.Both); } catch { }
+            try { _stream.Dispose(); } catch { }
             _client.Close();
         }
     }
 
     public abstract class DicomService
     {
+        // The maximum PDU length this side announces in A-ASSOCIATE-RQ and -AC.
+        private const uint MaxPduLength = 65536;
+
         private readonly INetworkStream _network;
         private readonly Stream _stream;
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
@@ -120,13 +117,11 @@ namespace FellowOakDicom.Network
         {
             _network = stream;
             _stream = stream.AsStream();
-            FallbackEncoding = fallbackEncoding ?? Encoding.ASCII;
             Logger = log ?? NullLogger.Instance;
         }
 
         public DicomServiceOptions Options { get; } = new DicomServiceOptions();
         public ILogger Logger { get; set; }
-        public Encoding FallbackEncoding { get; }
         public object UserState { get; set; }
         public DicomAssociation Association { get; internal set; }
         public bool IsConnected => !_closing && _network.IsConnected;
@@ -538,7 +533,7 @@ namespace FellowOakDicom.Network
                 if (pc.Result == DicomPresentationContextResult.Proposed) pc.SetResult(DicomPresentationContextResult.RejectNoReason);
             Association = association;
             Logger.LogDebug("Association accepted: {0} of {1} presentation contexts", association.PresentationContexts.Count(pc => pc.Result == DicomPresentationContextResult.Accept), association.PresentationContexts.Count);
-            return SendPduAsync(Pdu.EncodeAssociate(association, false, Options.MaxPDULength));
+            return SendPduAsync(Pdu.EncodeAssociate(association, false, MaxPduLength));
         }
 
         protected async Task SendAssociationRejectAsync(DicomRejectResult result, DicomRejectSource source, DicomRejectReason reason)
@@ -554,7 +549,7 @@ namespace FellowOakDicom.Network
             CloseLater();
         }
 
-        internal Task SendAssociationRequestAsync() => SendPduAsync(Pdu.EncodeAssociate(Association, true, Options.MaxPDULength));
+        internal Task SendAssociationRequestAsync() => SendPduAsync(Pdu.EncodeAssociate(Association, true, MaxPduLength));
 
         internal Task SendAbortAsync() => TrySendAsync(Pdu.Simple(Pdu.Abort, 0, (int)DicomAbortSource.ServiceUser, (int)DicomAbortReason.NotSpecified));
 

@@ -1,4 +1,9 @@
+// Stand-in for the DICOM library (namespace FellowOakDicom.Network.Client): the client that sends
+// requests to a peer, over TLS when asked (PS3.7, PS3.8, PS3.15), written from the program's callers
+// and the standard.
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -10,12 +15,6 @@ namespace FellowOakDicom.Network.Client
 
     public interface IDicomClient
     {
-        string Host { get; }
-        int Port { get; }
-        bool UseTls { get; }
-        string CallingAe { get; }
-        string CalledAe { get; }
-        ILogger Logger { get; set; }
         List<DicomPresentationContext> AdditionalPresentationContexts { get; set; }
         DicomClientCStoreRequestHandler OnCStoreRequest { get; set; }
         void NegotiateAsyncOps(int invoked = 0, int performed = 1);
@@ -30,10 +29,30 @@ namespace FellowOakDicom.Network.Client
             new DicomClient(host, port, useTls, callingAe, calledAe);
     }
 
-    public sealed class DicomClient : IDicomClient
+    internal sealed class DicomClient : IDicomClient
     {
+        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
+
+        // Requests added since the last SendAsync. Each SendAsync takes them as one batch, sent on one
+        // association; the batches go out one after the other.
         private readonly List<DicomRequest> _requests = new List<DicomRequest>();
-        private int _sending;
+        private readonly Queue<Batch> _batches = new Queue<Batch>();
+        private Batch _latest;
+        private bool _sending;
+
+        private sealed class Batch
+        {
+            public Batch(List<DicomRequest> requests, CancellationToken token, DicomClientCancellationMode mode)
+            {
+                Requests = requests; Token = token; Mode = mode;
+            }
+
+            public List<DicomRequest> Requests { get; }
+            public CancellationToken Token { get; }
+            public DicomClientCancellationMode Mode { get; }
+            public TaskCompletionSource<bool> Done { get; } = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
 
         public DicomClient(string host, int port, bool useTls, string callingAe, string calledAe)
         {
@@ -46,8 +65,6 @@ namespace FellowOakDicom.Network.Client
         public string CallingAe { get; }
         public string CalledAe { get; }
         public ILogger Logger { get; set; } = NullLogger.Instance;
-        public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(15);
-        public TimeSpan RequestTimeout { get; set; } = TimeSpan.FromSeconds(30);
         public List<DicomPresentationContext> AdditionalPresentationContexts { get; set; } = new List<DicomPresentationContext>();
         public DicomClientCStoreRequestHandler OnCStoreRequest { get; set; }
 
@@ -59,32 +76,53 @@ namespace FellowOakDicom.Network.Client
             return Task.CompletedTask;
         }
 
-        public Task SendAsync(CancellationToken cancellationToken = default,
+        // Completes when the requests added before the call have had their responses. While another
+        // send runs, they are sent on a new association right after it; requests that an earlier
+        // call already took are waited for with that call's batch.
+        public async Task SendAsync(CancellationToken cancellationToken = default,
             DicomClientCancellationMode cancellationMode = DicomClientCancellationMode.ImmediatelyReleaseAssociation)
         {
-            if (Interlocked.CompareExchange(ref _sending, 1, 0) != 0) return Task.CompletedTask;
-            return SendAllAsync(cancellationToken, cancellationMode);
+            Batch batch;
+            var start = false;
+            lock (_requests)
+            {
+                if (_requests.Count > 0)
+                {
+                    batch = _latest = new Batch(_requests.ToList(), cancellationToken, cancellationMode);
+                    _requests.Clear();
+                    _batches.Enqueue(batch);
+                    start = !_sending;
+                    _sending = true;
+                }
+                else batch = _latest;
+            }
+            if (start) _ = Task.Run(SendBatchesAsync);
+            if (batch != null) await batch.Done.Task;
         }
 
-        private async Task SendAllAsync(CancellationToken ct, DicomClientCancellationMode mode)
+        private async Task SendBatchesAsync()
         {
-            try
+            while (true)
             {
-                while (true)
+                Batch batch;
+                lock (_requests)
                 {
-                    List<DicomRequest> batch;
-                    lock (_requests) { batch = _requests.ToList(); _requests.Clear(); }
-                    if (batch.Count == 0) return;
-                    await SendBatchAsync(batch, ct, mode);
+                    if (_batches.Count == 0) { _sending = false; return; }
+                    batch = _batches.Dequeue();
                 }
+                try
+                {
+                    await SendBatchAsync(batch.Requests, batch.Token, batch.Mode);
+                    batch.Done.TrySetResult(true);
+                }
+                catch (Exception e) { batch.Done.TrySetException(e); }
+                lock (_requests) if (_latest == batch) _latest = null;
             }
-            finally { Volatile.Write(ref _sending, 0); }
         }
 
         private async Task SendBatchAsync(List<DicomRequest> batch, CancellationToken ct, DicomClientCancellationMode mode)
         {
             ct.ThrowIfCancellationRequested();
-            if (UseTls) Logger.LogWarning("TLS is not supported; connecting without it");
             var tcp = new TcpClient();
             var connect = tcp.ConnectAsync(Host, Port);
             if (await Task.WhenAny(connect, Task.Delay(ConnectTimeout, ct)) != connect)
@@ -93,10 +131,15 @@ namespace FellowOakDicom.Network.Client
                 ct.ThrowIfCancellationRequested();
                 throw new DicomNetworkException($"Connection to {Host}:{Port} timed out");
             }
-            try { await connect; }
+            TcpNetworkStream network;
+            try
+            {
+                await connect;
+                network = new TcpNetworkStream(tcp, UseTls ? await AuthenticateAsync(tcp, ct) : null);
+            }
             catch { tcp.Close(); throw; }
 
-            var service = new ClientService(new TcpNetworkStream(tcp), this) { Association = BuildAssociation(batch) };
+            var service = new ClientService(network, this) { Association = BuildAssociation(batch) };
             var run = service.RunAsync();
             var cancelled = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var registration = ct.Register(() => cancelled.TrySetResult(true));
@@ -134,6 +177,28 @@ namespace FellowOakDicom.Network.Client
                 service.Close();
                 await run;
             }
+        }
+
+        // TLS over the open connection; the peer's certificate must be valid for Host and come from a
+        // trusted authority. A peer that does not speak TLS fails the handshake.
+        private async Task<Stream> AuthenticateAsync(TcpClient tcp, CancellationToken ct)
+        {
+            var ssl = new SslStream(tcp.GetStream(), false);
+            var handshake = ssl.AuthenticateAsClientAsync(Host);
+            if (await Task.WhenAny(handshake, Task.Delay(ConnectTimeout, ct)) != handshake)
+            {
+                _ = handshake.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                ssl.Dispose();
+                ct.ThrowIfCancellationRequested();
+                throw new DicomNetworkException($"TLS handshake with {Host}:{Port} timed out");
+            }
+            try { await handshake; }
+            catch (Exception e) when (e is AuthenticationException || e is IOException)
+            {
+                ssl.Dispose();
+                throw new DicomNetworkException($"TLS handshake with {Host}:{Port} failed: {e.Message}");
+            }
+            return ssl;
         }
 
         private static async Task ReleaseAsync(ClientService service)
