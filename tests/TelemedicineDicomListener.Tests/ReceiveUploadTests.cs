@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TelemedicineDicomListener.Forms;
 using TelemedicineDicomListener.Models;
+using TelemedicineDicomListener.Pacs;
 using TelemedicineDicomListener.Properties;
 using TelemedicineDicomListener.Server;
 using TelemedicineDicomListener.Services;
@@ -204,6 +205,7 @@ public class ReceiveUploadTests(CloudFixture cloud)
         finally
         {
             s.SetApiPassword(CloudFixture.Password);
+            await SignalrPacsClient.StopAsync();
             await cloud.SignInAsync();
         }
     }
