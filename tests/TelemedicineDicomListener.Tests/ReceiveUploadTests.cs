@@ -110,12 +110,13 @@ public class ReceiveUploadTests(CloudFixture cloud)
 
         List<JsonElement> uploads = null;
         Assert.True(CloudFixture.WaitFor(() => (uploads = JsonDocument.Parse(cloud.Get("admin/uploads")).RootElement.EnumerateArray().ToList())
-            .Select(u => u.GetProperty("kind").GetString()).Intersect(["exchange", "cloudexchangesends"]).Count() == 2, 30));
+            .Select(u => u.GetProperty("kind").GetString()).Intersect(["exchange", "cloudexchangesends"]).Count() == 2 && Uploaded("cloudexchange").Count == 2, 30));
         var exchange = Assert.Single(uploads, u => u.GetProperty("kind").GetString() == "exchange");
         Assert.Equal(SopUid("s1_1.dcm") + ".dcm", Assert.Single(exchange.GetProperty("files").EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal(Group.ToString(), exchange.GetProperty("data").GetProperty("exchangeGroupId").GetString());
         Assert.Equal(2, Uploaded("cloudexchange").Count);
-        Assert.Contains(Destination.ToString(), Assert.Single(uploads, u => u.GetProperty("kind").GetString() == "cloudexchangesends").GetProperty("body").ToString());
+        // Every send names the secondary title's destination (two upload passes may split the batch).
+        Assert.All(uploads.Where(u => u.GetProperty("kind").GetString() == "cloudexchangesends"), u => Assert.Contains(Destination.ToString(), u.GetProperty("body").ToString()));
         Assert.True(CloudFixture.WaitFor(() => Program.ReceivedDirectoryInfo.GetFiles().Length == 0 && Journal().Length == 0));
     }
 
