@@ -23,9 +23,9 @@ public partial class ApplicationUpdateForm : Form
         progressBar1.Value = 0;
         btnCancel.Visible = !isMandatory;
 
-        // The token source lives exactly as long as the form, so it must be cancelled before the
-        // form closes.
-        FormClosed += (_, _) => _cancellationTokenSource.Dispose();
+        // The token source lives exactly as long as the form, so it is cancelled before it is
+        // disposed when the form closes.
+        FormClosed += (_, _) => { _cancellationTokenSource.Cancel(); _cancellationTokenSource.Dispose(); };
     }
 
     /// <summary>

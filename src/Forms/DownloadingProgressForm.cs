@@ -250,7 +250,8 @@ public class DownloadingProgressForm : Form
         }
         catch (OperationCanceledException)
         {
-            if (_isPaused == true)
+            // Cancel also sets _isPaused, together with _isFinished, which Pause clears.
+            if (_isPaused == true && _isFinished == false)
             {
                 dynamicStatusLabel.Text = $"Paused: {dynamicStatusLabel.Text}";
             }
@@ -429,16 +430,16 @@ public class DownloadingProgressForm : Form
             // a file restarts with the same size.
             long fetchedBytes = Math.Abs(progress.BytesReceived - _lastBytes);
 
-            // TimeSpan.Seconds is only the seconds part, 0 to 59. Updates less than a second apart
-            // are skipped, and the baseline is kept so the bytes build up until a whole second has
-            // passed. This also prevents division by zero.
-            if (takenTime.Seconds == 0)
+            // Updates less than a second apart are skipped, and the baseline is kept so the bytes
+            // build up until a whole second has passed. This also prevents division by zero.
+            if (takenTime.TotalSeconds < 1)
             {
                 return;
             }
 
-            // Bytes per second. For example, 3,000,000 bytes over 2 seconds gives 1,500,000.
-            long currentSpeed = fetchedBytes / takenTime.Seconds;
+            // Bytes per second over the whole elapsed time. For example, 3,000,000 bytes over 1.5
+            // seconds gives 2,000,000.
+            long currentSpeed = (long)(fetchedBytes / takenTime.TotalSeconds);
             decimal currentSpeedMbs = NetworkHelper.ToMegabitsPerSecond(currentSpeed);
             _lastBytes = progress.BytesReceived;
             _lastUpdate = newTime;

@@ -260,14 +260,17 @@ namespace TelemedicineDicomListener.Forms
             try
             {
                 await SyncWithLKCloud();
-                _ = UpdateWMLList();
                 UpdateLKCloudSyncMenuItem(tsmiLKCloudUpdate);
             }
-            catch 
+            catch (Exception ex)
             {
+                Log.WriteLineWithDate($"[SyncWithLKCloud] Failed: {ex.Message}");
                 tsmiLKCloudUpdate.Text = "LKCloud sync error";
                 tsmiLKCloudUpdate.ForeColor = System.Drawing.Color.Red;
 			}
+
+            // the local list is shown whether or not the sync succeeded
+            _ = UpdateWMLList();
 
             // ui update
             tsmiLKCloudUpdate.Enabled = true;
@@ -379,10 +382,13 @@ namespace TelemedicineDicomListener.Forms
             {
                 if(listWorklist.SelectedItems[0].Tag is ModalityWorklistItem worklistItem)
                 {
-                    // A copy needs its own Study Instance UID, separate from the source entry.
+                    // A copy needs its own Study Instance UID, separate from the source entry: the
+                    // dialog takes the new one, and the source entry keeps its own.
+                    var sourceStudyInstanceUid = worklistItem.StudyInstanceUid;
                     worklistItem.StudyInstanceUid = DicomUIDGenerator.GenerateDerivedFromUUID().UID;
 					using (var wmlWorklistItemForm = new MWL_WorklistItemForm(worklistItem))
 					{
+                        worklistItem.StudyInstanceUid = sourceStudyInstanceUid;
                         wmlWorklistItemForm.ModalityWorklistItem = null; // clear item id
 						if (wmlWorklistItemForm.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
 						{

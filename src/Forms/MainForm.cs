@@ -149,6 +149,9 @@ namespace TelemedicineDicomListener.Forms
                 {
                     SetStripStatusWithCurrentState();
                     await UpdateExchangeGroupSelectMenu();
+                    // The retry starts the worker again once the cancelled run has stopped.
+                    while (UploadWorker.Instance.IsBusy)
+                        await Task.Delay(100);
                     OnRetryFailedUploadings_Click(null, null);
                 }
             }
@@ -432,7 +435,8 @@ namespace TelemedicineDicomListener.Forms
 
         private void SetStripStatusWithCurrentState()
         {
-            var status = FormStatus.Ok;
+            var status = ApiService.UserInfo == null ? FormStatus.AuthRequired
+                : ServerHelper.DicomServer == null || !ServerHelper.DicomServer.IsListening ? FormStatus.Error : FormStatus.Ok;
             var authMessage = ApiService.UserInfo == null
                 ? "Authorization failed."
                 : "Logged in as " + ApiService.UserInfo.Email + ".";
@@ -563,16 +567,16 @@ namespace TelemedicineDicomListener.Forms
             Log.WriteLineWithDate(System.Text.Json.JsonSerializer.Serialize(ApiService.LightClientSettings));
         }
 
-        private void MenuLogin_Click(object? sender, EventArgs e)
+        private async void MenuLogin_Click(object? sender, EventArgs e)
         {
             Log.WriteLineWithDate("MenuLogin_Click");
             using var form = new SignInForm();
             var result = form.ShowDialog(this);
             if (result == DialogResult.OK)
             {
-                RefreshAndApplyDoctorLightClientSettings();
-                UpdateExchangeGroupSelectMenu();
-                _ = SignalrPacsClient.Connect(ApiService.GetHttpClientBaseAddress(), ApiService.UserInfo.Id);
+                await RefreshAndApplyDoctorLightClientSettings();
+                await UpdateExchangeGroupSelectMenu();
+                await SignalrPacsClient.Connect(ApiService.GetHttpClientBaseAddress(), ApiService.UserInfo.Id);
                 SetStripStatusWithCurrentState();
             }
         }
@@ -584,8 +588,15 @@ namespace TelemedicineDicomListener.Forms
             var result = form.ShowDialog(this);
             if (result == DialogResult.OK)
             {
-                ServerHelper.StartDicomServer(Settings.Default.DicomListener_Port, _logger);
-                SetStripStatusWithCurrentState();
+                try
+                {
+                    ServerHelper.StartDicomServer(Settings.Default.DicomListener_Port, _logger);
+                    SetStripStatusWithCurrentState();
+                }
+                catch (Exception ex)
+                {
+                    SetStripStatus(FormStatus.Error, ex.Message);
+                }
             }
         }
 
@@ -691,14 +702,14 @@ namespace TelemedicineDicomListener.Forms
         private void ManualUploadingSettings_Click(object? sender, EventArgs e)
         {
             Log.WriteLineWithDate("ManualUploadingSettings_Click");
-            var form = new ManualUploadingSettingsForm();
+            using var form = new ManualUploadingSettingsForm();
             form.ShowDialog(this);
         }
 
         private void tsmiPACSSettings_Click(object sender, EventArgs e)
         {
             Log.WriteLineWithDate("tsmiPACSSettings_Click");
-            var form = new PacsSettingsForm();
+            using var form = new PacsSettingsForm();
             form.ShowDialog(this);
         }
 
@@ -729,13 +740,16 @@ namespace TelemedicineDicomListener.Forms
 
         private async void tsmiSignalrConnect_Click(object sender, EventArgs e)
         {
+            // The hub connection is made for the signed-in user; signing in connects it.
+            if (ApiService.UserInfo == null)
+                return;
             await SignalrPacsClient.Connect(ApiService.GetHttpClientBaseAddress(), ApiService.UserInfo.Id);
         }
 
         private void tsmiPdfReportsSettings_Click(object sender, EventArgs e)
         {
             Log.WriteLineWithDate("tsmiPdfReportsSettings_Click");
-            var form = new PdfReportsSettingsForm();
+            using var form = new PdfReportsSettingsForm();
             DialogResult result = form.ShowDialog(this);
             if (result == DialogResult.OK)
             {
@@ -1066,7 +1080,7 @@ namespace TelemedicineDicomListener.Forms
         private void webSCPSettingsToolStripMenuItem_Click(object sender, EventArgs e)
         {
             Log.WriteLineWithDate("webSCPSettingsToolStripMenuItem_Click");
-            var form = new PacsScpServerForm();
+            using var form = new PacsScpServerForm();
             form.ShowDialog(this);
         }
     }

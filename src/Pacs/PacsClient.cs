@@ -16,7 +16,7 @@ namespace TelemedicineDicomListener.Pacs
 
         public PacsServer PacsServerSettings { get; private set; }
 
-        private Dictionary<string, ConcurrentQueue<FileInfo>> storedDicomFiles = new Dictionary<string, ConcurrentQueue<FileInfo>>();
+        private ConcurrentDictionary<string, ConcurrentQueue<FileInfo>> storedDicomFiles = new ConcurrentDictionary<string, ConcurrentQueue<FileInfo>>();
 
         private static List<DicomPresentationContext> _scpRolePresentationContexts;
 
@@ -175,42 +175,47 @@ namespace TelemedicineDicomListener.Pacs
             }
 
             var dicomFilesInStudy = new ConcurrentQueue<FileInfo>();
-            storedDicomFiles.Add(studyInstanceUid, dicomFilesInStudy);
-
-            var request = new DicomCGetRequest(studyInstanceUid);
-
-            await _dicomClient.AddRequestAsync(request);
-            var clientTask = _dicomClient.SendAsync();
-
-            // Files are yielded while the send task is still WaitingForActivation and, after it
-            // completes, until the queue is drained, so files stored just before the association
-            // closes are still handed over. The loop polls every 50 ms instead of waiting on a
-            // signal.
-            while (clientTask.Status == TaskStatus.WaitingForActivation ||
-                !dicomFilesInStudy.IsEmpty)
-            {
-                if (dicomFilesInStudy.TryDequeue(out var foundFileInfo))
-                {
-                    yield return foundFileInfo;
-                }
-                else
-                {
-                    await Task.Delay(50);
-                }
-            }
+            storedDicomFiles.TryAdd(studyInstanceUid, dicomFilesInStudy);
 
             try
             {
-                await clientTask;
-            }
-            catch (Exception ex)
-            {
-                Log.WriteLineWithDate($"[EXCEPTION] CGetRequest: {ex.Message}");
-            }
+                var request = new DicomCGetRequest(studyInstanceUid);
 
-            // Removing the key makes any later C-STORE for this study be discarded, and allows the
-            // study to be retrieved again.
-            storedDicomFiles.Remove(studyInstanceUid);
+                await _dicomClient.AddRequestAsync(request);
+                var clientTask = _dicomClient.SendAsync();
+
+                // Files are yielded while the send task is still WaitingForActivation and, after it
+                // completes, until the queue is drained, so files stored just before the association
+                // closes are still handed over. The loop polls every 50 ms instead of waiting on a
+                // signal.
+                while (clientTask.Status == TaskStatus.WaitingForActivation ||
+                    !dicomFilesInStudy.IsEmpty)
+                {
+                    if (dicomFilesInStudy.TryDequeue(out var foundFileInfo))
+                    {
+                        yield return foundFileInfo;
+                    }
+                    else
+                    {
+                        await Task.Delay(50);
+                    }
+                }
+
+                try
+                {
+                    await clientTask;
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteLineWithDate($"[EXCEPTION] CGetRequest: {ex.Message}");
+                }
+            }
+            finally
+            {
+                // Removing the key makes any later C-STORE for this study be discarded, and allows the
+                // study to be retrieved again, also when the caller stops early or the send throws.
+                storedDicomFiles.TryRemove(studyInstanceUid, out _);
+            }
         }
 
 

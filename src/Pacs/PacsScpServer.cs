@@ -115,21 +115,24 @@ namespace TelemedicineDicomListener.Pacs
             }
         }
 
-        private static void InitializeConfiguration()
+        private static void InitializeConfiguration(bool reload = false)
         {
-            // The configuration loads only once per process. RefreshConfiguration clears both
-            // fields to force a reload.
-            if ( _aeMap != null && _localAeTitle != null )
+            // The configuration loads only once per process. RefreshConfiguration passes reload to
+            // force a reload.
+            if ( !reload && _aeMap != null && _localAeTitle != null )
                 return;
 
-            _localAeTitle = Properties.Settings.Default.PACSScpAETitle;
-            _aeMap = new Dictionary<string, (string host, int port)>();
+            // The map is filled before it is published, so running associations never see it null
+            // or half-filled.
+            var aeMap = new Dictionary<string, (string host, int port)>();
             foreach ( var server in Properties.Settings.Default.QueryServers.Values )
             {
                 // If two query servers share a CalledAe, the later entry replaces the earlier
                 // mapping.
-                _aeMap[ server.CalledAe ] = (server.Domain, server.Port);
+                aeMap[ server.CalledAe ] = (server.Domain, server.Port);
             }
+            _aeMap = aeMap;
+            _localAeTitle = Properties.Settings.Default.PACSScpAETitle;
 
             Log.WriteLineWithDate( "PacsScpServer initialized with AE Title: " + _localAeTitle );
             Log.WriteLineWithDate( $"Configured {_aeMap.Count} destination AE mappings" );
@@ -141,9 +144,7 @@ namespace TelemedicineDicomListener.Pacs
         public static void RefreshConfiguration()
         {
             Log.WriteLineWithDate( "Refreshing PacsScpServer configuration..." );
-            _aeMap = null;
-            _localAeTitle = null;
-            InitializeConfiguration();
+            InitializeConfiguration(reload: true);
 
             // The restart happens only when a server is already running, and it picks up a changed
             // port and AE title.
@@ -438,11 +439,11 @@ namespace TelemedicineDicomListener.Pacs
                     failures++;
             }
 
-            // If at least one study succeeded, the final status is Success. If there were matches
-            // and none succeeded, sub-operations could not be performed. With no matches at all
-            // the status is Success with zero counts. For example, total 2 with both failed gives
-            // UnableToPerformSuboperations, Completed 0, Failures 2.
-            var finalStatus = completed > 0 ? DicomStatus.Success : total > 0 ? DicomStatus.QueryRetrieveUnableToPerformSuboperations : DicomStatus.Success;
+            // If every study succeeded, the final status is Success; if some failed, a warning. If
+            // there were matches and none succeeded, sub-operations could not be performed. With no
+            // matches at all the status is Success with zero counts. For example, total 2 with both
+            // failed gives UnableToPerformSuboperations, Completed 0, Failures 2.
+            var finalStatus = completed > 0 ? (failures > 0 ? DicomStatus.QueryRetrieveSubOpsOneOrMoreFailures : DicomStatus.Success) : total > 0 ? DicomStatus.QueryRetrieveUnableToPerformSuboperations : DicomStatus.Success;
             yield return new DicomCGetResponse(request, finalStatus)
             {
                 Remaining = 0,
@@ -559,9 +560,9 @@ namespace TelemedicineDicomListener.Pacs
                     failures++;
             }
 
-            // Success if any study was sent, or if nothing matched. Failure only when matches
-            // existed and every one failed.
-            var finalStatus = completed > 0 ? DicomStatus.Success : total > 0 ? DicomStatus.QueryRetrieveUnableToPerformSuboperations : DicomStatus.Success;
+            // Success if every study was sent, or if nothing matched; a warning if some failed.
+            // Failure only when matches existed and every one failed.
+            var finalStatus = completed > 0 ? (failures > 0 ? DicomStatus.QueryRetrieveSubOpsOneOrMoreFailures : DicomStatus.Success) : total > 0 ? DicomStatus.QueryRetrieveUnableToPerformSuboperations : DicomStatus.Success;
             yield return new DicomCMoveResponse(request, finalStatus)
             {
                 Remaining = 0,

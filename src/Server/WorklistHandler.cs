@@ -52,7 +52,7 @@ namespace TelemedicineDicomListener.Server
                 }
 
                 AddIfExistsInRequest(resultDataset, request, DicomTag.AccessionNumber, result.Id);
-                AddIfExistsInRequest(resultDataset, request, DicomTag.PatientName, result.Patient.FirstName + "^" + result.Patient.LastName);
+                AddIfExistsInRequest(resultDataset, request, DicomTag.PatientName, result.Patient.LastName + "^" + result.Patient.FirstName);
                 AddIfExistsInRequest(resultDataset, request, DicomTag.PatientID, result.PatientId);
                 AddIfExistsInRequest(resultDataset, request, DicomTag.PatientBirthDate, result.Patient.DateOfBirth);
                 AddIfExistsInRequest(resultDataset, request, DicomTag.PatientSex, result.Patient.Sex);

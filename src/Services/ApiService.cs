@@ -1199,8 +1199,8 @@ namespace TelemedicineDicomListener.Services
             var contentJson = JsonSerializer.Serialize(new List<string>() { studyId });
             using var requestContent = new StringContent(contentJson, Encoding.UTF8, "application/json");
 
-            var responseMessage = await XLoadClient.PostAsync(XLOAD_URL_DOWNLOAD_JOB, requestContent);
-            var responseJson = await responseMessage.Content.ReadAsStringAsync();
+            var responseMessage = await XLoadClient.PostAsync(XLOAD_URL_DOWNLOAD_JOB, requestContent, cToken);
+            var responseJson = await responseMessage.Content.ReadAsStringAsync(cToken);
 
             var responseModel = JsonSerializer.Deserialize<BaseResponseModel<JobResult>>(responseJson, JsonSerializerOptions);
             ApiResult apiResult = ApiResult.FromBaseResponseModel(responseModel, (int)responseMessage.StatusCode);
@@ -1210,7 +1210,9 @@ namespace TelemedicineDicomListener.Services
                 Log.WriteLineWithDate($"ApiService.RequestDownloadJob {responseMessage.StatusCode}: {responseModel.Code}:{responseModel.Message}");
 
                 OnRequestError?.Invoke(XLoadClient, apiResult);
-                UserInfo = null;
+                // Only a failed authorization signs the user out.
+                if (apiResult.StatusCode == 401)
+                    UserInfo = null;
             }
 
             // Data is always replaced by the whole body read as JobResultMessage, on failure too.
@@ -1222,8 +1224,8 @@ namespace TelemedicineDicomListener.Services
 
         public static async Task<ApiResult> CheckDownloadJobStatus(string jobId, CancellationToken cToken = default)
         {
-            var responseMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job?jobResponseFormat=2");
-            var responseJson = await responseMessage.Content.ReadAsStringAsync();
+            var responseMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job?jobResponseFormat=2", cToken);
+            var responseJson = await responseMessage.Content.ReadAsStringAsync(cToken);
 
             var responseModel = JsonSerializer.Deserialize<BaseResponseModel<JobResponseSpecific>>(responseJson, JsonSerializerOptions);
             ApiResult apiResult = ApiResult.FromBaseResponseModel(responseModel, (int)responseMessage.StatusCode);

@@ -38,9 +38,9 @@ namespace TelemedicineDicomListener.Services
         /// The loop ends for good once the scan folder is missing; it does not wait for the folder
         /// to come back.
         /// </summary>
-        protected override async void OnDoWork(DoWorkEventArgs e)
+        protected override void OnDoWork(DoWorkEventArgs e)
         {
-            while (!e.Cancel)
+            while (!CancellationPending)
             {
                 if (!Directory.Exists(Settings.Default.PdfReports_ScanFolder))
                 {
@@ -61,7 +61,7 @@ namespace TelemedicineDicomListener.Services
 
                     try
                     {
-                        var apiResult = await ApiService.UploadStudyPdfReport(studyReport.FileReference, studyReport.PatientId, studyReport.StudyDate);
+                        var apiResult = ApiService.UploadStudyPdfReport(studyReport.FileReference, studyReport.PatientId, studyReport.StudyDate).GetAwaiter().GetResult();
                         if (!apiResult.Success)
                         {
                             // A 404 is reported as "Study Not Found" instead of the server's

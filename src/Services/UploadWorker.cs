@@ -47,6 +47,7 @@ public class UploadWorker : BackgroundWorker
     private ConcurrentBag<ReceivedDicomFile> _failedDicomFiles = new ConcurrentBag<ReceivedDicomFile>();
     
 	private static UploadWorker _instance = null;
+    private volatile bool _isProcessingBatch;
 
     public Int32 CheckFrequency
     {
@@ -86,9 +87,9 @@ public class UploadWorker : BackgroundWorker
     }
 
     /// <summary>
-    /// Failed files do not count as pending.
+    /// Failed files do not count as pending; the files of the batch being collected or uploaded do.
     /// </summary>
-    public bool HasNotCompletedUploadings => 
+    public bool HasNotCompletedUploadings => _isProcessingBatch ||
         !_importedDicomFiles.IsEmpty || !_receivedDicomFiles.IsEmpty || !_pausedDicomFiles.IsEmpty;
 
     public bool HasFailedUploadings =>
@@ -146,9 +147,9 @@ public class UploadWorker : BackgroundWorker
     {
         while (_failedDicomFiles.TryTake(out var receivedDicomFile))
         {
-            // Every retried file comes back as imported, even one first received. It is then
-            // subject to the pause window and is not deleted after upload.
-            receivedDicomFile.State = FileStates.Imported;
+            // A file from the received folder comes back as received, so it is deleted after upload;
+            // any other comes back as imported and is subject to the pause window.
+            receivedDicomFile.State = receivedDicomFile.FileReference.DirectoryName == Program.ReceivedDirectoryInfo.FullName ? FileStates.Received : FileStates.Imported;
             receivedDicomFile.StateDescription = null;
 
             Enqueue(receivedDicomFile);
@@ -191,13 +192,13 @@ public class UploadWorker : BackgroundWorker
         OnEnqueue?.Invoke(this, new System.ComponentModel.CollectionChangeEventArgs(System.ComponentModel.CollectionChangeAction.Add, receivedDicomFile));
     }
 
-    protected override async void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
+    protected override void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
     {
-        while (!e.Cancel)
+        while (!CancellationPending)
         {
             try
             {
-                await ProcessQueueAsync();
+                ProcessQueueAsync().GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -247,6 +248,7 @@ public class UploadWorker : BackgroundWorker
 
             if (batch.Count > 0)
             {
+                _isProcessingBatch = true;
                 // give the batch a chance to grow: imported files discovery may take a while - wait while the batch is still growing
                 bool IsGrowing;
                 do
@@ -313,6 +315,10 @@ public class UploadWorker : BackgroundWorker
             {
                 MarkFailed(file, new ApiResult { Success = false, Message = ex.Message });
             }
+        }
+        finally
+        {
+            _isProcessingBatch = false;
         }
     }
 

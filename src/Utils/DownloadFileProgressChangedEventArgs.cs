@@ -12,8 +12,8 @@ public class DownloadFileProgressChangedEventArgs
 		TotalBytesToReceive = totalBytesToReceive;
 		UserState = userState;
 
-		// if total bytes is 0, we cannot calculate percentage and should not set it
-		if (totalBytesToReceive != 0)
+		// if total bytes is 0 or unknown (-1), we cannot calculate percentage and should not set it
+		if (totalBytesToReceive > 0)
 		{
 			// The caller's percentage is kept when given; otherwise 50 of 200 bytes gives 25,
 			// truncated toward zero.

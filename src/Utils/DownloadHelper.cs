@@ -58,7 +58,8 @@ public class DownloadHelper : IDisposable
             {
                 var length = file.Length;
                 var buffer = new byte[4096];
-                int s, totalRead = 0;
+                int s;
+                long totalRead = 0;
                 while ((s = await file.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                 {
                     await toStream.WriteAsync(buffer, 0, s, cancellationToken);

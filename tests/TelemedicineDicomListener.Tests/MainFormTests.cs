@@ -22,6 +22,10 @@ public class MainFormTests(CloudFixture cloud)
 
     internal static MainForm Start()
     {
+        // As in a new process: the workers that an earlier start ran are stopped first.
+        UploadWorker.Instance.CancelAsync();
+        PdfReportsUploaderWorker.Instance.CancelAsync();
+        Assert.True(CloudFixture.WaitFor(() => !UploadWorker.Instance.IsBusy && !PdfReportsUploaderWorker.Instance.IsBusy, 30));
         Settings.Default.ApiUsername = CloudFixture.Email;
         Settings.Default.SetApiPassword(CloudFixture.Password);
         Settings.Default.DicomListener_Port = CloudFixture.FreePort();

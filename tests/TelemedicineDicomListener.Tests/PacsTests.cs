@@ -74,6 +74,19 @@ public class PacsTests(CloudFixture cloud, DcmqrscpFixture archive) : IClassFixt
     }
 
     [Fact]
+    public async Task PacsClient_CGet_ServesTheStudyAgainAfterACallerStoppedEarly()
+    {
+        var client = PacsClient.ForPacsServer(archive.Server);
+        await foreach (var file in client.CGetRequest(DcmqrscpFixture.Study1))
+            break;
+        var files = new List<FileInfo>();
+        await foreach (var file in client.CGetRequest(DcmqrscpFixture.Study1))
+            files.Add(file);
+        // Both files of the study; the first retrieve may still hand over the one it had left.
+        Assert.InRange(files.Count, 2, 3);
+    }
+
+    [Fact]
     public void PacsServerForm_TestConnection_SucceedsOnTheArchiveAndFailsOnAClosedPort()
     {
         CloudFixture.OnUiThread(() =>
@@ -196,8 +209,7 @@ public class PacsTests(CloudFixture cloud, DcmqrscpFixture archive) : IClassFixt
         await ConnectHub();
         try
         {
-            if (!UploadWorker.Instance.IsBusy)
-                UploadWorker.Instance.RunWorkerAsync();
+            ReceiveUploadTests.RunUploadWorker();
             await ApiService.RefreshDestinations();
             var destination = ApiService.Destinations.Keys.First();
             JsonElement[] Uploads() => JsonDocument.Parse(cloud.Get("admin/uploads")).RootElement.EnumerateArray().ToArray();

@@ -18,7 +18,6 @@ public class ReceiveUploadTests(CloudFixture cloud)
 {
     private static readonly Guid Group = Guid.Parse("8a1e2f30-0000-4000-8000-000000000101");
     private static readonly Guid Destination = Guid.Parse("d3571a70-0000-4000-8000-000000000201");
-    private static bool _workerStarted;
 
     /// <summary>The listener and the upload worker as MainForm_Load starts them, with the given destination settings.</summary>
     private async Task StartAsync(Guid group = default, Dictionary<string, Settings.SecondaryAeTitle> secondary = null)
@@ -31,12 +30,18 @@ public class ReceiveUploadTests(CloudFixture cloud)
         if (ServerHelper.DicomServer is not { IsListening: true })
             s.DicomListener_Port = CloudFixture.FreePort();
         ServerHelper.StartDicomServer(s.DicomListener_Port, Program.LoggerFactory.CreateLogger("listener"));
-        if (!_workerStarted && !UploadWorker.Instance.IsBusy)
-            UploadWorker.Instance.RunWorkerAsync();
-        _workerStarted = true;
+        RunUploadWorker();
         await cloud.SignInAsync();
         (await cloud.Http.DeleteAsync("admin/uploads")).EnsureSuccessStatusCode();
     }
+
+    /// <summary>Runs the upload worker on the window's thread, as MainForm_Load does, once a cancelled run has stopped.</summary>
+    internal static void RunUploadWorker() => CloudFixture.OnUiThread(() =>
+    {
+        Assert.True(CloudFixture.WaitFor(() => !UploadWorker.Instance.IsBusy || !UploadWorker.Instance.CancellationPending, 30));
+        if (!UploadWorker.Instance.IsBusy)
+            UploadWorker.Instance.RunWorkerAsync();
+    });
 
     private static (int Code, string Output) Dcmtk(string tool, string args)
     {
@@ -99,6 +104,15 @@ public class ReceiveUploadTests(CloudFixture cloud)
         Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").Count == 4, 30));
         Assert.Equal(hashes.OrderBy(h => h.Key), Uploaded("personal").OrderBy(h => h.Key));
         Assert.True(CloudFixture.WaitFor(() => seeds.All(s => !Received(s).Exists) && Journal().Length == 0));
+
+        // The worker runs on between passes until it is cancelled, then stops.
+        CloudFixture.OnUiThread(() =>
+        {
+            Application.DoEvents();
+            Assert.True(UploadWorker.Instance.IsBusy);
+            UploadWorker.Instance.CancelAsync();
+            Assert.True(CloudFixture.WaitFor(() => !UploadWorker.Instance.IsBusy, 30));
+        });
     }
 
     [Fact]
@@ -187,6 +201,12 @@ public class ReceiveUploadTests(CloudFixture cloud)
                 MainFormTests.Invoke(form, "OnRetryFailedUploadings_Click");
                 Assert.False(failedMenu.Visible);
                 Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").ContainsKey("s2_1.dcm") && Journal().Length == 0, 30));
+
+                // An expired token: the 401 signs in again with the saved password, and the upload worker stopped for it runs again.
+                cloud.Http.PostAsync("admin/tokens/revoke", null).Result.EnsureSuccessStatusCode();
+                var again = Task.Run(() => Dcmtk("storescu", Store(s.DicomListener_AeTitle, "s1_2.dcm")));
+                Assert.True(CloudFixture.WaitFor(() => Uploaded("personal").ContainsKey(SopUid("s1_2.dcm") + ".dcm") && Journal().Length == 0, 60));
+                Assert.Equal(0, again.Result.Code);
 
                 // Signed out with a password that no longer works: a new image fails until Clear drops it.
                 s.SetApiPassword("wrong");

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Windows.Forms;
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Properties;
 using TelemedicineDicomListener.Services;
@@ -24,8 +25,17 @@ public class UpdateAndReportsTests(CloudFixture cloud)
         PdfReportsUploaderWorker.Instance.OnUploadingError += handler;
         try
         {
-            PdfReportsUploaderWorker.Instance.RunWorkerAsync();
-            Assert.True(CloudFixture.WaitFor(() => { lock (done) return done.Count >= 2; }, 20));
+            CloudFixture.OnUiThread(() =>
+            {
+                Assert.True(CloudFixture.WaitFor(() => !PdfReportsUploaderWorker.Instance.IsBusy, 30));
+                PdfReportsUploaderWorker.Instance.RunWorkerAsync();
+                Assert.True(CloudFixture.WaitFor(() => { lock (done) return done.Count >= 2; }, 20));
+                // The worker runs on between passes until it is cancelled, then stops.
+                Application.DoEvents();
+                Assert.True(PdfReportsUploaderWorker.Instance.IsBusy);
+                PdfReportsUploaderWorker.Instance.CancelAsync();
+                Assert.True(CloudFixture.WaitFor(() => !PdfReportsUploaderWorker.Instance.IsBusy, 30));
+            });
             var finished = done.Single(r => r.PatientId == "PID001");
             Assert.Equal(StudyReportPdfFile.FileState.Finished, finished.State);
             Assert.Equal("2.25.180390130404947896868665674720502637356", finished.StudyInstanceUid);

@@ -1,5 +1,6 @@
 using TelemedicineDicomListener.Models;
 using TelemedicineDicomListener.Services.UpdateService;
+using TelemedicineDicomListener.Utils;
 
 namespace TelemedicineDicomListener.Tests;
 
@@ -13,6 +14,10 @@ public class UpdateRulesTests
     [InlineData(null, false)]
     public void IsUpdateAvailable_NeedsANewerThreePartVersion(string latest, bool expected)
         => Assert.Equal(expected, ApplicationUpdateChecker.IsUpdateAvailable(latest));
+
+    [Fact]
+    public void DownloadProgress_WithoutAContentLength_IsNeverNegative()
+        => Assert.Equal(0, new DownloadFileProgressChangedEventArgs(4096, -1).ProgressPercentage);
 }
 
 public class StudyReportPdfFileTests

@@ -80,6 +80,15 @@ public class WorklistTests
             menu.PerformClick();
             PumpUntil(() => menu.Enabled);
             Assert.Equal("LKCloud sync error", menu.Text);
+
+            // A window opened with refused keys still lists the stored appointments.
+            Settings.Default.LKCloud_SubscriberKey = "wrong";
+            using var refused = new MWL_MainForm();
+            var refusedMenu = Field<ToolStripMenuItem>(refused, "tsmiLKCloudUpdate");
+            refused.Show();
+            PumpUntil(() => refusedMenu.Enabled);
+            Assert.Equal("LKCloud sync error", refusedMenu.Text);
+            PumpUntil(() => Field<ListView>(refused, "listWorklist").Items.ContainsKey("APT-3"));
         });
 
         using var db = new AppDbContext();
@@ -100,9 +109,9 @@ public class WorklistTests
         var (code, output) = FindScu(Settings.Default.WML_DicomListener_AeTitle, port, day);
         Assert.Equal(0, code);
         Assert.Contains($"[{wanted}]", output);
-        Assert.Contains("[Findme^Patient]", output);
-        Assert.DoesNotContain("Done^Patient", output);
-        Assert.DoesNotContain("Tomorrow^Patient", output);
+        Assert.Contains("[Patient^Findme]", output);
+        Assert.DoesNotContain("Patient^Done", output);
+        Assert.DoesNotContain("Patient^Tomorrow", output);
 
         (code, output) = FindScu("WRONG_AE", port, day);
         Assert.NotEqual(0, code);

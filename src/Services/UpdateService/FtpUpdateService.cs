@@ -56,11 +56,11 @@ public class FtpUpdateService : IUpdateService
         Log.WriteLineWithDate($"[FtpUpdate.DownloadLatestVersion] Start");
 
         long fileSize = await GetFileSizeAsync(_fileUri);
-        var response = await GetFileDownloadStreamAsync(_fileUri);
-        var responseStream = response!.GetResponseStream();
+        using var response = await GetFileDownloadStreamAsync(_fileUri);
+        using var responseStream = response!.GetResponseStream();
 
         File.Delete(_localDownloadPath);
-        var fileStream = File.OpenWrite(_localDownloadPath);
+        using var fileStream = File.OpenWrite(_localDownloadPath);
 
         Memory<byte> buffer = new byte[10 * 1024];
         Log.WriteLineWithDate($"[FtpUpdate.DownloadLatestVersion] Receiving the file from FTP ({_fileUri}; {fileSize} B)");
@@ -126,9 +126,11 @@ public class FtpUpdateService : IUpdateService
         Log.WriteLineWithDate($"[FtpUpdate.StartUpdating] Batch file execution");
         using var currentProcess = Process.GetCurrentProcess();
         string currentProcessPath = currentProcess.MainModule!.FileName!;
-        var processStartInfo = new ProcessStartInfo("cmd", $"/c {batPath} \"{_localDownloadPath}\" \"{currentProcessPath}\"")
+        // The batch file is named from its own folder, so a temp path with spaces is not split.
+        var processStartInfo = new ProcessStartInfo("cmd", $"/c {Path.GetFileName(batPath)} \"{_localDownloadPath}\" \"{currentProcessPath}\"")
         {
-            WindowStyle = ProcessWindowStyle.Hidden
+            WindowStyle = ProcessWindowStyle.Hidden,
+            WorkingDirectory = Path.GetDirectoryName(batPath)
         };
         Process.Start(processStartInfo);
 

@@ -27,6 +27,7 @@ namespace FellowOakDicom.Network
             SOPClassNotSupported = K(0x0122, DicomState.Failure, "SOP class not supported"),
             UnrecognizedOperation = K(0x0211, DicomState.Failure, "Unrecognized operation"),
             StorageElementsDiscarded = K(0xB006, DicomState.Warning, "Warning: elements discarded"),
+            QueryRetrieveSubOpsOneOrMoreFailures = K(0xB000, DicomState.Warning, "Sub-operations complete: one or more failures"),
             QueryRetrieveUnableToPerformSuboperations = K(0xA702, DicomState.Failure, "Out of resources: unable to perform sub-operations"),
             QueryRetrieveMoveDestinationUnknown = K(0xA801, DicomState.Failure, "Move destination unknown"),
             QueryRetrieveIdentifierDoesNotMatchSOPClass = K(0xA900, DicomState.Failure, "Identifier does not match SOP class");
