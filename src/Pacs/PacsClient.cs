@@ -169,13 +169,11 @@ namespace TelemedicineDicomListener.Pacs
         {
             // Only one retrieval per study may run at a time on this client; a second call for the
             // same study yields nothing while the first is active.
-            if (storedDicomFiles.ContainsKey(studyInstanceUid))
+            var dicomFilesInStudy = new ConcurrentQueue<FileInfo>();
+            if (!storedDicomFiles.TryAdd(studyInstanceUid, dicomFilesInStudy))
             {
                 yield break;
             }
-
-            var dicomFilesInStudy = new ConcurrentQueue<FileInfo>();
-            storedDicomFiles.TryAdd(studyInstanceUid, dicomFilesInStudy);
 
             try
             {
@@ -224,7 +222,7 @@ namespace TelemedicineDicomListener.Pacs
             var studyInstanceUid = request.Dataset.GetSingleValue<string>(DicomTag.StudyInstanceUID);
             // Incoming C-STORE requests are accepted only for studies with an active CGetRequest;
             // any other instance is answered with StorageElementsDiscarded and not written.
-            if (!storedDicomFiles.ContainsKey(studyInstanceUid))
+            if (!storedDicomFiles.TryGetValue(studyInstanceUid, out var dicomFilesInStudy))
             {
                 return Task.FromResult(new DicomCStoreResponse(request, DicomStatus.StorageElementsDiscarded));
             }
@@ -233,7 +231,7 @@ namespace TelemedicineDicomListener.Pacs
             // A random name keeps two instances from overwriting each other, and the move fails
             // rather than replacing an existing file.
             request.File.File.Move(Path.Combine(Program.ReceivedDirectoryInfo.FullName, rndName), false);
-            storedDicomFiles[studyInstanceUid].Enqueue(new FileInfo(request.File.File.Name));
+            dicomFilesInStudy.Enqueue(new FileInfo(request.File.File.Name));
             return Task.FromResult(new DicomCStoreResponse(request, DicomStatus.Success));
         }
     }

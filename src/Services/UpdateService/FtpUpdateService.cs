@@ -80,8 +80,6 @@ public class FtpUpdateService : IUpdateService
             }
             progressChangedCallback?.Invoke(this, new ProgressChangedEventArgs((int)(fileStream.Length * 100L / fileSize), null));
         }
-        fileStream.Dispose();
-        response.Dispose();
 
         Log.WriteLineWithDate($"[FtpUpdate.DownloadLatestVersion] Finished");
     }
