@@ -47,7 +47,7 @@ public class DownloadingProgressForm : Form
     private GroupBox downloadFileGroupBox;
     private SaveFileDialog saveFileDialog;
     private Button pauseBtn;
-    private CheckBox startWithProgressBox;
+    private CheckBox ignorePreviousStateBox;
     private CheckBox skipErrorsBox;
     private System.ComponentModel.IContainer components = null;
 
@@ -62,7 +62,7 @@ public class DownloadingProgressForm : Form
         totalProgressBar.Maximum = MAX_PROGRESS;
         fileProgressBar.Maximum = MAX_PROGRESS;
 
-        _service = new DicomDownloaderService(Path, true);
+        _service = new DicomDownloaderService(Path, SHOW_FILE_PROGRESS);
         _reportCreator = new DicomDownloaderReportCreator();
         _cancellationTokenSource = new CancellationTokenSource();
         _isDownloadingProcess = false;
@@ -170,8 +170,7 @@ public class DownloadingProgressForm : Form
 
     /// <summary>
     /// ClearOldJobsAsync runs here, once the form is shown, rather than in the load handler,
-    /// because the existing comment below notes that the job and database calls deadlock when
-    /// started from load on the UI thread.
+    /// because the job and database calls deadlock when started from load on the UI thread.
     /// </summary>
     protected override async void OnShown(EventArgs e)
     {
@@ -205,7 +204,6 @@ public class DownloadingProgressForm : Form
     protected void RegisterProgressHandlers()
     {
         _service.TotalProgressChanged += ChangeTotalProgress;
-        const bool SHOW_FILE_PROGRESS = true;
         if (SHOW_FILE_PROGRESS == true)
         {
             _service.DownloadFileProgressChanged += ChangeFileProgress;
@@ -215,7 +213,6 @@ public class DownloadingProgressForm : Form
     protected void UnregisterProgressHandlers()
     {
         _service.TotalProgressChanged -= ChangeTotalProgress;
-        const bool SHOW_FILE_PROGRESS = true;
         if (SHOW_FILE_PROGRESS == true)
         {
             _service.DownloadFileProgressChanged -= ChangeFileProgress;
@@ -265,7 +262,7 @@ public class DownloadingProgressForm : Form
         {
             if (skipErrors == false)
             {
-                MessageBox.Show($"{e.Message}", "Error Downloading Process", 
+                MessageBox.Show(e.Message, "Error Downloading Process", 
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -302,7 +299,7 @@ public class DownloadingProgressForm : Form
         {
             if (skipErrors == false)
             {
-                MessageBox.Show($"{e.Message}", "Error Downloading Process",
+                MessageBox.Show(e.Message, "Error Downloading Process",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -334,7 +331,7 @@ public class DownloadingProgressForm : Form
         }
         catch (Exception e)
         {
-            MessageBox.Show($"{e.Message}", "Error during Report creation",
+            MessageBox.Show(e.Message, "Error during Report creation",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
@@ -476,7 +473,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = false;
         closeBtn.Text = "Cancel";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -487,7 +484,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = true;
         closeBtn.Text = "Cancel";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -497,7 +494,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = true;
         closeBtn.Text = "Close";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -508,7 +505,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = true;
         closeBtn.Text = "Close";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -519,7 +516,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = true;
         closeBtn.Text = "Close";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -530,7 +527,7 @@ public class DownloadingProgressForm : Form
         startBtn.Enabled = true;
         closeBtn.Text = "Close";
 
-        startWithProgressBox.Enabled = false;
+        ignorePreviousStateBox.Enabled = false;
         skipErrorsBox.Enabled = false;
     }
 
@@ -579,8 +576,7 @@ public class DownloadingProgressForm : Form
         {
             if (IsStarted == false)
             {
-                // The checkbox means "ignore previous state", so its value is inverted here.
-                bool usePreviousDownloadState = !startWithProgressBox.Checked;
+                bool usePreviousDownloadState = !ignorePreviousStateBox.Checked;
                 bool skipErrorsState = skipErrorsBox.Checked;
                 await StartAsync(usePreviousDownloadState, skipErrorsState);
             }
@@ -647,7 +643,7 @@ public class DownloadingProgressForm : Form
             dynamicSpeedLabel = new Label();
             startBtn = new Button();
             generalGroupBox = new GroupBox();
-            startWithProgressBox = new CheckBox();
+            ignorePreviousStateBox = new CheckBox();
             downloadFileGroupBox = new GroupBox();
             saveFileDialog = new SaveFileDialog();
             skipErrorsBox = new CheckBox();
@@ -774,7 +770,7 @@ public class DownloadingProgressForm : Form
             // generalGroupBox
             // 
             generalGroupBox.Controls.Add(skipErrorsBox);
-            generalGroupBox.Controls.Add(startWithProgressBox);
+            generalGroupBox.Controls.Add(ignorePreviousStateBox);
             generalGroupBox.Controls.Add(totalProgressBar);
             generalGroupBox.Controls.Add(closeBtn);
             generalGroupBox.Controls.Add(startBtn);
@@ -790,15 +786,15 @@ public class DownloadingProgressForm : Form
             generalGroupBox.TabStop = false;
             generalGroupBox.Text = "Downloading Process";
             // 
-            // startWithProgressBox
+            // ignorePreviousStateBox
             // 
-            startWithProgressBox.AutoSize = true;
-            startWithProgressBox.Location = new System.Drawing.Point(477, 125);
-            startWithProgressBox.Name = "startWithProgressBox";
-            startWithProgressBox.Size = new System.Drawing.Size(192, 19);
-            startWithProgressBox.TabIndex = 14;
-            startWithProgressBox.Text = "Ignore previous download state";
-            startWithProgressBox.UseVisualStyleBackColor = true;
+            ignorePreviousStateBox.AutoSize = true;
+            ignorePreviousStateBox.Location = new System.Drawing.Point(477, 125);
+            ignorePreviousStateBox.Name = "ignorePreviousStateBox";
+            ignorePreviousStateBox.Size = new System.Drawing.Size(192, 19);
+            ignorePreviousStateBox.TabIndex = 14;
+            ignorePreviousStateBox.Text = "Ignore previous download state";
+            ignorePreviousStateBox.UseVisualStyleBackColor = true;
             // 
             // downloadFileGroupBox
             // 

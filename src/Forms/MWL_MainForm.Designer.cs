@@ -35,7 +35,7 @@ namespace TelemedicineDicomListener.Forms
             System.Windows.Forms.ColumnHeader clmnPatientBirthDate = new System.Windows.Forms.ColumnHeader();
             System.Windows.Forms.ColumnHeader clmnPatientId = new System.Windows.Forms.ColumnHeader();
             System.Windows.Forms.ColumnHeader clmnStudyDate = new System.Windows.Forms.ColumnHeader();
-            System.Windows.Forms.ColumnHeader clmnStudyTypeHeader = new System.Windows.Forms.ColumnHeader();
+            System.Windows.Forms.ColumnHeader clmnStudyType = new System.Windows.Forms.ColumnHeader();
             this.clmnState = new System.Windows.Forms.ColumnHeader();
             this.menuStrip1 = new System.Windows.Forms.MenuStrip();
             this.tsmiMWLSettings = new System.Windows.Forms.ToolStripMenuItem();
@@ -79,10 +79,10 @@ namespace TelemedicineDicomListener.Forms
             clmnStudyDate.Text = "Study Date";
             clmnStudyDate.Width = 120;
             // 
-            // clmnStudyTypeHeader
+            // clmnStudyType
             // 
-            clmnStudyTypeHeader.Text = "Study Type";
-            clmnStudyTypeHeader.Width = 200;
+            clmnStudyType.Text = "Study Type";
+            clmnStudyType.Width = 200;
             // 
             // clmnState
             // 
@@ -137,7 +137,7 @@ namespace TelemedicineDicomListener.Forms
             clmnPatientId,
             clmnPatientName,
             clmnPatientBirthDate,
-            clmnStudyTypeHeader,
+            clmnStudyType,
             this.clmnState});
             this.listWorklist.Font = new System.Drawing.Font("Segoe UI", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
             this.listWorklist.FullRowSelect = true;
@@ -248,7 +248,6 @@ namespace TelemedicineDicomListener.Forms
         private System.Windows.Forms.ContextMenuStrip cmnuWorklistItem;
         private System.Windows.Forms.ToolStripMenuItem cmnuWorklistItem_Copy;
         private System.Windows.Forms.ToolStripMenuItem cmnuWorklistItem_Delete;
-        private System.Windows.Forms.ColumnHeader clmnStudyType;
         private System.Windows.Forms.ToolStripMenuItem cmnuWorklistItem_Edit;
         private System.Windows.Forms.ColumnHeader clmnState;
     }

@@ -234,7 +234,6 @@ namespace TelemedicineDicomListener.Forms
             {
                 if (wmlWorklistItemForm.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
                 {
-                    // Not awaited, so the dialog handler returns before the list is refilled.
                     _ = UpdateWMLList();
                 }
             }

@@ -64,7 +64,7 @@ namespace TelemedicineDicomListener.Forms
             this.tsmiSelectFile = new System.Windows.Forms.ToolStripMenuItem();
             this.tsmiSelectFolder = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
-            this.tsmiManulUploadingSettings = new System.Windows.Forms.ToolStripMenuItem();
+            this.tsmiManualUploadingSettings = new System.Windows.Forms.ToolStripMenuItem();
             this.tsmiLogs = new System.Windows.Forms.ToolStripMenuItem();
             this.tsmiClearLog = new System.Windows.Forms.ToolStripMenuItem();
             this.tsmiOpenLogFolder = new System.Windows.Forms.ToolStripMenuItem();
@@ -286,7 +286,7 @@ namespace TelemedicineDicomListener.Forms
             this.tsmiSelectFile,
             this.tsmiSelectFolder,
             this.toolStripSeparator3,
-            this.tsmiManulUploadingSettings});
+            this.tsmiManualUploadingSettings});
             this.mnuManualUpload.Name = "mnuManualUpload";
             this.mnuManualUpload.Size = new System.Drawing.Size(100, 24);
             this.mnuManualUpload.Text = "Manual Upload";
@@ -312,12 +312,12 @@ namespace TelemedicineDicomListener.Forms
             this.toolStripSeparator3.Name = "toolStripSeparator3";
             this.toolStripSeparator3.Size = new System.Drawing.Size(145, 6);
             // 
-            // tsmiManulUploadingSettings
+            // tsmiManualUploadingSettings
             // 
-            this.tsmiManulUploadingSettings.Name = "tsmiManulUploadingSettings";
-            this.tsmiManulUploadingSettings.Size = new System.Drawing.Size(148, 22);
-            this.tsmiManulUploadingSettings.Text = "Settings";
-            this.tsmiManulUploadingSettings.Click += new System.EventHandler(this.ManualUploadingSettings_Click);
+            this.tsmiManualUploadingSettings.Name = "tsmiManualUploadingSettings";
+            this.tsmiManualUploadingSettings.Size = new System.Drawing.Size(148, 22);
+            this.tsmiManualUploadingSettings.Text = "Settings";
+            this.tsmiManualUploadingSettings.Click += new System.EventHandler(this.ManualUploadingSettings_Click);
             // 
             // tsmiLogs
             // 
@@ -567,7 +567,7 @@ namespace TelemedicineDicomListener.Forms
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
         private System.Windows.Forms.ToolStripMenuItem tsmiRefresh;
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator3;
-        private System.Windows.Forms.ToolStripMenuItem tsmiManulUploadingSettings;
+        private System.Windows.Forms.ToolStripMenuItem tsmiManualUploadingSettings;
         private System.Windows.Forms.ImageList imageList1;
         private System.Windows.Forms.ToolStripMenuItem tsmiPdfReportsSettings;
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator4;

@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using TelemedicineDicomListener.Models;
@@ -125,8 +124,8 @@ namespace TelemedicineDicomListener.Forms
             UploadWorker.Instance.RestorePending();
             UploadWorker.Instance.RunWorkerAsync();
 
-            PdfReportsUploaderWorker.Instance.OnUploadingSuccess += PdfReportsUploaderWorker_OnSuccess;
-            PdfReportsUploaderWorker.Instance.OnUploadingError += PdfReportsUploaderWorker_OnSuccess;
+            PdfReportsUploaderWorker.Instance.OnUploadingSuccess += PdfReportsUploaderWorker_OnUploadingDone;
+            PdfReportsUploaderWorker.Instance.OnUploadingError += PdfReportsUploaderWorker_OnUploadingDone;
 
             PdfReportsUploaderWorker.Instance.RunWorkerAsync();
 
@@ -261,37 +260,37 @@ namespace TelemedicineDicomListener.Forms
             ReceivedDicomFile rdf = (ReceivedDicomFile)e.Element;
             Invoke(new MethodInvoker(() =>
             {
-                ListViewGroup item = listView1.Groups[rdf.StudyInstanceUid];
+                ListViewGroup group = listView1.Groups[rdf.StudyInstanceUid];
 
-                if (item is null)
+                if (group is null)
                 {
-                    item = new ListViewGroup
+                    group = new ListViewGroup
                     {
                         Name = rdf.StudyInstanceUid,
                         Header = $"{rdf.StudyDescription} - {rdf.StudyDate:d}",
                         Subtitle = $"Patient: {rdf.PatientName}; DOB: {rdf.PatientBirthDate:d}",
                         CollapsedState = ListViewGroupCollapsedState.Collapsed,
                     };
-                    listView1.Groups.Insert(0, item);
+                    listView1.Groups.Insert(0, group);
                 }
-                var itemi = listView1.Items[rdf.Id];
-                if (itemi is null)
+                var item = listView1.Items[rdf.Id];
+                if (item is null)
                 {
-                    itemi = new ListViewItem
+                    item = new ListViewItem
                     {
                         Name = rdf.Id,
                         Text = rdf.SOPInstanceUID,
-                        Group = item,
+                        Group = group,
                         Tag = rdf,
                     };
-                    itemi.SubItems.Add(rdf.ReceivedAt.ToString("g"));
-                    itemi.SubItems.Add(rdf.StateToString());
-                    listView1.Items.Add(itemi);
+                    item.SubItems.Add(rdf.ReceivedAt.ToString("g"));
+                    item.SubItems.Add(rdf.StateToString());
+                    listView1.Items.Add(item);
                     Log.WriteLineWithDate($"Enqueue: {rdf}");
                 }
                 else
                 {
-                    itemi.SubItems[clmnStatus.Index].Text = rdf.StateToString();
+                    item.SubItems[clmnStatus.Index].Text = rdf.StateToString();
                     Log.WriteLineWithDate($"Enqueue Update: {rdf}");
                 }
 
@@ -302,7 +301,7 @@ namespace TelemedicineDicomListener.Forms
                 }
                 else if (rdf.State == ReceivedDicomFile.FileStates.Paused)
                 {
-                    item.TitleImageKey = "clock.png";
+                    group.TitleImageKey = "clock.png";
                 }
             }));
         }
@@ -344,60 +343,60 @@ namespace TelemedicineDicomListener.Forms
             }
         }
 
-        private void PdfReportsUploaderWorker_OnSuccess(object? sender, System.ComponentModel.CollectionChangeEventArgs e)
+        private void PdfReportsUploaderWorker_OnUploadingDone(object? sender, System.ComponentModel.CollectionChangeEventArgs e)
         {
             StudyReportPdfFile studyReportFile = (StudyReportPdfFile)e.Element;
             Invoke(new MethodInvoker(() =>
             {
-                ListViewGroup item = listView1.Groups[studyReportFile.StudyInstanceUid];
-                if (item is null)
+                ListViewGroup group = listView1.Groups[studyReportFile.StudyInstanceUid];
+                if (group is null)
                 {
-                    item = listView1.Groups["StudyReports"];
+                    group = listView1.Groups["StudyReports"];
                 }
-                if (item is null)
+                if (group is null)
                 {
-                    item = new ListViewGroup
+                    group = new ListViewGroup
                     {
                         Name = "StudyReports",
                         Header = "Study Reports",
                         CollapsedState = ListViewGroupCollapsedState.Expanded,
                     };
-                    listView1.Groups.Add(item);
+                    listView1.Groups.Add(group);
                 }
 
-                var itemi = listView1.Items[studyReportFile.Id];
-                if (itemi is null)
+                var item = listView1.Items[studyReportFile.Id];
+                if (item is null)
                 {
-                    itemi = new ListViewItem
+                    item = new ListViewItem
                     {
                         Name = studyReportFile.Id,
                         Text = studyReportFile.FileReference.Name,
-                        Group = item,
+                        Group = group,
                         Tag = studyReportFile,
                     };
-                    itemi.SubItems.Add(studyReportFile.FoundAt.ToString("g"));
-                    itemi.SubItems.Add(studyReportFile.StateToString());
-                    listView1.Items.Add(itemi);
+                    item.SubItems.Add(studyReportFile.FoundAt.ToString("g"));
+                    item.SubItems.Add(studyReportFile.StateToString());
+                    listView1.Items.Add(item);
                     Log.WriteLineWithDate($"Study Report Found: {studyReportFile}");
                 }
                 else
                 {
-                    string oldState = studyReportFile.StateToString();
-                    if (studyReportFile.StudyInstanceUid is not null && itemi.Group.Name != studyReportFile.StudyInstanceUid)
+                    string newState = studyReportFile.StateToString();
+                    if (studyReportFile.StudyInstanceUid is not null && item.Group.Name != studyReportFile.StudyInstanceUid)
                     {
-                        item = listView1.Groups[studyReportFile.StudyInstanceUid];
-                        if (item is not null)
+                        group = listView1.Groups[studyReportFile.StudyInstanceUid];
+                        if (group is not null)
                         {
-                            itemi.Group = null;
-                            item.Items.Add(itemi);
+                            item.Group = null;
+                            group.Items.Add(item);
                         }
                     }
-                    if (itemi.SubItems[clmnStatus.Index].Text != oldState)
+                    if (item.SubItems[clmnStatus.Index].Text != newState)
                     {
-                        itemi.SubItems[clmnStatus.Index].Text = studyReportFile.StateToString();
+                        item.SubItems[clmnStatus.Index].Text = studyReportFile.StateToString();
                         Log.WriteLineWithDate($"Study Report Update: {studyReportFile}");
                     }
-                    itemi.Tag = studyReportFile;
+                    item.Tag = studyReportFile;
                 }
             }));
         }
@@ -525,14 +524,14 @@ namespace TelemedicineDicomListener.Forms
                     tsmiChangeDestination.Text = $"Destination: " + menuitem.Text;
                     Settings.Default.ApiUploadExchangeGroupId = ((ExchangeGroup)menuitem.Tag).Id;
                     Settings.Default.ApiUploadExchangeGroupCorporate = ((ExchangeGroup)menuitem.Tag).IsCorporate;
-                    ((ApplicationSettingsBase)Settings.Default).Save();
+                    Settings.Default.Save();
                     foreach (var item in tsmiChangeDestination.DropDownItems)
                     {
                         if (item is not ToolStripMenuItem) continue;
-                        var si = (ToolStripMenuItem)item;
-                        if (si.CheckState == CheckState.Checked && si != menuitem)
+                        var destinationItem = (ToolStripMenuItem)item;
+                        if (destinationItem.CheckState == CheckState.Checked && destinationItem != menuitem)
                         {
-                            si.CheckState = CheckState.Unchecked;
+                            destinationItem.CheckState = CheckState.Unchecked;
                         }
                     }
                     tsmiChangeDestination.Enabled = true;
@@ -650,30 +649,30 @@ namespace TelemedicineDicomListener.Forms
 
         private void SelectFileForManualUploading(object? sender, EventArgs e)
         {
-            var openFile = openFileDialog1.ShowDialog();
-            if (openFile != DialogResult.OK)
+            var result = openFileDialog1.ShowDialog();
+            if (result != DialogResult.OK)
             {
                 return;
             }
             var files = openFileDialog1.FileNames;
-            foreach (var i in files)
+            foreach (var file in files)
             {
-                ImportDicomFile(i);
+                ImportDicomFile(file);
                 Application.DoEvents();
             }
         }
 
         private void SelectFolderForManualUploading(object? sender, EventArgs e)
         {
-            var openFile = folderBrowserDialog1.ShowDialog();
-            if (openFile != DialogResult.OK)
+            var result = folderBrowserDialog1.ShowDialog();
+            if (result != DialogResult.OK)
             {
                 return;
             }
             var files = Directory.GetFiles(folderBrowserDialog1.SelectedPath, "*.*", SearchOption.AllDirectories);
-            foreach (var i in files)
+            foreach (var file in files)
             {
-                ImportDicomFile(i);
+                ImportDicomFile(file);
                 Application.DoEvents();
             }
         }

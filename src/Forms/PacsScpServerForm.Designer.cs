@@ -92,7 +92,7 @@ namespace TelemedicineDicomListener.Forms
             btnSaveAETitle.TabIndex = 4;
             btnSaveAETitle.Text = "Save";
             btnSaveAETitle.UseVisualStyleBackColor = true;
-            btnSaveAETitle.Click += button1_Click;
+            btnSaveAETitle.Click += btnSaveAETitle_Click;
             // 
             // AETitleErrorLabel
             // 

@@ -10,38 +10,37 @@ namespace TelemedicineDicomListener.Forms
         public PacsScpServerForm()
         {
             InitializeComponent();
-            textBox1.Text = global::TelemedicineDicomListener.Properties.Settings.Default.PACSScpAETitle;
+            textBox1.Text = Settings.Default.PACSScpAETitle;
             // Assigning Value throws ArgumentOutOfRangeException if the saved port is outside the
             // control's range of 1–65000.
-            numericUpDown1.Value = global::TelemedicineDicomListener.Properties.Settings.Default.PACSScpPort;
+            numericUpDown1.Value = Settings.Default.PACSScpPort;
             AETitleErrorLabel.Visible = false;
             PortErrorLabel.Visible = false;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnSaveAETitle_Click(object sender, EventArgs e)
         {
-            bool hasEverythingWrong = false;
+            bool isAeTitleInUse = false;
             var listenerAe = Settings.Default.DicomListener_AeTitle;
             var wmlListenerAe = Settings.Default.WML_DicomListener_AeTitle;
             // Exact, case-sensitive match against both listener titles and every key in
             // ApiSecondaryAeTitles.
-            if(textBox1.Text == listenerAe || textBox1.Text == wmlListenerAe || Settings.Default.ApiSecondaryAeTitles.ContainsKey(textBox1.Text)) hasEverythingWrong = true;
+            if(textBox1.Text == listenerAe || textBox1.Text == wmlListenerAe || Settings.Default.ApiSecondaryAeTitles.ContainsKey(textBox1.Text)) isAeTitleInUse = true;
             
-            bool validPort = false;
+            bool isPortInUse = false;
             var listenerPort = Settings.Default.DicomListener_Port;
             var wmlListenerPort = Settings.Default.WML_DicomListener_Port;
             var port = (int) numericUpDown1.Value;
-            // True here means the port clashes with one of the two listener ports.
-            if(port == listenerPort || port == wmlListenerPort) validPort = true;
+            if(port == listenerPort || port == wmlListenerPort) isPortInUse = true;
             
             // Both labels are set on every click, so a cleared clash also hides its old error.
-            AETitleErrorLabel.Visible = hasEverythingWrong;
-            PortErrorLabel.Visible = validPort;
+            AETitleErrorLabel.Visible = isAeTitleInUse;
+            PortErrorLabel.Visible = isPortInUse;
             
-            if (hasEverythingWrong || validPort) return;
+            if (isAeTitleInUse || isPortInUse) return;
             
             Settings.Default.PACSScpAETitle = textBox1.Text;
-            Settings.Default.PACSScpPort = (int)port;
+            Settings.Default.PACSScpPort = port;
             // The settings are saved before the query servers are rewritten and the server is
             // refreshed.
             Settings.Default.Save();

@@ -30,8 +30,8 @@ namespace TelemedicineDicomListener.Forms
         {
             btnSave = new Button();
             label8 = new Label();
-            btnAddSecondaryAeTitle = new Button();
-            btnDeleteSecondaryAeTitle = new Button();
+            btnAddPacsServer = new Button();
+            btnDeletePacsServer = new Button();
             listBox1 = new ListBox();
             label9 = new Label();
             cbEnablePacsClient = new CheckBox();
@@ -59,27 +59,27 @@ namespace TelemedicineDicomListener.Forms
             label8.TabIndex = 15;
             label8.Text = "PACS Servers:";
             // 
-            // btnAddSecondaryAeTitle
+            // btnAddPacsServer
             // 
-            btnAddSecondaryAeTitle.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            btnAddSecondaryAeTitle.Location = new Point(377, 64);
-            btnAddSecondaryAeTitle.Name = "btnAddSecondaryAeTitle";
-            btnAddSecondaryAeTitle.Size = new Size(75, 23);
-            btnAddSecondaryAeTitle.TabIndex = 17;
-            btnAddSecondaryAeTitle.Text = "Add";
-            btnAddSecondaryAeTitle.UseVisualStyleBackColor = true;
-            btnAddSecondaryAeTitle.Click += btnAddPacsServer_Click;
+            btnAddPacsServer.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            btnAddPacsServer.Location = new Point(377, 64);
+            btnAddPacsServer.Name = "btnAddPacsServer";
+            btnAddPacsServer.Size = new Size(75, 23);
+            btnAddPacsServer.TabIndex = 17;
+            btnAddPacsServer.Text = "Add";
+            btnAddPacsServer.UseVisualStyleBackColor = true;
+            btnAddPacsServer.Click += btnAddPacsServer_Click;
             // 
-            // btnDeleteSecondaryAeTitle
+            // btnDeletePacsServer
             // 
-            btnDeleteSecondaryAeTitle.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            btnDeleteSecondaryAeTitle.Location = new Point(377, 93);
-            btnDeleteSecondaryAeTitle.Name = "btnDeleteSecondaryAeTitle";
-            btnDeleteSecondaryAeTitle.Size = new Size(75, 23);
-            btnDeleteSecondaryAeTitle.TabIndex = 18;
-            btnDeleteSecondaryAeTitle.Text = "Delete";
-            btnDeleteSecondaryAeTitle.UseVisualStyleBackColor = true;
-            btnDeleteSecondaryAeTitle.Click += btnDeletePacsServer_Click;
+            btnDeletePacsServer.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            btnDeletePacsServer.Location = new Point(377, 93);
+            btnDeletePacsServer.Name = "btnDeletePacsServer";
+            btnDeletePacsServer.Size = new Size(75, 23);
+            btnDeletePacsServer.TabIndex = 18;
+            btnDeletePacsServer.Text = "Delete";
+            btnDeletePacsServer.UseVisualStyleBackColor = true;
+            btnDeletePacsServer.Click += btnDeletePacsServer_Click;
             // 
             // listBox1
             // 
@@ -124,8 +124,8 @@ namespace TelemedicineDicomListener.Forms
             ClientSize = new Size(464, 421);
             Controls.Add(label9);
             Controls.Add(listBox1);
-            Controls.Add(btnDeleteSecondaryAeTitle);
-            Controls.Add(btnAddSecondaryAeTitle);
+            Controls.Add(btnDeletePacsServer);
+            Controls.Add(btnAddPacsServer);
             Controls.Add(label8);
             Controls.Add(cbEnablePacsClient);
             Controls.Add(btnSave);
@@ -136,7 +136,7 @@ namespace TelemedicineDicomListener.Forms
             Name = "PacsSettingsForm";
             StartPosition = FormStartPosition.CenterParent;
             Text = "PACS Settings";
-            Load += DicomListenerSettingsForm_Load;
+            Load += PacsSettingsForm_Load;
             ResumeLayout(false);
             PerformLayout();
         }
@@ -144,8 +144,8 @@ namespace TelemedicineDicomListener.Forms
         #endregion
         private Button btnSave;
         private Label label8;
-        private Button btnAddSecondaryAeTitle;
-        private Button btnDeleteSecondaryAeTitle;
+        private Button btnAddPacsServer;
+        private Button btnDeletePacsServer;
         private ListBox listBox1;
         private Label label9;
         private CheckBox cbEnablePacsClient;

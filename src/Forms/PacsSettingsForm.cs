@@ -9,7 +9,7 @@ namespace TelemedicineDicomListener.Forms
             InitializeComponent();
         }
 
-        private void DicomListenerSettingsForm_Load(object sender, EventArgs e)
+        private void PacsSettingsForm_Load(object sender, EventArgs e)
         {
             // Input is blocked while the list is rebuilt.
             Enabled = false;

@@ -122,7 +122,7 @@ public class PacsTests(CloudFixture cloud, DcmqrscpFixture archive) : IClassFixt
                 C<NumericUpDown>(d, "txtPort").Value = 4242;
                 C<Button>(d, "btnSave").PerformClick();
             });
-            C<Button>(form, "btnAddSecondaryAeTitle").PerformClick();
+            C<Button>(form, "btnAddPacsServer").PerformClick();
             var added = Settings.Default.PacsServers.Values.Single(s => s.Name == "Added");
             Assert.Equal(4242, added.Port);
 
@@ -138,7 +138,7 @@ public class PacsTests(CloudFixture cloud, DcmqrscpFixture archive) : IClassFixt
 
             list.SelectedItem = list.Items.Cast<Settings.PacsServer>().Single(s => s.Id == added.Id);
             OnDialog<Form>(d => d.DialogResult = DialogResult.Yes);
-            C<Button>(form, "btnDeleteSecondaryAeTitle").PerformClick();
+            C<Button>(form, "btnDeletePacsServer").PerformClick();
             Assert.False(Settings.Default.PacsServers.ContainsKey(added.Id));
             Assert.DoesNotContain(list.Items.Cast<Settings.PacsServer>(), s => s.Id == added.Id);
         });
