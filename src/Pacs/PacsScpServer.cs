@@ -77,9 +77,9 @@ namespace TelemedicineDicomListener.Pacs
         /// These fields are shared by every association and by the static start and stop methods.
         /// The AE map both admits calling AEs and resolves where retrieved studies are sent.
         /// </summary>
-        private static Dictionary<string, (string host, int port)>? _aeMap = null!;
-        private static string? _localAeTitle = null!;
-        private static IDicomServer? _server = null!;
+        private static Dictionary<string, (string host, int port)>? _aeMap;
+        private static string? _localAeTitle;
+        private static IDicomServer? _server;
 
         /// <summary>
         /// Starts the DICOM SCP server on the configured port.
@@ -892,9 +892,9 @@ namespace TelemedicineDicomListener.Pacs
             for (int attempt = 0; attempt < maxAttempts; attempt++)
             {
                 var statusResultCheck = await Services.ApiService.CheckDownloadJobStatus(jobId);
-				var status = statusResultCheck.Data as JobResponseSpecific;
+				var jobResponse = statusResultCheck.Data as JobResponseSpecific;
 				// Only the first job item is checked.
-				string statusResult = status.JobItems[0].Value.Status;
+				string statusResult = jobResponse.JobItems[0].Value.Status;
 				// "Error" in any case, or an empty status, ends the wait with null. Any status
 				// other than these and "Done" keeps the job polling.
 				if (statusResult?.Equals("Error", StringComparison.OrdinalIgnoreCase) == true || string.IsNullOrEmpty(statusResult))
@@ -907,7 +907,7 @@ namespace TelemedicineDicomListener.Pacs
                 if (statusResult == "Done")
                 {
                     Log.WriteLineWithDate($"Job {jobId} completed, received download token");
-                    return status.JobItems[0].Value.DownloadToken;
+                    return jobResponse.JobItems[0].Value.DownloadToken;
                 }
 
                 // Send pending if interval passed

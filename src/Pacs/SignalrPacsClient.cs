@@ -417,7 +417,7 @@ namespace TelemedicineDicomListener.Pacs
             public string AccessionNumber { get; set; }
             public string Modality { get; set; }
 
-            public static DicomFileSearchResponse FromDicomFileDataset(DicomDataset dicomFileDataset, Guid pacsServerid = default)
+            public static DicomFileSearchResponse FromDicomFileDataset(DicomDataset dicomFileDataset, Guid pacsServerId = default)
             {
                 // GetSingleValue throws when StudyInstanceUID is absent, and likewise PatientID.
                 // The other tags fall back to defaults.
@@ -443,7 +443,7 @@ namespace TelemedicineDicomListener.Pacs
 
                 return new DicomFileSearchResponse
                 {
-                    PacServerId = pacsServerid,
+                    PacServerId = pacsServerId,
 
                     StudyInstanceUID = studyInstanceUid,
                     StudyID = studyId,

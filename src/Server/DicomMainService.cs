@@ -128,9 +128,9 @@ namespace TelemedicineDicomListener.Server
             // A null result means the file is unreadable or lacks required attributes. It is
             // deleted so it does not stay in the received directory. A failed delete is only
             // logged, and the response is still a failure.
-            var f = ReceivedDicomFile.FromFile(request.File.File.Name);
+            var receivedFile = ReceivedDicomFile.FromFile(request.File.File.Name);
 
-            if (f is null)
+            if (receivedFile is null)
             {
                 Logger.Log((LogLevel)98, "OnCStoreRequest Error: {0} could not be read or is missing required attributes.", request.File.File.Name);
 
@@ -148,37 +148,37 @@ namespace TelemedicineDicomListener.Server
 
             // This holds the called title, not the calling one, so the secondary lookup below is
             // keyed by the station name the sender addressed.
-            f.FromAeTitle = Association.CalledAE;
-            f.State = ReceivedDicomFile.FileStates.Received;
-            f.StateDescription = f.FromAeTitle;
+            receivedFile.FromAeTitle = Association.CalledAE;
+            receivedFile.State = ReceivedDicomFile.FileStates.Received;
+            receivedFile.StateDescription = receivedFile.FromAeTitle;
 
             // For the primary title there is no entry, so secondary stays null and the file goes
             // to storage.
-            Settings.Default.ApiSecondaryAeTitles.TryGetValue(f.FromAeTitle, out var secondary);
+            Settings.Default.ApiSecondaryAeTitles.TryGetValue(receivedFile.FromAeTitle, out var secondary);
 
             // Auto exchange for a secondary title takes precedence. Otherwise a non-empty group id
             // selects group storage, and plain storage is the last choice.
             if (secondary is not null && secondary.IsAutoExchangeEnabled)
             {
-                f.Action = ReceivedDicomFile.FileActions.Exchange;
-                f.ExchangeDestinations = secondary.AutoExchangeDestinations;
+                receivedFile.Action = ReceivedDicomFile.FileActions.Exchange;
+                receivedFile.ExchangeDestinations = secondary.AutoExchangeDestinations;
             }
             else
             {
                 if (Settings.Default.ApiUploadExchangeGroupId != Guid.Empty)
                 {
-                    f.Action = ReceivedDicomFile.FileActions.StorageGroup;
-                    f.ExchangeDestinations = null;
+                    receivedFile.Action = ReceivedDicomFile.FileActions.StorageGroup;
+                    receivedFile.ExchangeDestinations = null;
                 }
                 else
                 {
-                    f.Action = ReceivedDicomFile.FileActions.Storage;
-                    f.ExchangeDestinations = null;
+                    receivedFile.Action = ReceivedDicomFile.FileActions.Storage;
+                    receivedFile.ExchangeDestinations = null;
                 }
             }
             
             // Success is reported once the file is queued, before any upload has run.
-            UploadWorker.Instance.Enqueue(f);
+            UploadWorker.Instance.Enqueue(receivedFile);
 
             return Task.FromResult(new DicomCStoreResponse(request, DicomStatus.Success));
         }

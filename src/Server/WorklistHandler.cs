@@ -13,9 +13,9 @@ namespace TelemedicineDicomListener.Server
         public static IEnumerable<DicomDataset> FilterWorklistItems(DicomDataset request) {
 
             string patientId;
-            using var _dbContext = new AppDbContext();
+            using var dbContext = new AppDbContext();
             //Pending Exams only
-            IQueryable<Appointment> exams = _dbContext.Appointments.Where(x => x.State == AppointmentState.Pending).Include(x => x.Patient);
+            IQueryable<Appointment> exams = dbContext.Appointments.Where(x => x.State == AppointmentState.Pending).Include(x => x.Patient);
 
             if (request.TryGetSingleValue(DicomTag.PatientID, out patientId))
                 exams = exams.Where(x => x.PatientId.Equals(patientId));
