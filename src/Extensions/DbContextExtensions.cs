@@ -40,7 +40,7 @@ namespace TelemedicineDicomListener.Extensions
             MemberInfo propertyAccess = selectorExpression.GetMemberAccess();
             string propertyName = propertyAccess.Name;
 
-            // get the enity property
+            // get the entity property
             IProperty entityProperty = entityType.FindProperty(propertyName);
 
             string columnName = entityProperty.GetColumnName(in storeObjectIdentifier);

@@ -73,7 +73,7 @@ public class ReceivedDicomFile
 
         try
         {
-            // ReceivedAt is local time, unlike the UTC-based Ids.
+            // ReceivedAt is local time.
             var dicomFile = DicomFile.Open(fileInfo.FullName);
 
             return new ReceivedDicomFile

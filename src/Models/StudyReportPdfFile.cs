@@ -95,6 +95,6 @@ public class StudyReportPdfFile
 
     public override string ToString()
     {
-        return $"{Id}; {PatientId}; {StateToString()}"; ;
+        return $"{Id}; {PatientId}; {StateToString()}";
     }
 }

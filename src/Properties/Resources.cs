@@ -3,7 +3,7 @@ using System.Resources;
 
 namespace TelemedicineDicomListener.Properties
 {
-    /// <summary>Strongly typed access to Properties/Resources.resx (hand-written stand-in for Resources.Designer.cs).</summary>
+    /// <summary>Strongly typed access to Properties/Resources.resx.</summary>
     internal class Resources
     {
         private static ResourceManager resourceMan;

@@ -31,15 +31,15 @@ namespace TelemedicineDicomListener.Services
 
         const string API_URL_DOWNLOAD_STUDY_INFO = "api/v1/lc_download/studies/?page={0}&perPage={1}";   //0 - page number, 1 - per page
         const string API_URL_DOWNLOAD_STUDY_CHUNKS = "api/v1/lc_download/chunks";
-        const string API_URL_DOWNLOAD_STUDY_CHUNK = "api/v1/lc_download/chunks/{0}"; //0 - string id
+        const string API_URL_DOWNLOAD_STUDY_CHUNK = "api/v1/lc_download/chunks/{0}"; //0 - chunk id
         const string API_URL_GET_STUDIES_FOR_PACS = "api/v1/studies/pacsstudies?{0}"; //0 - query parameters
 
         const string XLOAD_URL_PROVIDER_UPLOADING = "api/Studies/Upload/Personal";
         const string XLOAD_URL_EXCHANGE_GROUP_UPLOADING = "api/Studies/Upload/Exchange";
-        const string XLOAD_URL_EXCHNAGE_DESTINATION_UPLOADING = "api/Studies/Upload/CloudExchange";
-        const string XLOAD_URL_EXCHNAGE_DESTINATION_SENDING = "api/Studies/Upload/CloudExchangeSends";
-        const string XLOAD_URL_EXCHNAGE_INVITE_SENDING = @"api/Studies/Upload/CloudExchangeInviteSends";
-        const string XLOAD_URL_EXCHNAGE_PATIENT_SENDING = @"api/Studies/Upload/CloudExchangePatientSends";
+        const string XLOAD_URL_EXCHANGE_DESTINATION_UPLOADING = "api/Studies/Upload/CloudExchange";
+        const string XLOAD_URL_EXCHANGE_DESTINATION_SENDING = "api/Studies/Upload/CloudExchangeSends";
+        const string XLOAD_URL_EXCHANGE_INVITE_SENDING = @"api/Studies/Upload/CloudExchangeInviteSends";
+        const string XLOAD_URL_EXCHANGE_PATIENT_SENDING = @"api/Studies/Upload/CloudExchangePatientSends";
 
         const string XLOAD_URL_JOB_DATA = "api/jobs/{0}/job";
         const string XLOAD_URL_DOWNLOAD_JOB = @"api/studies/download/pacs";
@@ -369,10 +369,7 @@ namespace TelemedicineDicomListener.Services
                 }
                 catch (Exception)
                 {
-                    var result = new ApiResult();
-                    result.Success = false;
-                    result.Message = responseJson;
-                    return result;
+                    return new ApiResult { Success = false, Message = responseJson };
                 }
             }
         }
@@ -412,7 +409,7 @@ namespace TelemedicineDicomListener.Services
 
                 // Here the source header goes on the request headers. TryAddWithoutValidation adds
                 // it without validating the value.
-                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_DESTINATION_UPLOADING))
+                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_DESTINATION_UPLOADING))
                 {
                     uploadRequest.Content = requestContent;
                     uploadRequest.Headers.TryAddWithoutValidation("X-Request-Source", "light-client-app");
@@ -447,13 +444,13 @@ namespace TelemedicineDicomListener.Services
                     {
                         var basicJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job");
                         var basicJobData = await basicJobMessage.Content.ReadAsStringAsync();
-                        var basicJobJson = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
+                        var basicJob = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
 
-                        if (basicJobJson?.JobStatus == "Finished")
+                        if (basicJob?.JobStatus == "Finished")
                         {
                             break;
                         }
-                        else if (basicJobJson?.JobStatus == "Failed")
+                        else if (basicJob?.JobStatus == "Failed")
                         {
                             Log.WriteLineWithDate($"ApiService.UploadExchangeStudiesBatch {responseMessage.StatusCode}");
                             apiResult.Message = "Error while uploading exchange data (job failed)";
@@ -468,12 +465,12 @@ namespace TelemedicineDicomListener.Services
                     // Value.Id is a study file id for the send step.
                     var detailedJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job?jobResponseFormat=1");
                     var detailedJobData = await detailedJobMessage.Content.ReadAsStringAsync();
-                    var detailedJobJson = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
+                    var detailedJob = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
 
                     var studyIds = new List<string>();
-                    if (detailedJobJson?.JobItems != null)
+                    if (detailedJob?.JobItems != null)
                     {
-                        foreach (var item in detailedJobJson.JobItems)
+                        foreach (var item in detailedJob.JobItems)
                         {
                             var value = item.Value;
                             // Items without an Id are skipped; repeated ids are kept as returned.
@@ -498,7 +495,7 @@ namespace TelemedicineDicomListener.Services
                     var json = JsonSerializer.Serialize(sendData);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_DESTINATION_SENDING))
+                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_DESTINATION_SENDING))
                         {
                             sendRequest.Content = content;
                             // The send step uses a different source value from the upload step.
@@ -556,7 +553,7 @@ namespace TelemedicineDicomListener.Services
                 var jsonContent = new StringContent(jsonData, Encoding.UTF8, "application/json");
                 requestContent.Add(jsonContent, "data");
 
-                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_DESTINATION_UPLOADING))
+                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_DESTINATION_UPLOADING))
                 {
                     uploadRequest.Content = requestContent;
                     uploadRequest.Headers.TryAddWithoutValidation("X-Request-Source", "light-client-app");
@@ -586,13 +583,13 @@ namespace TelemedicineDicomListener.Services
                     {
                         var basicJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job");
                         var basicJobData = await basicJobMessage.Content.ReadAsStringAsync();
-                        var basicJobJson = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
+                        var basicJob = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
 
-                        if (basicJobJson?.JobStatus == "Finished")
+                        if (basicJob?.JobStatus == "Finished")
                         {
                             break;
                         }
-                        else if (basicJobJson?.JobStatus == "Failed")
+                        else if (basicJob?.JobStatus == "Failed")
                         {
                             Log.WriteLineWithDate($"ApiService.UploadExchangeStudiesBatch {responseMessage.StatusCode}");
                             apiResult.Message = "Error while uploading exchange data (job failed)";
@@ -605,12 +602,12 @@ namespace TelemedicineDicomListener.Services
 
                     var detailedJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job?jobResponseFormat=1");
                     var detailedJobData = await detailedJobMessage.Content.ReadAsStringAsync();
-                    var detailedJobJson = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
+                    var detailedJob = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
 
                     var studyIds = new List<string>();
-                    if (detailedJobJson?.JobItems != null)
+                    if (detailedJob?.JobItems != null)
                     {
-                        foreach (var item in detailedJobJson.JobItems)
+                        foreach (var item in detailedJob.JobItems)
                         {
                             var value = item.Value;
                             if (value?.Id != null) studyIds.Add(value.Id);
@@ -632,7 +629,7 @@ namespace TelemedicineDicomListener.Services
                     var json = JsonSerializer.Serialize(sendData);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_INVITE_SENDING))
+                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_INVITE_SENDING))
                         {
                             sendRequest.Content = content;
                             sendRequest.Headers.TryAddWithoutValidation("X-Request-Source", "light-client-app-exchange");
@@ -690,7 +687,7 @@ namespace TelemedicineDicomListener.Services
                 var jsonContent = new StringContent(jsonData, Encoding.UTF8, "application/json");
                 requestContent.Add(jsonContent, "data");
 
-                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_DESTINATION_UPLOADING))
+                using (var uploadRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_DESTINATION_UPLOADING))
                 {
                     uploadRequest.Content = requestContent;
                     uploadRequest.Headers.TryAddWithoutValidation("X-Request-Source", "light-client-app");
@@ -717,13 +714,13 @@ namespace TelemedicineDicomListener.Services
                     {
                         var basicJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job");
                         var basicJobData = await basicJobMessage.Content.ReadAsStringAsync();
-                        var basicJobJson = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
+                        var basicJob = JsonSerializer.Deserialize<JobResponseBasic>(basicJobData, JsonSerializerOptions);
 
-                        if (basicJobJson?.JobStatus == "Finished")
+                        if (basicJob?.JobStatus == "Finished")
                         {
                             break;
                         }
-                        else if (basicJobJson?.JobStatus == "Failed")
+                        else if (basicJob?.JobStatus == "Failed")
                         {
                             Log.WriteLineWithDate($"ApiService.UploadExchangeStudiesBatch {responseMessage.StatusCode}");
                             apiResult.Message = "Error while uploading exchange data (job failed)";
@@ -736,12 +733,12 @@ namespace TelemedicineDicomListener.Services
 
                     var detailedJobMessage = await XLoadClient.GetAsync($"api/jobs/{jobId}/job?jobResponseFormat=1");
                     var detailedJobData = await detailedJobMessage.Content.ReadAsStringAsync();
-                    var detailedJobJson = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
+                    var detailedJob = JsonSerializer.Deserialize<JobResponseSpecific>(detailedJobData, JsonSerializerOptions);
 
                     var studyIds = new List<string>();
-                    if (detailedJobJson?.JobItems != null)
+                    if (detailedJob?.JobItems != null)
                     {
-                        foreach (var item in detailedJobJson.JobItems)
+                        foreach (var item in detailedJob.JobItems)
                         {
                             var value = item.Value;
                             if (value?.Id != null) studyIds.Add(value.Id);
@@ -762,7 +759,7 @@ namespace TelemedicineDicomListener.Services
                     var json = JsonSerializer.Serialize(sendData);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHNAGE_PATIENT_SENDING))
+                        using (var sendRequest = new HttpRequestMessage(HttpMethod.Post, XLOAD_URL_EXCHANGE_PATIENT_SENDING))
                         {
                             sendRequest.Content = content;
                             sendRequest.Headers.TryAddWithoutValidation("X-Request-Source", "light-client-app-exchange");
@@ -1119,8 +1116,7 @@ namespace TelemedicineDicomListener.Services
                 }
                 else
                 {
-                    var dt = DateTime.ParseExact(searchModel.StudyDate.TrimEnd('-'), "yyyyMMdd", null).ToString("MM-dd-yyyy");
-                    query["fromDate"] = dt;
+                    query["fromDate"] = DateTime.ParseExact(searchModel.StudyDate.TrimEnd('-'), "yyyyMMdd", null).ToString("MM-dd-yyyy");
                 }
             }
 
@@ -1239,8 +1235,7 @@ namespace TelemedicineDicomListener.Services
 
             // As in RequestDownloadJob, Data becomes the whole body read as JobResponseSpecific,
             // not the wrapper's Data.
-            var detailedJobJson = JsonSerializer.Deserialize<JobResponseSpecific>(responseJson, JsonSerializerOptions);
-            apiResult.Data = detailedJobJson;
+            apiResult.Data = JsonSerializer.Deserialize<JobResponseSpecific>(responseJson, JsonSerializerOptions);
 
             return apiResult;
         }
@@ -1275,7 +1270,6 @@ namespace TelemedicineDicomListener.Services
 
                 var buffer = new byte[8192];
                 long totalBytesRead = 0;
-                var contentLength = response.Content.Headers.ContentLength ?? 0;
 
                 int bytesRead;
                 // Progress reports the running byte total, not a fraction. Chunks of 8192, 8192

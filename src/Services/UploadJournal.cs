@@ -132,7 +132,6 @@ namespace TelemedicineDicomListener.Services
                 InFlight = inFlight,
                 CrashCount = entry.CrashCount,
                 FilePath = file.FileReference.FullName,
-                // A paused file is stored as imported.
                 State = file.State == ReceivedDicomFile.FileStates.Paused ? ReceivedDicomFile.FileStates.Imported : file.State,
                 StateDescription = file.State == ReceivedDicomFile.FileStates.Error ? file.StateDescription : null,
                 Action = file.Action,

@@ -250,7 +250,7 @@ public class UploadWorker : BackgroundWorker
             {
                 _isProcessingBatch = true;
                 // give the batch a chance to grow: imported files discovery may take a while - wait while the batch is still growing
-                bool IsGrowing;
+                bool isGrowing;
                 do
                 {
                     var lastCount = batch.Count;
@@ -271,9 +271,9 @@ public class UploadWorker : BackgroundWorker
                     // Collecting stops when a whole delay brings nothing new or the batch reaches
                     // MAX_BATCH. Each round costs COALESCE_MS, so even a single file waits at
                     // least 5 s before upload.
-                    IsGrowing = batch.Count > lastCount && batch.Count < MAX_BATCH;
+                    isGrowing = batch.Count > lastCount && batch.Count < MAX_BATCH;
                 }
-                while (IsGrowing);
+                while (isGrowing);
             }
 
             if (batch.Count == 0)
@@ -311,7 +311,7 @@ public class UploadWorker : BackgroundWorker
             Log.WriteLineWithDate($"UploadWorker: batch failed unexpectedly \r\n{ex}");
 
             // still mark the files as failed, so they are not hanging in the received state forever
-            foreach (var file in batch.Where(_ => _.State != FileStates.Finished && _.State != FileStates.Error && _.State != FileStates.Paused))
+            foreach (var file in batch.Where(f => f.State != FileStates.Finished && f.State != FileStates.Error && f.State != FileStates.Paused))
             {
                 MarkFailed(file, new ApiResult { Success = false, Message = ex.Message });
             }
@@ -325,7 +325,7 @@ public class UploadWorker : BackgroundWorker
     private async Task UploadReadyAsync(List<ReceivedDicomFile> readyFiles)
     {
         var storageFiles = readyFiles
-            .Where(_ => _.Action == FileActions.Storage)
+            .Where(f => f.Action == FileActions.Storage)
             .ToList();
 
         // large batches are split to stay within the size limit
@@ -335,7 +335,7 @@ public class UploadWorker : BackgroundWorker
         {
             var sizeBatch = sizeQueue.Dequeue();
 
-            var api = await TrySendAsync(sizeBatch, () => UploadWithRetryAsync(sizeBatch.Select(_ => _.FileReference)));
+            var api = await TrySendAsync(sizeBatch, () => UploadWithRetryAsync(sizeBatch.Select(f => f.FileReference)));
 
             if (api.Success)
             {
@@ -372,23 +372,23 @@ public class UploadWorker : BackgroundWorker
         }
 
         var groupedBatches = TakeReadableFiles(readyFiles
-            .Where(_ => _.Action == FileActions.Exchange)
+            .Where(f => f.Action == FileActions.Exchange)
             .ToList())
-            .GroupBy(_ => new { DestinationKey = _.ExchangeDestinations != null && _.ExchangeDestinations.Any() ? string.Join(",", _.ExchangeDestinations.OrderBy(d => d)) : string.Empty, Email = _.SendToEmail, _.PatientExists, IsPatient = _.SendToPatient })
+            .GroupBy(f => new { DestinationKey = f.ExchangeDestinations != null && f.ExchangeDestinations.Any() ? string.Join(",", f.ExchangeDestinations.OrderBy(d => d)) : string.Empty, Email = f.SendToEmail, f.PatientExists, IsPatient = f.SendToPatient })
             .ToList();
 
         foreach (var group in groupedBatches)
         {
             foreach (var sizeBatch in SplitIntoBatchesBySize(group.ToList(), MAX_BATCH_BYTES))
             {
-                var filesToUpload = sizeBatch.Select(_ => _.FileReference);
+                var filesToUpload = sizeBatch.Select(f => f.FileReference);
 
                 Func<Task<ApiResult>> send;
 
                 if (!string.IsNullOrEmpty(group.Key.DestinationKey))
                 {
                     // all files of the batch are grouped by the same exact destinations set, so the first file defines it entirely
-                    var destinations = group.First().ExchangeDestinations.OrderBy(_ => _);
+                    var destinations = group.First().ExchangeDestinations.OrderBy(d => d);
 
                     send = () => ApiService.UploadExchangeStudiesBatch(filesToUpload, destinations);
                 }
@@ -406,7 +406,7 @@ public class UploadWorker : BackgroundWorker
         }
 
         var singles = readyFiles
-            .Where(_ => _.Action != FileActions.Storage && _.Action != FileActions.Exchange)
+            .Where(f => f.Action != FileActions.Storage && f.Action != FileActions.Exchange)
             .ToList();
 
         foreach (var singleFile in singles)

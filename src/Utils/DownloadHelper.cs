@@ -58,12 +58,12 @@ public class DownloadHelper : IDisposable
             {
                 var length = file.Length;
                 var buffer = new byte[4096];
-                int s;
+                int bytesRead;
                 long totalRead = 0;
-                while ((s = await file.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+                while ((bytesRead = await file.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                 {
-                    await toStream.WriteAsync(buffer, 0, s, cancellationToken);
-                    totalRead += s;
+                    await toStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
+                    totalRead += bytesRead;
                     DownloadProgressChanged(this, new DownloadFileProgressChangedEventArgs(totalRead, length, strUri));
                 }
                 // Always sent, even for an empty file, so listeners see completion at least once.
@@ -87,12 +87,12 @@ public class DownloadHelper : IDisposable
                 var length = response.Content.Headers.ContentLength ?? -1;
                 using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 var buffer = new byte[4096];
-                int s;
+                int bytesRead;
                 long totalRead = 0;
-                while ((s = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+                while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                 {
-                    await toStream.WriteAsync(buffer, 0, s, cancellationToken);
-                    totalRead += s;
+                    await toStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
+                    totalRead += bytesRead;
                     DownloadProgressChanged(this, new DownloadFileProgressChangedEventArgs(totalRead, length, strUri));
                 }
                 // Always sent, even for an empty body, so listeners see completion; with no

@@ -15,7 +15,7 @@ public class FtpUpdateService : IUpdateService
     private static readonly NetworkCredential _ftpCreds = new(_ftpUser, _ftpPassword);
     private static readonly string _localDownloadPath = Path.Combine(Program.UpdatesDirectoryInfo.FullName, _fileName);
 
-    private static async ValueTask<DateTime> GetFileLasModifiedAsync(Uri fileUri)
+    private static async ValueTask<DateTime> GetFileLastModifiedAsync(Uri fileUri)
     {
         FtpWebRequest request = (FtpWebRequest)WebRequest.Create(fileUri);
         request.Credentials = _ftpCreds;
@@ -88,7 +88,7 @@ public class FtpUpdateService : IUpdateService
     {
         try
         {
-            var lastModified = await GetFileLasModifiedAsync(_fileUri);
+            var lastModified = await GetFileLastModifiedAsync(_fileUri);
             var creationExeTime = File.GetLastWriteTime(Application.ExecutablePath);
             bool isAvailable = lastModified - creationExeTime > TimeSpan.FromHours(1);
             Log.WriteLineWithDate($"[FtpUpdate.IsNewVersionAvailable] FTP Last Modified: {lastModified}; Exe File Creation File: {creationExeTime}; Diff: {(lastModified - creationExeTime).TotalHours:F2} hrs ({isAvailable})");
